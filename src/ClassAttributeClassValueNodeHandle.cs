@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Opc.Ua;
 using Belnelia.BPC.Class;
-using Belnelia.BPC.DynamicData;
 using Belnelia.BPC.DataDefinition;
 using Belnelia.BPC.Calculation;
 using Belnelia.Enterprise;

@@ -15,7 +15,7 @@ namespace Belnelia.BPC.OpcUa.Server
         public double UomBase { get; set; }
         public double UomRange { get; set; }
 
-        public ClassAttributeDynamicDataState(ClassAttributeNodeHandle nodeHandle, MmdmNodeManager nodeManager, NodeState parent)
+        public ClassAttributeDynamicDataState(ClassAttributeNodeHandle nodeHandle, MmdmNodeManager nodeManager, NodeState parent = null)
             : base(parent)
         {
             this.NodeHandle = nodeHandle;

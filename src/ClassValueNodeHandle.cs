@@ -2,8 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Belnelia.BPC.Class;
-using Belnelia.BPC.DataChange;
-using Belnelia.BPC.WorkspaceControlLayer;
 using Belnelia.Enterprise;
 using Belnelia.Enterprise.Workspace;
 using Opc.Ua;
@@ -69,7 +67,7 @@ namespace Belnelia.BPC.OpcUa.Server
                 // namespace, falling back to the base type definition when none exists.
                 if (m_classValue != null)
                 {
-                    NodeState node = NodeManager.FindPredefinedNode(m_classValue.ClassDefinition.Name+"Type", this.Namespaces.NamespaceIndex[0]);
+                    NodeState node = NodeManager.FindPredefinedNode(m_classValue.ClassDefinition.Name+"Type", Namespaces.NamespaceIndex[0]);
                     if (node != null)
                     {
                         return node.NodeId;

@@ -663,7 +663,7 @@ namespace Belnelia.BPC.OpcUa.Server
       {
          get
          {
-            return Namespaces.Hierarchies;
+            return Namespaces.HierarchiesNamespaceUri;
          }
       }
 
@@ -742,7 +742,7 @@ namespace Belnelia.BPC.OpcUa.Server
       {
          get
          {
-            return Namespaces.Hierarchies;
+            return Namespaces.HierarchiesNamespaceUri;
          }
       }
       

@@ -40,6 +40,19 @@ namespace Belnelia.BPC.OpcUa.Server
     GoodBoth = 24,
     SuspectBefore = 32,
     SuspectAfter = 64,
-    SuspectBoth = 96
+    SuspectBoth = 96,
+    InnerAndLower = Before,
+    Upper = After,
+    LowerAndExceeding = Both,
+    LowerAndExceedingIfUncertain = SuspectBoth
+  }
+
+  /// <summary>
+  /// How many values a history read asks for: the value is passed on as the count (0 is no limit).
+  /// </summary>
+  public enum ReadValuesTypeEnum
+  {
+    NoBoundaries = 0,
+    LowerExact = 2
   }
 }

@@ -4,9 +4,7 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.Collections.Generic;
 using Belnelia.BPC.Class;
-using Belnelia.BPC.DataChange;
 using Belnelia.BPC.Equipment;
-using Belnelia.BPC.WorkspaceControlLayer;
 using Belnelia.Enterprise;
 using Belnelia.Enterprise.Workspace;
 using Opc.Ua;
@@ -93,7 +91,7 @@ namespace Belnelia.BPC.OpcUa.Server
                 // RepositoryItemType; either falls back to FolderType when not found.
                 if (Item != null && typeof(IEquipmentDefinition).IsAssignableFrom(Item.RepositoryItemType))
                 {
-                    NodeState node = NodeManager.FindPredefinedNode("EquipmentType", this.Namespaces.NamespaceIndex[0]);
+                    NodeState node = NodeManager.FindPredefinedNode("EquipmentType", Namespaces.NamespaceIndex[0]);
                     if (node != null)
                     {
                         return node.NodeId;
@@ -101,7 +99,7 @@ namespace Belnelia.BPC.OpcUa.Server
                 }
                 else
                 {
-                    NodeState node = NodeManager.FindPredefinedNode("RepositoryItemType", this.Namespaces.NamespaceIndex[0]);
+                    NodeState node = NodeManager.FindPredefinedNode("RepositoryItemType", Namespaces.NamespaceIndex[0]);
                     if (node != null)
                     {
                         return node.NodeId;

@@ -1,8 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using Belnelia.BPC.Class;
-using Belnelia.BPC.DataChange;
-using Belnelia.BPC.WorkspaceControlLayer;
 using Belnelia.Enterprise;
 using Belnelia.Enterprise.Workspace;
 using Opc.Ua;

@@ -4,7 +4,6 @@ using log4net;
 using Belnelia.BPC.Class;
 using Belnelia.BPC.Calculation;
 using Belnelia.BPC.DataDefinition;
-using Belnelia.BPC.DynamicData;
 using Belnelia.BPC.UnitOfMeasure;
 using Belnelia.Enterprise;
 using Belnelia.Enterprise.Repository;

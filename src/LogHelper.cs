@@ -227,7 +227,7 @@ namespace Belnelia.BPC.OpcUa.Server
                     //
                     LogMessage(log, level,
                         string.Format("{0,-20}: {1}", header, msg),
-                        null); //  Don't pass an exception.
+                        (Exception)null); //  Don't pass an exception.
                 }
             } 
             catch (Exception ex)
@@ -286,7 +286,7 @@ namespace Belnelia.BPC.OpcUa.Server
 
 			// Log entering.
             //
-            LogMessage(log, level, "Entering " + header + (body == null ? "" : body), null);
+            LogMessage(log, level, "Entering " + header + (body == null ? "" : body), (Exception)null);
 
 			// Return start time.
             //
@@ -340,7 +340,7 @@ namespace Belnelia.BPC.OpcUa.Server
 
             // Example: a start tick of 1000 and a current tick of 1012, with a result of 42, give
             // "Exiting Method() returning 42. after 12 ms".
-            LogMessage(log, level, "Exiting " + header + (body == null ? "" : body) + FormatElapsedTime(startTickCount), null);
+            LogMessage(log, level, "Exiting " + header + (body == null ? "" : body) + FormatElapsedTime(startTickCount), (Exception)null);
         }
 
         /// <summary>

@@ -85,6 +85,14 @@ namespace Belnelia.BPC.OpcUa.Server
       NodeId = CreateNodeId();
     }
 
+    /// <summary>
+    /// Resolves an identifier to its repository item; null when it does not resolve.
+    /// </summary>
+    protected Belnelia.Enterprise.Repository.IRepositoryItem GetRepositoryItem(ISystemContext systemContext, Belnelia.Enterprise.IIdentifier identifier)
+    {
+      return new UnderlyingSystem(systemContext).ControlServices.ParseIdentifier(identifier.ToString()) as Belnelia.Enterprise.Repository.IRepositoryItem;
+    }
+
     internal virtual NodeClass GetNodeClass()
     {
       return NodeClass.Object;

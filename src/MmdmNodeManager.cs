@@ -29,7 +29,7 @@ namespace Belnelia.BPC.OpcUa.Server
         /// <summary>
         /// SDK versions below this do not accept a zero processing interval for processed history.
         /// </summary>
-        internal readonly Version UA_SDK_VERSION_1_2 = new Version(1, 2);
+        internal readonly System.Version UA_SDK_VERSION_1_2 = new System.Version(1, 2);
         #endregion
 
         #region Private Fields
@@ -1210,7 +1210,7 @@ namespace Belnelia.BPC.OpcUa.Server
                 // Variables without a value get the default for their data type and value rank.
                 if (variable != null && variable.Value == null)
                 {
-                    variable.Value = TypeInfo.GetDefaultValue(variable.DataType, variable.ValueRank, m_server.TypeTree);
+                    variable.Value = Opc.Ua.TypeInfo.GetDefaultValue(variable.DataType, variable.ValueRank, m_server.TypeTree);
                 }
 
                 // add reverse references.
@@ -2471,7 +2471,7 @@ namespace Belnelia.BPC.OpcUa.Server
                 // ms interval. Math.Abs keeps this positive for backward ranges.
                 if (processedDetails.ProcessingInterval == 0)
                 {
-                    Version uaVersion = typeof(StandardServer).Assembly.GetName().Version;
+                    System.Version uaVersion = typeof(StandardServer).Assembly.GetName().Version;
 
                     // 0 ProcessingInterval indicates server should use one interval encompassing entire time range.
                     if (uaVersion.CompareTo(UA_SDK_VERSION_1_2) < 0)

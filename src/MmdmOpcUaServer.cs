@@ -586,7 +586,7 @@ namespace Belnelia.BPC.OpcUa.Server
 					"InvalidSamlToken",
 					"en-US",
 					"'{0}' is not a valid SAML token.",
-					document.DocumentElement.LocalName);
+					document.DocumentElement?.LocalName);
 
 				// Every parse or verification failure, including bad UTF-8 or XML, is reported as
 				// BadIdentityTokenRejected with the cause attached.

@@ -10,7 +10,6 @@ using log4net;
 using log4net.Core;
 
 using Opc.Ua;
-using Opc.Ua.ComInterop;
 using System.Linq;
 
 using Belnelia.Enterprise;

@@ -1,0 +1,145 @@
+// Stand-in for the OPC UA .NET SDK (Opc.Ua): written from the program's callers; not the SDK's code.
+// TypeTable: the server's type tree (IServerInternal.TypeTree), preloaded with the standard types the program asks about.
+using System.Collections.Generic;
+
+namespace Opc.Ua
+{
+    /// <summary>
+    /// Subtype relations of data types, reference types, object types and variable types. A new table
+    /// knows the standard types; the server adds others (e.g. the loaded ObjectTypes) with AddSubtype.
+    /// </summary>
+    public class TypeTable
+    {
+        private class TypeEntry
+        {
+            public NodeId SuperTypeId;
+            public QualifiedName BrowseName;
+            public bool IsReferenceType;
+            public List<NodeId> Encodings;
+        }
+
+        private readonly Dictionary<NodeId, TypeEntry> m_types = new Dictionary<NodeId, TypeEntry>();
+        private readonly object m_lock = new object();
+
+        public TypeTable()
+        {
+            // data types
+            Add(DataTypeIds.BaseDataType, null);
+            foreach (NodeId id in new[] { DataTypeIds.Boolean, DataTypeIds.Number, DataTypeIds.String, DataTypeIds.DateTime,
+                DataTypeIds.Guid, DataTypeIds.ByteString, DataTypeIds.XmlElement, DataTypeIds.NodeId, DataTypeIds.ExpandedNodeId,
+                DataTypeIds.StatusCode, DataTypeIds.QualifiedName, DataTypeIds.LocalizedText, DataTypeIds.Structure,
+                DataTypeIds.DataValue, DataTypeIds.DiagnosticInfo, DataTypeIds.Enumeration })
+                Add(id, DataTypeIds.BaseDataType);
+            Add(DataTypeIds.Integer, DataTypeIds.Number);
+            Add(DataTypeIds.UInteger, DataTypeIds.Number);
+            Add(DataTypeIds.Float, DataTypeIds.Number);
+            Add(DataTypeIds.Double, DataTypeIds.Number);
+            foreach (NodeId id in new[] { DataTypeIds.SByte, DataTypeIds.Int16, DataTypeIds.Int32, DataTypeIds.Int64 })
+                Add(id, DataTypeIds.Integer);
+            foreach (NodeId id in new[] { DataTypeIds.Byte, DataTypeIds.UInt16, DataTypeIds.UInt32, DataTypeIds.UInt64 })
+                Add(id, DataTypeIds.UInteger);
+            Add(DataTypeIds.Duration, DataTypeIds.Double);
+            Add(DataTypeIds.UtcTime, DataTypeIds.DateTime);
+            Add(DataTypeIds.LocaleId, DataTypeIds.String);
+            Add(DataTypeIds.Range, DataTypeIds.Structure);
+            Add(DataTypeIds.EUInformation, DataTypeIds.Structure);
+
+            // reference types
+            AddReferenceSubtype(ReferenceTypeIds.References, null, new QualifiedName("References"));
+            AddReferenceSubtype(ReferenceTypeIds.HierarchicalReferences, ReferenceTypeIds.References, new QualifiedName("HierarchicalReferences"));
+            AddReferenceSubtype(ReferenceTypeIds.NonHierarchicalReferences, ReferenceTypeIds.References, new QualifiedName("NonHierarchicalReferences"));
+            AddReferenceSubtype(ReferenceTypeIds.HasChild, ReferenceTypeIds.HierarchicalReferences, new QualifiedName("HasChild"));
+            AddReferenceSubtype(ReferenceTypeIds.Organizes, ReferenceTypeIds.HierarchicalReferences, new QualifiedName("Organizes"));
+            AddReferenceSubtype(ReferenceTypeIds.HasEventSource, ReferenceTypeIds.HierarchicalReferences, new QualifiedName("HasEventSource"));
+            AddReferenceSubtype(ReferenceTypeIds.HasNotifier, ReferenceTypeIds.HasEventSource, new QualifiedName("HasNotifier"));
+            AddReferenceSubtype(ReferenceTypeIds.Aggregates, ReferenceTypeIds.HasChild, new QualifiedName("Aggregates"));
+            AddReferenceSubtype(ReferenceTypeIds.HasSubtype, ReferenceTypeIds.HasChild, new QualifiedName("HasSubtype"));
+            AddReferenceSubtype(ReferenceTypeIds.HasComponent, ReferenceTypeIds.Aggregates, new QualifiedName("HasComponent"));
+            AddReferenceSubtype(ReferenceTypeIds.HasProperty, ReferenceTypeIds.Aggregates, new QualifiedName("HasProperty"));
+            AddReferenceSubtype(ReferenceTypeIds.HasOrderedComponent, ReferenceTypeIds.HasComponent, new QualifiedName("HasOrderedComponent"));
+            AddReferenceSubtype(ReferenceTypeIds.HasModellingRule, ReferenceTypeIds.NonHierarchicalReferences, new QualifiedName("HasModellingRule"));
+            AddReferenceSubtype(ReferenceTypeIds.HasEncoding, ReferenceTypeIds.NonHierarchicalReferences, new QualifiedName("HasEncoding"));
+            AddReferenceSubtype(ReferenceTypeIds.HasDescription, ReferenceTypeIds.NonHierarchicalReferences, new QualifiedName("HasDescription"));
+            AddReferenceSubtype(ReferenceTypeIds.HasTypeDefinition, ReferenceTypeIds.NonHierarchicalReferences, new QualifiedName("HasTypeDefinition"));
+            AddReferenceSubtype(ReferenceTypeIds.GeneratesEvent, ReferenceTypeIds.NonHierarchicalReferences, new QualifiedName("GeneratesEvent"));
+
+            // object and variable types
+            Add(ObjectTypeIds.BaseObjectType, null);
+            Add(ObjectTypeIds.FolderType, ObjectTypeIds.BaseObjectType);
+            Add(ObjectTypeIds.ServerType, ObjectTypeIds.BaseObjectType);
+            Add(ObjectTypeIds.BaseEventType, ObjectTypeIds.BaseObjectType);
+            Add(VariableTypeIds.BaseVariableType, null);
+            Add(VariableTypeIds.BaseDataVariableType, VariableTypeIds.BaseVariableType);
+            Add(VariableTypeIds.PropertyType, VariableTypeIds.BaseVariableType);
+            Add(VariableTypeIds.DataItemType, VariableTypeIds.BaseDataVariableType);
+            Add(VariableTypeIds.AnalogItemType, VariableTypeIds.DataItemType);
+        }
+
+        private void Add(NodeId typeId, NodeId superTypeId) => AddSubtype(typeId, superTypeId);
+
+        public bool IsKnown(NodeId typeId)
+        {
+            if (typeId is null) return false;
+            lock (m_lock) return m_types.ContainsKey(typeId);
+        }
+
+        /// <summary>Registers (or re-registers) a type with its supertype (null for a root type).</summary>
+        public void AddSubtype(NodeId subTypeId, NodeId superTypeId)
+        {
+            if (NodeId.IsNull(subTypeId)) return;
+            lock (m_lock)
+            {
+                if (!m_types.TryGetValue(subTypeId, out TypeEntry entry)) m_types[subTypeId] = entry = new TypeEntry();
+                entry.SuperTypeId = NodeId.IsNull(superTypeId) ? null : superTypeId;
+            }
+        }
+
+        /// <summary>Registers a reference type with its supertype and browse name.</summary>
+        public void AddReferenceSubtype(NodeId subTypeId, NodeId superTypeId, QualifiedName browseName)
+        {
+            if (NodeId.IsNull(subTypeId)) return;
+            AddSubtype(subTypeId, superTypeId);
+            lock (m_lock)
+            {
+                TypeEntry entry = m_types[subTypeId];
+                entry.IsReferenceType = true;
+                entry.BrowseName = browseName;
+            }
+        }
+
+        /// <summary>Registers an encoding node of a data type.</summary>
+        public void AddEncoding(NodeId dataTypeId, NodeId encodingId)
+        {
+            if (NodeId.IsNull(dataTypeId) || NodeId.IsNull(encodingId)) return;
+            lock (m_lock)
+            {
+                if (!m_types.TryGetValue(dataTypeId, out TypeEntry entry)) m_types[dataTypeId] = entry = new TypeEntry();
+                if (entry.Encodings == null) entry.Encodings = new List<NodeId>();
+                if (!entry.Encodings.Contains(encodingId)) entry.Encodings.Add(encodingId);
+            }
+        }
+
+        /// <summary>The supertype, or null for a root or unknown type.</summary>
+        public NodeId FindSuperType(NodeId typeId)
+        {
+            if (typeId is null) return null;
+            lock (m_lock) return m_types.TryGetValue(typeId, out TypeEntry entry) ? entry.SuperTypeId : null;
+        }
+
+        /// <summary>True when subTypeId is superTypeId or derives from it.</summary>
+        public bool IsTypeOf(NodeId subTypeId, NodeId superTypeId)
+        {
+            if (NodeId.IsNull(subTypeId) || NodeId.IsNull(superTypeId)) return false;
+            lock (m_lock)
+            {
+                NodeId current = subTypeId;
+                for (int depth = 0; current != null && depth < 64; depth++)
+                {
+                    if (current == superTypeId) return true;
+                    current = m_types.TryGetValue(current, out TypeEntry entry) ? entry.SuperTypeId : null;
+                }
+            }
+            return false;
+        }
+    }
+}

@@ -1,0 +1,216 @@
+// Stand-in for the OPC UA .NET SDK (Opc.Ua): written from the program's callers; not the SDK's code.
+// Values: Variant, DataValue, DataValueCollection, NumericRange, ExtensionObject, Range, EUInformation, TypeInfo.
+using System;
+using System.Collections.Generic;
+
+namespace Opc.Ua
+{
+    /// <summary>Wraps any value; the stand-in keeps the object as given.</summary>
+    public struct Variant
+    {
+        public static readonly Variant Null = new Variant(null);
+
+        public Variant(object value) { Value = value is Variant v ? v.Value : value; }
+
+        public object Value { get; }
+
+        public override string ToString() => Value?.ToString() ?? "(null)";
+    }
+
+    /// <summary>A value with its status and source/server timestamps.</summary>
+    public class DataValue
+    {
+        public DataValue() { }
+
+        public DataValue(Variant value) { Value = value.Value; }
+
+        public DataValue(Variant value, StatusCode statusCode) : this(value) { StatusCode = statusCode; }
+
+        public DataValue(Variant value, StatusCode statusCode, DateTime sourceTimestamp)
+            : this(value, statusCode) { SourceTimestamp = sourceTimestamp; }
+
+        public DataValue(Variant value, StatusCode statusCode, DateTime sourceTimestamp, DateTime serverTimestamp)
+            : this(value, statusCode, sourceTimestamp) { ServerTimestamp = serverTimestamp; }
+
+        public DataValue(DataValue value)
+        {
+            if (value == null) return;
+            Value = value.Value;
+            StatusCode = value.StatusCode;
+            SourceTimestamp = value.SourceTimestamp;
+            ServerTimestamp = value.ServerTimestamp;
+        }
+
+        public object Value { get; set; }
+        public StatusCode StatusCode { get; set; }
+        public DateTime SourceTimestamp { get; set; }
+        public DateTime ServerTimestamp { get; set; }
+
+        public override string ToString() =>
+            string.Format("{0} [{1}] source={2:o} server={3:o}", Value ?? "(null)", StatusCode, SourceTimestamp, ServerTimestamp);
+    }
+
+    public class DataValueCollection : List<DataValue>
+    {
+        public DataValueCollection() { }
+        public DataValueCollection(int capacity) : base(capacity) { }
+        public DataValueCollection(IEnumerable<DataValue> collection) : base(collection) { }
+    }
+
+    /// <summary>
+    /// A one-dimensional index range "begin" or "begin:end". The default value is Empty (no range).
+    /// </summary>
+    public struct NumericRange : IEquatable<NumericRange>
+    {
+        // Stored plus one so that default(NumericRange) is Empty (Begin = End = -1).
+        private readonly int m_begin;
+        private readonly int m_end;
+
+        public static readonly NumericRange Empty = default(NumericRange);
+
+        public NumericRange(int begin, int end = -1)
+        {
+            if (begin < -1 || end < -1 || (end >= 0 && end <= begin)) throw new ArgumentOutOfRangeException(nameof(end));
+            m_begin = begin + 1;
+            m_end = end + 1;
+        }
+
+        public int Begin => m_begin - 1;
+        public int End => m_end - 1;
+
+        /// <summary>Replaces an array or string value by the selected elements.</summary>
+        public ServiceResult ApplyRange(ref object value)
+        {
+            if (this == Empty || value == null) return ServiceResult.Good;
+            if (Begin < 0) return StatusCodes.BadIndexRangeInvalid;
+
+            if (value is string text)
+            {
+                if (Begin >= text.Length) return StatusCodes.BadIndexRangeNoData;
+                int last = End < 0 ? Begin : Math.Min(End, text.Length - 1);
+                value = text.Substring(Begin, last - Begin + 1);
+                return ServiceResult.Good;
+            }
+
+            if (value is Array array && array.Rank == 1)
+            {
+                if (Begin >= array.Length) return StatusCodes.BadIndexRangeNoData;
+                int last = End < 0 ? Begin : Math.Min(End, array.Length - 1);
+                Array result = Array.CreateInstance(array.GetType().GetElementType(), last - Begin + 1);
+                Array.Copy(array, Begin, result, 0, result.Length);
+                value = result;
+                return ServiceResult.Good;
+            }
+
+            return StatusCodes.BadIndexRangeInvalid;
+        }
+
+        public bool Equals(NumericRange other) => m_begin == other.m_begin && m_end == other.m_end;
+        public override bool Equals(object obj) => obj is NumericRange other && Equals(other);
+        public override int GetHashCode() => m_begin * 397 ^ m_end;
+        public static bool operator ==(NumericRange a, NumericRange b) => a.Equals(b);
+        public static bool operator !=(NumericRange a, NumericRange b) => !a.Equals(b);
+
+        public override string ToString() => this == Empty ? string.Empty : End < 0 ? Begin.ToString() : Begin + ":" + End;
+    }
+
+    /// <summary>Wraps an encodeable body (a filter, history data …); the stand-in keeps the object itself.</summary>
+    public class ExtensionObject
+    {
+        public ExtensionObject() { }
+        public ExtensionObject(object body) { Body = body; }
+
+        public object Body { get; set; }
+
+        public static bool IsNull(ExtensionObject extension) => extension == null || extension.Body == null;
+        public static object ToEncodeable(ExtensionObject extension) => extension?.Body;
+
+        public override string ToString() => Body?.ToString() ?? "(null)";
+    }
+
+    /// <summary>An engineering range (EURange).</summary>
+    public class Range
+    {
+        public Range() { }
+
+        /// <summary>High limit first.</summary>
+        public Range(double high, double low)
+        {
+            High = high;
+            Low = low;
+        }
+
+        public double High { get; set; }
+        public double Low { get; set; }
+
+        public override string ToString() => string.Format("[{0}, {1}]", Low, High);
+    }
+
+    /// <summary>Engineering units.</summary>
+    public class EUInformation
+    {
+        public EUInformation() { }
+
+        public EUInformation(string displayName, string namespaceUri)
+        {
+            DisplayName = displayName;
+            Description = displayName;
+            NamespaceUri = namespaceUri;
+        }
+
+        public string NamespaceUri { get; set; }
+        public int UnitId { get; set; }
+        public LocalizedText DisplayName { get; set; }
+        public LocalizedText Description { get; set; }
+
+        public override string ToString() => DisplayName?.Text ?? string.Empty;
+    }
+
+    public static class TypeInfo
+    {
+        private static readonly Dictionary<Type, NodeId> s_dataTypes = new Dictionary<Type, NodeId>
+        {
+            { typeof(bool), DataTypeIds.Boolean }, { typeof(sbyte), DataTypeIds.SByte }, { typeof(byte), DataTypeIds.Byte },
+            { typeof(short), DataTypeIds.Int16 }, { typeof(ushort), DataTypeIds.UInt16 }, { typeof(int), DataTypeIds.Int32 },
+            { typeof(uint), DataTypeIds.UInt32 }, { typeof(long), DataTypeIds.Int64 }, { typeof(ulong), DataTypeIds.UInt64 },
+            { typeof(float), DataTypeIds.Float }, { typeof(double), DataTypeIds.Double }, { typeof(string), DataTypeIds.String },
+            { typeof(DateTime), DataTypeIds.DateTime }, { typeof(Guid), DataTypeIds.Guid }, { typeof(byte[]), DataTypeIds.ByteString },
+            { typeof(NodeId), DataTypeIds.NodeId }, { typeof(ExpandedNodeId), DataTypeIds.ExpandedNodeId },
+            { typeof(StatusCode), DataTypeIds.StatusCode }, { typeof(QualifiedName), DataTypeIds.QualifiedName },
+            { typeof(LocalizedText), DataTypeIds.LocalizedText }, { typeof(DataValue), DataTypeIds.DataValue },
+            { typeof(Range), DataTypeIds.Range }, { typeof(EUInformation), DataTypeIds.EUInformation },
+        };
+
+        /// <summary>The built-in data type id of a CLR type (arrays give their element's), BaseDataType when unknown.</summary>
+        internal static NodeId GetDataTypeId(Type type)
+        {
+            if (type != typeof(byte[]) && type.IsArray) type = type.GetElementType();
+            return s_dataTypes.TryGetValue(type, out NodeId id) ? id : DataTypeIds.BaseDataType;
+        }
+
+        internal static int GetValueRank(Type type) =>
+            type != typeof(byte[]) && type.IsArray ? ValueRanks.OneDimension : ValueRanks.Scalar;
+
+        /// <summary>
+        /// Default value of a data type: the zero value of its built-in type for scalars, an empty array
+        /// for one dimension, null otherwise (and for abstract or structured types).
+        /// </summary>
+        public static object GetDefaultValue(NodeId dataType, int valueRank, TypeTable typeTree)
+        {
+            Type type = null;
+            for (NodeId id = dataType; !NodeId.IsNull(id) && type == null; id = typeTree?.FindSuperType(id))
+            {
+                if (id == DataTypeIds.Enumeration) type = typeof(int);
+                else if (id == DataTypeIds.Range || id == DataTypeIds.EUInformation) break;
+                else foreach (KeyValuePair<Type, NodeId> entry in s_dataTypes)
+                    if (entry.Value == id) { type = entry.Key; break; }
+                if (typeTree == null) break;
+            }
+            if (type == null) return null;
+            if (valueRank == ValueRanks.OneDimension) return Array.CreateInstance(type, 0);
+            if (valueRank != ValueRanks.Scalar) return null;
+            if (type == typeof(NodeId)) return NodeId.Null;
+            return type.IsValueType ? Activator.CreateInstance(type) : null;
+        }
+    }
+}
