@@ -27,6 +27,8 @@ namespace Belnelia.BPC.OpcUa.Server.Tests
       Assert.True(ServiceResult.IsGood(result));
       ReferenceDescription hierarchies = references.Single(r => r.BrowseName.Name == Namespaces.HierarchiesNodeName);
       Assert.Equal(new NodeId("Hierarchies", m_fixture.Ns), (NodeId)hierarchies.NodeId);
+      // The build information the program loads is what the server reports (Server/ServerStatus/BuildInfo/ProductName).
+      Assert.Equal("mMDM OPC UA Server", m_fixture.Read(new NodeId(2261)).Value);
     }
 
     [Theory]

@@ -454,10 +454,35 @@ namespace Opc.Ua.Server
                 root.AddReference(ReferenceTypeIds.Organizes, false, objects.NodeId);
                 objects.AddReference(ReferenceTypeIds.Organizes, true, root.NodeId);
 
+                // The server's build information (StandardServer.LoadServerProperties) under Server/ServerStatus/BuildInfo.
+                BaseObjectState server = new BaseObjectState(null);
+                server.Create(m_server.DefaultSystemContext, ObjectIds.Server, new QualifiedName("Server", 0), new LocalizedText("Server"), false);
+                m_nodes[server.NodeId] = server;
+                objects.AddReference(ReferenceTypeIds.Organizes, false, server.NodeId);
+                server.AddReference(ReferenceTypeIds.Organizes, true, objects.NodeId);
+                ServerProperties properties = ((ServerInternal)m_server).ServerProperties ?? new ServerProperties();
+                BaseInstanceState buildInfo = AddVariable(AddVariable(server, 2256, "ServerStatus", null), 2260, "BuildInfo", null);
+                AddVariable(buildInfo, 2261, "ProductName", properties.ProductName);
+                AddVariable(buildInfo, 2262, "ProductUri", properties.ProductUri);
+                AddVariable(buildInfo, 2263, "ManufacturerName", properties.ManufacturerName);
+                AddVariable(buildInfo, 2264, "SoftwareVersion", properties.SoftwareVersion);
+                AddVariable(buildInfo, 2265, "BuildNumber", properties.BuildNumber);
+                AddVariable(buildInfo, 2266, "BuildDate", properties.BuildDate);
+
                 BaseObjectTypeState folderType = new BaseObjectTypeState();
                 folderType.Create(m_server.DefaultSystemContext, ObjectTypeIds.FolderType, new QualifiedName("FolderType", 0), new LocalizedText("FolderType"), false);
                 m_nodes[folderType.NodeId] = folderType;
             }
+        }
+
+        private BaseInstanceState AddVariable(NodeState parent, uint id, string name, object value)
+        {
+            BaseDataVariableState variable = new BaseDataVariableState(parent);
+            variable.Create(m_server.DefaultSystemContext, new NodeId(id), new QualifiedName(name, 0), new LocalizedText(name), false);
+            variable.Value = value;
+            parent.AddChild(variable);
+            m_nodes[variable.NodeId] = variable;
+            return variable;
         }
 
         private FolderState AddFolder(NodeId nodeId, string name)
