@@ -1666,8 +1666,8 @@ namespace Belnelia.BPC.OpcUa.Server
                 {
                     error = StatusCodes.BadNodeIdUnknown;
                 }
-
-                error = source.ReadAttribute(systemContext, attributeId, parsedIndexRange, dataEncoding, result);
+                else
+                    error = source.ReadAttribute(systemContext, attributeId, parsedIndexRange, dataEncoding, result);
 
                 if (ServiceResult.IsBad(error))
                 {
