@@ -220,7 +220,7 @@ namespace Belnelia.BPC.OpcUa.Server
                                         // collected above; statusMessage still carries them.
                                         attributeValue = "";
                                     }
-                                    else
+                                    else if (string.IsNullOrEmpty(statusMessage))
                                     {
                                         // Nothing to read and no error returned
                                         statusMessage = "No live sample value found";
