@@ -210,6 +210,8 @@ namespace Belnelia.BPC.OpcUa.Server
 								            dynamicState.UomText   = sample.UomText;
 								            dynamicState.UomBase   = sample.UomBase;
 								            dynamicState.UomRange  = sample.UomRange;
+								            // The EURange child was made before the range was known.
+								            astate.EURange.Value   = new Range(sample.UomRange, sample.UomBase);
 							            }
 						            }
 

@@ -1380,7 +1380,7 @@ namespace Belnelia.BPC.OpcUa.Server
         {
             ServerSystemContext systemContext = SystemContext.Copy(context);
             IDictionary<NodeId, INodeHandle> cache = new Dictionary<NodeId, INodeHandle>();
-            IDictionary<INodeHandle, int> nodesToProcess = new Dictionary<INodeHandle, int>();
+            IDictionary<int, INodeHandle> nodesToProcess = new Dictionary<int, INodeHandle>();
             List<IMonitoredItem> processedItems = new List<IMonitoredItem>();
             lock (m_lock)
             {
@@ -1416,7 +1416,7 @@ namespace Belnelia.BPC.OpcUa.Server
                     // This is a placeholder status. CreateMonitoredItem replaces it for every
                     // claimed item.
                     errors[ii] = StatusCodes.BadNodeIdUnknown;
-                    nodesToProcess.Add(handle, ii);
+                    nodesToProcess.Add(ii, handle);
                 }
                 // check if something to do.
                 if (nodesToProcess.Count == 0)
@@ -1427,9 +1427,9 @@ namespace Belnelia.BPC.OpcUa.Server
 
             // The lock is taken again for each item, so other operations can run between two
             // creations.
-            foreach (INodeHandle handle in nodesToProcess.Keys)
+            foreach (int index in nodesToProcess.Keys)
             {
-                int index = nodesToProcess[handle];
+                INodeHandle handle = nodesToProcess[index];
                 MonitoringFilterResult filterError = null;
                 IMonitoredItem monitoredItem = null;
                 lock (m_lock)
