@@ -277,6 +277,24 @@ namespace Opc.Ua.Server
                 itemToCreate.Processed = false;
             }
 
+            // An event item (the EventNotifier attribute) is subscribed through the owner's SubscribeToEvents.
+            for (int ii = 0; ii < count; ii++)
+            {
+                MonitoredItemCreateRequest itemToCreate = itemsToCreate[ii];
+                object handle = null;
+                INodeManager owner = itemToCreate.ItemToMonitor != null && itemToCreate.ItemToMonitor.AttributeId == Attributes.EventNotifier ? FindOwner(itemToCreate.ItemToMonitor.NodeId, out handle) : null;
+                if (owner == null)
+                {
+                    continue;
+                }
+
+                itemToCreate.Processed = true;
+                MonitoringParameters parameters = itemToCreate.RequestedParameters;
+                MonitoredItem item = new MonitoredItem(m_server, owner, handle, subscriptionId, Utils.IncrementIdentifier(ref m_lastMonitoredItemId), context.Session, itemToCreate.ItemToMonitor, context.DiagnosticsMask, timestampsToReturn, itemToCreate.MonitoringMode, parameters.ClientHandle, null, null, null, 0, parameters.QueueSize, parameters.DiscardOldest, 0);
+                errors[ii] = owner.SubscribeToEvents(context, handle, subscriptionId, item, false);
+                items[ii] = item;
+            }
+
             Dispatch(m_nodeManagers, count, ii => itemsToCreate[ii].Processed, m => m.CreateMonitoredItems(context, subscriptionId, publishingInterval, timestampsToReturn, itemsToCreate, errors, filterResults, items, ref m_lastMonitoredItemId), errors);
 
             for (int ii = 0; ii < count; ii++)
