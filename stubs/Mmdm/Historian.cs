@@ -85,8 +85,8 @@ namespace Belnelia.MmdmStandIn
 
     /// <summary>
     /// Without a query: the newest sample not later than now. With one: the samples from start to
-    /// end, preceded by the newest one before start and followed by the first one after end when
-    /// asked, at most the query's count. An error entry when there is nothing to give.
+    /// end in reading order (at most the query's count), preceded by the nearest one before start
+    /// and followed by the nearest one after end when asked. An error entry when there is nothing to give.
     /// </summary>
     internal IDataValue Read(DataDef definition)
     {
@@ -109,17 +109,25 @@ namespace Belnelia.MmdmStandIn
       }
       else
       {
-        DateTime start = query.Start < query.End ? query.Start : query.End;
-        DateTime end = query.Start < query.End ? query.End : query.Start;
-        int before = samples.FindLastIndex(s => s.Time < start);
+        // Read forward from start, or backward (newest first) when the start is open (MinValue) or
+        // later than the end, as the program's history readers page; an open end reads on to the
+        // last sample. The count limits the samples in the range; the one after the end follows
+        // only when the range was read to its end.
+        bool backward = query.Start == DateTime.MinValue || (query.End != DateTime.MinValue && query.End < query.Start);
+        DateTime from = query.Start == DateTime.MinValue ? query.End : query.Start;
+        DateTime to = query.Start == DateTime.MinValue ? DateTime.MinValue : query.End == DateTime.MinValue ? DateTime.MaxValue : query.End;
+        Func<DateTime, bool> beforeFrom = t => backward ? t > from : t < from;
+        Func<DateTime, bool> pastTo = t => backward ? t < to : t > to;
+        var ordered = backward ? Enumerable.Reverse(samples).ToList() : samples;
+        int before = ordered.FindLastIndex(s => beforeFrom(s.Time));
         if (query.IncludeBefore && before >= 0)
-          picked.Add(samples[before]);
-        picked.AddRange(samples.Where(s => s.Time >= start && s.Time <= end));
-        int after = samples.FindIndex(s => s.Time > end);
-        if (query.IncludeAfter && after >= 0)
-          picked.Add(samples[after]);
-        if (query.Count > 0 && picked.Count > query.Count)
-          picked.RemoveRange(query.Count, picked.Count - query.Count);
+          picked.Add(ordered[before]);
+        var inRange = ordered.Where(s => !beforeFrom(s.Time) && !pastTo(s.Time)).ToList();
+        bool cut = query.Count > 0 && inRange.Count > query.Count;
+        picked.AddRange(cut ? inRange.Take(query.Count) : inRange);
+        int after = ordered.FindIndex(s => pastTo(s.Time));
+        if (query.IncludeAfter && !cut && after >= 0)
+          picked.Add(ordered[after]);
       }
 
       ISample[] result = picked.Select(s => (ISample)new Sample(s.Time, s.Quality, Convert(definition.Dynamic, s.Text), s.Time,
