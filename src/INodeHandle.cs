@@ -44,7 +44,7 @@ namespace Belnelia.BPC.OpcUa.Server
     InnerAndLower = Before,
     Upper = After,
     LowerAndExceeding = Both,
-    LowerAndExceedingIfUncertain = SuspectBoth
+    LowerAndExceedingIfUncertain = Both
   }
 
   /// <summary>
