@@ -3040,7 +3040,7 @@ namespace Belnelia.BPC.OpcUa.Server
                 DateTime sourceTimeStamp = next.SourceTimestamp;
 
                 // save the first value before the start time.
-                if (values.Count == 0 && sourceTimeStamp < details.StartTime)
+                if (values.Count == 0 && sourceTimeStamp < startTime)
                 {
                     beginVal = next;
                     continue;
@@ -3082,7 +3082,7 @@ namespace Belnelia.BPC.OpcUa.Server
                             values.AddLast(new DataValue(Variant.Null, StatusCodes.BadBoundNotFound, details.StartTime, details.StartTime));
                         }
                     }
-                    else
+                    else if (!firstBoundReturned)
                     {
                         values.AddLast(ApplyIndexRangeOrEncoding(context, nodeToRead, beginVal, applyIndexRangeOrEncoding));
                     }
@@ -3182,7 +3182,7 @@ namespace Belnelia.BPC.OpcUa.Server
                 DateTime sourceTimeStamp = next.SourceTimestamp;
 
                 // save the first value after the start time.
-                if (values.Count == 0 && sourceTimeStamp > details.StartTime)
+                if (values.Count == 0 && sourceTimeStamp > startTime)
                 {
                     beginVal = next;
                     continue;
@@ -3223,7 +3223,7 @@ namespace Belnelia.BPC.OpcUa.Server
                             values.AddLast(new DataValue(Variant.Null, StatusCodes.BadBoundNotFound, details.StartTime, details.StartTime));
                         }
                     }
-                    else
+                    else if (!firstBoundReturned)
                     {
                         values.AddLast(ApplyIndexRangeOrEncoding(context, nodeToRead, beginVal, applyIndexRangeOrEncoding));
                     }
@@ -3330,7 +3330,7 @@ namespace Belnelia.BPC.OpcUa.Server
                 DateTime sourceTimeStamp = next.SourceTimestamp;
 
                 // save the first value before the start time.
-                if (values.Count == 0 && sourceTimeStamp < details.StartTime)
+                if (values.Count == 0 && sourceTimeStamp < startTime)
                 {
                     beginVal = next;
                     continue;
@@ -3365,7 +3365,7 @@ namespace Belnelia.BPC.OpcUa.Server
                             values.AddLast(new DataValue(Variant.Null, StatusCodes.BadBoundNotFound, details.StartTime, details.StartTime));
                         }
                     }
-                    else
+                    else if (!firstBoundReturned)
                     {
                         values.AddLast(ApplyIndexRangeOrEncoding(context, nodeToRead, beginVal, applyIndexRangeOrEncoding));
                     }
@@ -3470,7 +3470,7 @@ namespace Belnelia.BPC.OpcUa.Server
                 DateTime sourceTimeStamp = next.SourceTimestamp;
 
                 // save the first value after the end time.
-                if (values.Count == 0 && sourceTimeStamp > details.EndTime)
+                if (values.Count == 0 && sourceTimeStamp > endTime)
                 {
                     beginVal = next;
                     continue;
@@ -3505,7 +3505,7 @@ namespace Belnelia.BPC.OpcUa.Server
                             values.AddLast(new DataValue(Variant.Null, StatusCodes.BadBoundNotFound, details.EndTime, details.EndTime));
                         }
                     }
-                    else
+                    else if (!boundReturned)
                     {
                         values.AddLast(ApplyIndexRangeOrEncoding(context, nodeToRead, beginVal, applyIndexRangeOrEncoding));
                     }
