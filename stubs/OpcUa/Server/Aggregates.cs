@@ -113,6 +113,8 @@ namespace Opc.Ua.Server
             }
             m_values.Insert(index, value);
 
+            // An interval is complete once a usable value lies beyond it: only such a value bounds an interpolation.
+            if (!IsUsable(value)) return;
             if (value.SourceTimestamp < m_earliest) m_earliest = value.SourceTimestamp;
             if (value.SourceTimestamp > m_latest) m_latest = value.SourceTimestamp;
         }
