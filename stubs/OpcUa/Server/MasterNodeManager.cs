@@ -156,30 +156,33 @@ namespace Opc.Ua.Server
                 return ToResult(e);
             }
 
-            foreach (ReferenceDescription reference in references)
+            for (int ii = references.Count - 1; ii >= 0; ii--)
             {
-                if (reference.Unfiltered)
+                if (references[ii].Unfiltered && !FillTargetAttributes(context, references[ii]))
                 {
-                    FillTargetAttributes(context, reference);
+                    references.RemoveAt(ii);
                 }
             }
 
             return ServiceResult.Good;
         }
 
-        /// <summary>Fills an unfiltered reference with the metadata of its target from the target's owner.</summary>
-        private void FillTargetAttributes(OperationContext context, ReferenceDescription reference)
+        /// <summary>
+        /// Fills an unfiltered reference with the metadata of its target from the target's owner; false when
+        /// the owner claims the target but has no metadata for it (the node does not exist: the reference is dropped).
+        /// </summary>
+        private bool FillTargetAttributes(OperationContext context, ReferenceDescription reference)
         {
             if (reference.NodeId == null || reference.NodeId.IsAbsolute)
             {
-                return;
+                return true;
             }
 
             object handle;
             INodeManager owner = FindOwner((NodeId)reference.NodeId, out handle);
             if (owner == null)
             {
-                return;
+                return true;
             }
 
             NodeMetadata metadata = null;
@@ -190,13 +193,17 @@ namespace Opc.Ua.Server
             catch (Exception e)
             {
                 Utils.Trace("GetNodeMetadata({0}) failed: {1}", reference.NodeId, e.Message);
+                return true;
             }
 
-            if (metadata != null)
+            if (metadata == null)
             {
-                reference.SetTargetAttributes(BrowseResultMask.All, metadata.NodeClass, metadata.BrowseName, metadata.DisplayName, metadata.TypeDefinition);
-                reference.Unfiltered = false;
+                return false;
             }
+
+            reference.SetTargetAttributes(BrowseResultMask.All, metadata.NodeClass, metadata.BrowseName, metadata.DisplayName, metadata.TypeDefinition);
+            reference.Unfiltered = false;
+            return true;
         }
 
         internal IList<DataValue> Read(OperationContext context, double maxAge, IList<ReadValueId> nodesToRead)
