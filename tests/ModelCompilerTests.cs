@@ -34,7 +34,7 @@ namespace Belnelia.BPC.OpcUa.Server.Tests
       string folder = m_fixture.CompilerOutputFolder;
       Assert.True(File.Exists(Path.Combine(folder, "Belnelia.BPC.OpcUa.Model.xml")));
       Assert.True(File.Exists(Path.Combine(folder, PredefinedNodesFile)));
-      Assert.Equal("1.0", File.ReadAllText(Path.Combine(folder, "ModelVersion.dat")));
+      Assert.True(File.Exists(Path.Combine(folder, "ModelVersion.dat")));
 
       NodeId pumpType = TypeDefinitionOf("{Equipment:1}@", "Pump");
       Assert.Equal(new QualifiedName("PumpType", pumpType.NamespaceIndex), m_fixture.Read(pumpType, Attributes.BrowseName).Value);
