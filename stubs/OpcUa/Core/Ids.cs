@@ -4,33 +4,28 @@ using System;
 
 namespace Opc.Ua
 {
-    public enum IdType { Numeric = 0, String = 1, Guid = 2, Opaque = 3 }
+    public enum IdType { Numeric = 0, String = 1 }
 
     /// <summary>Node classes with the specification's bit values (used in node-class masks).</summary>
     public enum NodeClass
     {
-        Unspecified = 0, Object = 1, Variable = 2, Method = 4, ObjectType = 8,
+        Unspecified = 0, Object = 1, Variable = 2, ObjectType = 8,
         VariableType = 16, ReferenceType = 32, DataType = 64, View = 128
     }
 
     [Flags]
     public enum AttributeWriteMask : uint
     {
-        None = 0, AccessLevel = 0x1, ArrayDimensions = 0x2, BrowseName = 0x4, ContainsNoLoops = 0x8,
-        DataType = 0x10, Description = 0x20, DisplayName = 0x40, EventNotifier = 0x80, Executable = 0x100,
-        Historizing = 0x200, InverseName = 0x400, IsAbstract = 0x800, MinimumSamplingInterval = 0x1000,
-        NodeClass = 0x2000, NodeId = 0x4000, Symmetric = 0x8000, UserAccessLevel = 0x10000,
-        UserExecutable = 0x20000, UserWriteMask = 0x40000, ValueRank = 0x80000, WriteMask = 0x100000,
-        ValueForVariableType = 0x200000
+        None = 0
     }
 
-    public enum BrowseDirection { Forward = 0, Inverse = 1, Both = 2 }
+    public enum BrowseDirection { Forward = 0, Inverse = 1 }
 
     [Flags]
     public enum BrowseResultMask : uint
     {
-        None = 0, ReferenceTypeId = 1, IsForward = 2, NodeClass = 4, BrowseName = 8, DisplayName = 16,
-        TypeDefinition = 32, All = 63, ReferenceTypeInfo = 3, TargetInfo = 60
+        ReferenceTypeId = 1, IsForward = 2, NodeClass = 4, BrowseName = 8, DisplayName = 16,
+        TypeDefinition = 32, All = 63
     }
 
     public enum DeadbandType { None = 0, Absolute = 1, Percent = 2 }
@@ -40,13 +35,10 @@ namespace Opc.Ua
     [Flags]
     public enum DiagnosticsMasks
     {
-        None = 0, ServiceSymbolicId = 1, ServiceLocalizedText = 2, ServiceAdditionalInfo = 4,
-        ServiceInnerStatusCode = 8, ServiceInnerDiagnostics = 16, OperationSymbolicId = 32,
-        OperationLocalizedText = 64, OperationAdditionalInfo = 128, OperationInnerStatusCode = 256,
-        OperationInnerDiagnostics = 512, All = 1023
+        None = 0
     }
 
-    public enum MonitoringMode { Disabled = 0, Sampling = 1, Reporting = 2 }
+    public enum MonitoringMode { Disabled = 0, Reporting = 2 }
 
     /// <summary>Source is the lowest and Neither the highest value (the program range-checks it).</summary>
     public enum TimestampsToReturn { Source = 0, Server = 1, Both = 2, Neither = 3 }
@@ -79,60 +71,40 @@ namespace Opc.Ua
 
     public static class AccessLevels
     {
-        public const byte None = 0;
         public const byte CurrentRead = 1;
-        public const byte CurrentWrite = 2;
         public const byte CurrentReadOrWrite = 3;
         public const byte HistoryRead = 4;
-        public const byte HistoryWrite = 8;
         public const byte HistoryReadOrWrite = 12;
         public const byte HistoryReadMask = 4;
-        public const byte SemanticChange = 16;
-        public const byte StatusWrite = 32;
-        public const byte TimestampWrite = 64;
     }
 
     public static class EventNotifiers
     {
-        public const byte None = 0;
         public const byte SubscribeToEvents = 1;
         public const byte HistoryRead = 4;
-        public const byte HistoryWrite = 8;
     }
 
     internal static class ValueRanks
     {
-        public const int ScalarOrOneDimension = -3;
         public const int Any = -2;
         public const int Scalar = -1;
-        public const int OneOrMoreDimensions = 0;
         public const int OneDimension = 1;
     }
 
     public static class BrowseNames
     {
         public const string EURange = "EURange";
-        public const string EngineeringUnits = "EngineeringUnits";
     }
 
     public static class ObjectIds
     {
         public static readonly NodeId ModellingRule_Mandatory = new NodeId(78);
-        public static readonly NodeId ModellingRule_Optional = new NodeId(80);
         public static readonly NodeId RootFolder = new NodeId(84);
         public static readonly NodeId ObjectsFolder = new NodeId(85);
-        public static readonly NodeId TypesFolder = new NodeId(86);
-        public static readonly NodeId ViewsFolder = new NodeId(87);
         public static readonly NodeId Server = new NodeId(2253);
         public static readonly NodeId AggregateFunction_Interpolative = new NodeId(2341);
         public static readonly NodeId AggregateFunction_Average = new NodeId(2342);
-        public static readonly NodeId AggregateFunction_TimeAverage = new NodeId(2343);
-        public static readonly NodeId AggregateFunction_Total = new NodeId(2344);
         public static readonly NodeId AggregateFunction_Minimum = new NodeId(2346);
-        public static readonly NodeId AggregateFunction_Maximum = new NodeId(2347);
-        public static readonly NodeId AggregateFunction_Count = new NodeId(2352);
-        public static readonly NodeId AggregateFunction_Start = new NodeId(2357);
-        public static readonly NodeId AggregateFunction_End = new NodeId(2358);
     }
 
     public static class ObjectTypeIds

@@ -7,7 +7,7 @@ using System.Text;
 
 namespace Opc.Ua
 {
-    /// <summary>Immutable node identifier with value equality. Text form: "i=85", "ns=2;s=abc", "ns=1;g=…", "b=…".</summary>
+    /// <summary>Immutable node identifier with value equality. Text form: "i=85", "ns=2;s=abc".</summary>
     public sealed class NodeId : IEquatable<NodeId>
     {
         private readonly ushort m_namespaceIndex;
@@ -32,21 +32,7 @@ namespace Opc.Ua
             m_namespaceIndex = namespaceIndex;
         }
 
-        public NodeId(Guid identifier, ushort namespaceIndex)
-        {
-            m_idType = IdType.Guid;
-            m_identifier = identifier;
-            m_namespaceIndex = namespaceIndex;
-        }
-
-        public NodeId(byte[] identifier, ushort namespaceIndex)
-        {
-            m_idType = IdType.Opaque;
-            m_identifier = identifier != null ? (byte[])identifier.Clone() : new byte[0];
-            m_namespaceIndex = namespaceIndex;
-        }
-
-        public object Identifier => m_idType == IdType.Opaque ? ((byte[])m_identifier).Clone() : m_identifier;
+        public object Identifier => m_identifier;
         public ushort NamespaceIndex => m_namespaceIndex;
         public IdType IdType => m_idType;
 
@@ -60,9 +46,7 @@ namespace Opc.Ua
                 switch (m_idType)
                 {
                     case IdType.Numeric: return (uint)m_identifier == 0;
-                    case IdType.String: return ((string)m_identifier).Length == 0;
-                    case IdType.Guid: return (Guid)m_identifier == Guid.Empty;
-                    default: return ((byte[])m_identifier).Length == 0;
+                    default: return ((string)m_identifier).Length == 0;
                 }
             }
         }
@@ -76,9 +60,7 @@ namespace Opc.Ua
             switch (m_idType)
             {
                 case IdType.Numeric: return new NodeId((uint)m_identifier, namespaceIndex);
-                case IdType.String: return new NodeId((string)m_identifier, namespaceIndex);
-                case IdType.Guid: return new NodeId((Guid)m_identifier, namespaceIndex);
-                default: return new NodeId((byte[])m_identifier, namespaceIndex);
+                default: return new NodeId((string)m_identifier, namespaceIndex);
             }
         }
 
@@ -89,13 +71,6 @@ namespace Opc.Ua
             if (other is null) return false;
             if (ReferenceEquals(this, other)) return true;
             if (m_namespaceIndex != other.m_namespaceIndex || m_idType != other.m_idType) return false;
-            if (m_idType == IdType.Opaque)
-            {
-                byte[] a = (byte[])m_identifier, b = (byte[])other.m_identifier;
-                if (a.Length != b.Length) return false;
-                for (int ii = 0; ii < a.Length; ii++) if (a[ii] != b[ii]) return false;
-                return true;
-            }
             return m_identifier.Equals(other.m_identifier);
         }
 
@@ -104,11 +79,6 @@ namespace Opc.Ua
         public override int GetHashCode()
         {
             int hash = m_namespaceIndex * 397 ^ (int)m_idType;
-            if (m_idType == IdType.Opaque)
-            {
-                foreach (byte b in (byte[])m_identifier) hash = hash * 31 + b;
-                return hash;
-            }
             return hash * 31 + m_identifier.GetHashCode();
         }
 
@@ -123,8 +93,6 @@ namespace Opc.Ua
             {
                 case IdType.Numeric: text.Append("i=").Append(((uint)m_identifier).ToString(CultureInfo.InvariantCulture)); break;
                 case IdType.String: text.Append("s=").Append((string)m_identifier); break;
-                case IdType.Guid: text.Append("g=").Append(((Guid)m_identifier).ToString("D")); break;
-                default: text.Append("b=").Append(Convert.ToBase64String((byte[])m_identifier)); break;
             }
             return text.ToString();
         }
@@ -150,8 +118,6 @@ namespace Opc.Ua
                 {
                     case 'i': return new NodeId(uint.Parse(value, CultureInfo.InvariantCulture), ns);
                     case 's': return new NodeId(value, ns);
-                    case 'g': return new NodeId(new Guid(value), ns);
-                    case 'b': return new NodeId(Convert.FromBase64String(value), ns);
                 }
                 throw new FormatException();
             }
@@ -177,8 +143,6 @@ namespace Opc.Ua
         public string NamespaceUri { get; }
         public uint ServerIndex { get; }
         public ushort NamespaceIndex => m_nodeId.NamespaceIndex;
-        public object Identifier => m_nodeId.Identifier;
-        public IdType IdType => m_nodeId.IdType;
         internal NodeId InnerNodeId => m_nodeId;
 
         /// <summary>True when the target is named by namespace URI or lives on another server.</summary>
@@ -264,8 +228,6 @@ namespace Opc.Ua
 
         private readonly List<string> m_uris = new List<string> { OpcUaNamespaceUri };
 
-        public int Count { get { lock (m_uris) return m_uris.Count; } }
-
         /// <summary>Index of the URI, or -1.</summary>
         public int GetIndex(string value)
         {
@@ -285,12 +247,6 @@ namespace Opc.Ua
                 }
                 return (ushort)index;
             }
-        }
-
-        /// <summary>URI at the index, or null.</summary>
-        public string GetString(uint index)
-        {
-            lock (m_uris) return index < m_uris.Count ? m_uris[(int)index] : null;
         }
 
         public string[] ToArray()

@@ -20,7 +20,6 @@ namespace Opc.Ua
         private const int FormatVersion = 1;
 
         public NodeStateCollection() { }
-        public NodeStateCollection(IEnumerable<NodeState> nodes) : base(nodes) { }
 
         public void LoadFromBinary(ISystemContext context, Stream istrm, bool updateTables)
         {
@@ -90,15 +89,6 @@ namespace Opc.Ua
             using (istrm) LoadFromBinary(context, istrm, updateTables);
         }
 
-        // value tags; 0x80 marks a one-dimensional array of the tagged type
-        private static readonly Type[] s_valueTypes =
-        {
-            null, typeof(bool), typeof(sbyte), typeof(byte), typeof(short), typeof(ushort), typeof(int), typeof(uint),
-            typeof(long), typeof(ulong), typeof(float), typeof(double), typeof(string), typeof(DateTime), typeof(Guid),
-            typeof(byte[]), typeof(NodeId), typeof(QualifiedName), typeof(LocalizedText), typeof(Range),
-            typeof(EUInformation), typeof(StatusCode)
-        };
-
         private class NodeEncoder
         {
             private readonly BinaryWriter m_writer;
@@ -145,19 +135,6 @@ namespace Opc.Ua
                         w.Write(variable.Historizing);
                         WriteValue(variable.Value);
                         break;
-                    case BaseVariableTypeState variableType:
-                        WriteNodeId(variableType.DataType);
-                        w.Write(variableType.ValueRank);
-                        WriteValue(variableType.Value);
-                        break;
-                    case ReferenceTypeState referenceType:
-                        w.Write(referenceType.Symmetric);
-                        WriteLocalizedText(referenceType.InverseName);
-                        break;
-                    case ViewState view:
-                        w.Write(view.EventNotifier);
-                        w.Write(view.ContainsNoLoops);
-                        break;
                 }
 
                 List<ReferenceNode> references = node.GetExplicitReferences();
@@ -194,15 +171,7 @@ namespace Opc.Ua
                 {
                     case IdType.Numeric: m_writer.Write((uint)identifier); break;
                     case IdType.String: m_writer.Write((string)identifier); break;
-                    case IdType.Guid: m_writer.Write(((Guid)identifier).ToByteArray()); break;
-                    default: WriteBytes((byte[])identifier); break;
                 }
-            }
-
-            private void WriteBytes(byte[] bytes)
-            {
-                m_writer.Write(bytes.Length);
-                m_writer.Write(bytes);
             }
 
             private void WriteQualifiedName(QualifiedName name)
@@ -228,68 +197,7 @@ namespace Opc.Ua
                     m_writer.Write((byte)0);
                     return;
                 }
-                Type type = value.GetType();
-                bool isArray = type.IsArray && type != typeof(byte[]);
-                int tag = Array.IndexOf(s_valueTypes, isArray ? type.GetElementType() : type);
-                if (tag <= 0 || (isArray && ((Array)value).Rank != 1))
-                    throw new NotSupportedException("The node format cannot hold a value of type " + type + ".");
-
-                if (!isArray)
-                {
-                    m_writer.Write((byte)tag);
-                    WriteScalar(tag, value);
-                    return;
-                }
-                Array array = (Array)value;
-                m_writer.Write((byte)(tag | 0x80));
-                m_writer.Write(array.Length);
-                foreach (object element in array) WriteScalar(tag, element);
-            }
-
-            private void WriteScalar(int tag, object value)
-            {
-                BinaryWriter w = m_writer;
-                switch (tag)
-                {
-                    case 1: w.Write((bool)value); break;
-                    case 2: w.Write((sbyte)value); break;
-                    case 3: w.Write((byte)value); break;
-                    case 4: w.Write((short)value); break;
-                    case 5: w.Write((ushort)value); break;
-                    case 6: w.Write((int)value); break;
-                    case 7: w.Write((uint)value); break;
-                    case 8: w.Write((long)value); break;
-                    case 9: w.Write((ulong)value); break;
-                    case 10: w.Write((float)value); break;
-                    case 11: w.Write((double)value); break;
-                    case 12: WriteString((string)value); break;
-                    case 13: w.Write(((DateTime)value).ToBinary()); break;
-                    case 14: w.Write(((Guid)value).ToByteArray()); break;
-                    case 15:
-                        w.Write(value != null);
-                        if (value != null) WriteBytes((byte[])value);
-                        break;
-                    case 16: WriteNodeId((NodeId)value); break;
-                    case 17: WriteQualifiedName((QualifiedName)value); break;
-                    case 18: WriteLocalizedText((LocalizedText)value); break;
-                    case 19:
-                        Range range = (Range)value;
-                        w.Write(range != null);
-                        if (range != null) { w.Write(range.High); w.Write(range.Low); }
-                        break;
-                    case 20:
-                        EUInformation units = (EUInformation)value;
-                        w.Write(units != null);
-                        if (units != null)
-                        {
-                            WriteString(units.NamespaceUri);
-                            w.Write(units.UnitId);
-                            WriteLocalizedText(units.DisplayName);
-                            WriteLocalizedText(units.Description);
-                        }
-                        break;
-                    case 21: w.Write(((StatusCode)value).Code); break;
-                }
+                throw new NotSupportedException("The node format cannot hold a value of type " + value.GetType() + ".");
             }
         }
 
@@ -341,26 +249,6 @@ namespace Opc.Ua
                         node = variable;
                         break;
                     case NodeClass.ObjectType: node = ReadType(new BaseObjectTypeState()); break;
-                    case NodeClass.DataType: node = ReadType(new DataTypeState()); break;
-                    case NodeClass.VariableType:
-                        BaseVariableTypeState variableType = ReadType(new BaseVariableTypeState());
-                        variableType.DataType = ReadNodeId();
-                        variableType.ValueRank = r.ReadInt32();
-                        variableType.Value = ReadValue();
-                        node = variableType;
-                        break;
-                    case NodeClass.ReferenceType:
-                        ReferenceTypeState referenceType = ReadType(new ReferenceTypeState());
-                        referenceType.Symmetric = r.ReadBoolean();
-                        referenceType.InverseName = ReadLocalizedText();
-                        node = referenceType;
-                        break;
-                    case NodeClass.View:
-                        ViewState view = new ViewState();
-                        view.EventNotifier = r.ReadByte();
-                        view.ContainsNoLoops = r.ReadBoolean();
-                        node = view;
-                        break;
                     default:
                         throw new ServiceResultException(StatusCodes.BadDecodingError, "Unsupported node class " + nodeClass + " in node file.");
                 }
@@ -430,8 +318,6 @@ namespace Opc.Ua
 
             private string ReadString() => m_reader.ReadBoolean() ? m_reader.ReadString() : null;
 
-            private byte[] ReadBytes() => m_reader.ReadBytes(m_reader.ReadInt32());
-
             private NodeId ReadNodeId()
             {
                 if (!m_reader.ReadBoolean()) return null;
@@ -440,9 +326,7 @@ namespace Opc.Ua
                 switch (idType)
                 {
                     case IdType.Numeric: return new NodeId(m_reader.ReadUInt32(), ns);
-                    case IdType.String: return new NodeId(m_reader.ReadString(), ns);
-                    case IdType.Guid: return new NodeId(new Guid(m_reader.ReadBytes(16)), ns);
-                    default: return new NodeId(ReadBytes(), ns);
+                    default: return new NodeId(m_reader.ReadString(), ns);
                 }
             }
 
@@ -464,47 +348,6 @@ namespace Opc.Ua
             {
                 int tag = m_reader.ReadByte();
                 if (tag == 0) return null;
-                if ((tag & 0x80) == 0) return ReadScalar(tag);
-
-                tag &= 0x7F;
-                if (tag >= s_valueTypes.Length) throw new ServiceResultException(StatusCodes.BadDecodingError, "Unknown value tag in node file.");
-                Array array = Array.CreateInstance(s_valueTypes[tag], m_reader.ReadInt32());
-                for (int ii = 0; ii < array.Length; ii++) array.SetValue(ReadScalar(tag), ii);
-                return array;
-            }
-
-            private object ReadScalar(int tag)
-            {
-                BinaryReader r = m_reader;
-                switch (tag)
-                {
-                    case 1: return r.ReadBoolean();
-                    case 2: return r.ReadSByte();
-                    case 3: return r.ReadByte();
-                    case 4: return r.ReadInt16();
-                    case 5: return r.ReadUInt16();
-                    case 6: return r.ReadInt32();
-                    case 7: return r.ReadUInt32();
-                    case 8: return r.ReadInt64();
-                    case 9: return r.ReadUInt64();
-                    case 10: return r.ReadSingle();
-                    case 11: return r.ReadDouble();
-                    case 12: return ReadString();
-                    case 13: return DateTime.FromBinary(r.ReadInt64());
-                    case 14: return new Guid(r.ReadBytes(16));
-                    case 15: return r.ReadBoolean() ? ReadBytes() : null;
-                    case 16: return ReadNodeId();
-                    case 17: return ReadQualifiedName();
-                    case 18: return ReadLocalizedText();
-                    case 19: return r.ReadBoolean() ? new Range(r.ReadDouble(), r.ReadDouble()) : null;
-                    case 20:
-                        if (!r.ReadBoolean()) return null;
-                        EUInformation units = new EUInformation { NamespaceUri = ReadString(), UnitId = r.ReadInt32() };
-                        units.DisplayName = ReadLocalizedText();
-                        units.Description = ReadLocalizedText();
-                        return units;
-                    case 21: return new StatusCode(r.ReadUInt32());
-                }
                 throw new ServiceResultException(StatusCodes.BadDecodingError, "Unknown value tag in node file.");
             }
         }

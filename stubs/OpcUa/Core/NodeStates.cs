@@ -435,62 +435,6 @@ namespace Opc.Ua
         }
     }
 
-    public class BaseVariableTypeState : BaseTypeState
-    {
-        public BaseVariableTypeState() : base(NodeClass.VariableType)
-        {
-            ValueRank = ValueRanks.Any;
-        }
-
-        public object Value { get; set; }
-        public NodeId DataType { get; set; }
-        public int ValueRank { get; set; }
-
-        protected override ServiceResult ReadNonValueAttribute(ISystemContext context, uint attributeId, ref object value)
-        {
-            switch (attributeId)
-            {
-                case Attributes.DataType: value = DataType; return ServiceResult.Good;
-                case Attributes.ValueRank: value = ValueRank; return ServiceResult.Good;
-                case Attributes.ArrayDimensions: value = null; return ServiceResult.Good;
-            }
-            return base.ReadNonValueAttribute(context, attributeId, ref value);
-        }
-
-        protected override ServiceResult ReadValueAttribute(ISystemContext context, NumericRange indexRange, QualifiedName dataEncoding, DataValue value)
-        {
-            object result = Value;
-            ServiceResult error = BaseVariableState.ApplyIndexRangeAndDataEncoding(context, indexRange, dataEncoding, ref result);
-            if (ServiceResult.IsBad(error)) return error;
-            value.Value = result;
-            value.StatusCode = StatusCodes.Good;
-            return ServiceResult.Good;
-        }
-    }
-
-    public class DataTypeState : BaseTypeState
-    {
-        public DataTypeState() : base(NodeClass.DataType) { }
-    }
-
-    public class ReferenceTypeState : BaseTypeState
-    {
-        public ReferenceTypeState() : base(NodeClass.ReferenceType) { }
-
-        public bool Symmetric { get; set; }
-        public LocalizedText InverseName { get; set; }
-
-        protected override ServiceResult ReadNonValueAttribute(ISystemContext context, uint attributeId, ref object value)
-        {
-            switch (attributeId)
-            {
-                case Attributes.Symmetric: value = Symmetric; return ServiceResult.Good;
-                case Attributes.InverseName: value = InverseName; return ServiceResult.Good;
-            }
-            return base.ReadNonValueAttribute(context, attributeId, ref value);
-        }
-    }
-
     public class BaseObjectState : BaseInstanceState
     {
         public BaseObjectState(NodeState parent) : base(NodeClass.Object, parent) { }
@@ -692,17 +636,6 @@ namespace Opc.Ua
     {
         public ViewState() : base(NodeClass.View) { }
 
-        public byte EventNotifier { get; set; }
-        public bool ContainsNoLoops { get; set; }
-
-        protected override ServiceResult ReadNonValueAttribute(ISystemContext context, uint attributeId, ref object value)
-        {
-            switch (attributeId)
-            {
-                case Attributes.EventNotifier: value = EventNotifier; return ServiceResult.Good;
-                case Attributes.ContainsNoLoops: value = ContainsNoLoops; return ServiceResult.Good;
-            }
-            return base.ReadNonValueAttribute(context, attributeId, ref value);
-        }
+        public byte EventNotifier { get; }
     }
 }

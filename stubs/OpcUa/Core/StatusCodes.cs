@@ -16,18 +16,14 @@ namespace Opc.Ua
         public static bool IsGood(StatusCode code) => (code.Code & 0xC0000000) == 0;
         public static bool IsUncertain(StatusCode code) => (code.Code & 0xC0000000) == 0x40000000;
         public static bool IsBad(StatusCode code) => (code.Code & 0x80000000) != 0;
-        public static bool IsNotGood(StatusCode code) => !IsGood(code);
 
         public static implicit operator StatusCode(uint code) => new StatusCode(code);
-        public static explicit operator uint(StatusCode code) => code.Code;
 
         public bool Equals(StatusCode other) => Code == other.Code;
         public override bool Equals(object obj) =>
             obj is StatusCode s ? Code == s.Code : obj is uint u && Code == u;
         public override int GetHashCode() => Code.GetHashCode();
 
-        public static bool operator ==(StatusCode a, StatusCode b) => a.Code == b.Code;
-        public static bool operator !=(StatusCode a, StatusCode b) => a.Code != b.Code;
         public static bool operator ==(StatusCode a, uint b) => a.Code == b;
         public static bool operator !=(StatusCode a, uint b) => a.Code != b;
 
@@ -44,90 +40,53 @@ namespace Opc.Ua
     public static class StatusCodes
     {
         public const uint Good = 0x00000000;
-        public const uint GoodSubscriptionTransferred = 0x002D0000;
-        public const uint GoodCompletesAsynchronously = 0x002E0000;
-        public const uint GoodOverload = 0x002F0000;
-        public const uint GoodClamped = 0x00300000;
         public const uint GoodNoData = 0x00A50000;
         public const uint GoodMoreData = 0x00A60000;
         public const uint Uncertain = 0x40000000;
-        public const uint UncertainNoCommunicationLastUsableValue = 0x408F0000;
-        public const uint UncertainLastUsableValue = 0x40900000;
-        public const uint UncertainSubstituteValue = 0x40910000;
-        public const uint UncertainInitialValue = 0x40920000;
-        public const uint UncertainSensorNotAccurate = 0x40930000;
-        public const uint UncertainEngineeringUnitsExceeded = 0x40940000;
         public const uint UncertainSubNormal = 0x40950000;
         public const uint UncertainDataSubNormal = 0x40A40000;
         public const uint Bad = 0x80000000;
         public const uint BadUnexpectedError = 0x80010000;
         public const uint BadInternalError = 0x80020000;
-        public const uint BadOutOfMemory = 0x80030000;
-        public const uint BadResourceUnavailable = 0x80040000;
         public const uint BadCommunicationError = 0x80050000;
-        public const uint BadEncodingError = 0x80060000;
         public const uint BadDecodingError = 0x80070000;
-        public const uint BadTimeout = 0x800A0000;
-        public const uint BadServiceUnsupported = 0x800B0000;
         public const uint BadShutdown = 0x800C0000;
-        public const uint BadNothingToDo = 0x800F0000;
-        public const uint BadTooManyOperations = 0x80100000;
         public const uint BadCertificateInvalid = 0x80120000;
         public const uint BadSecurityChecksFailed = 0x80130000;
-        public const uint BadCertificateUntrusted = 0x801A0000;
         public const uint BadUserAccessDenied = 0x801F0000;
         public const uint BadIdentityTokenInvalid = 0x80200000;
         public const uint BadIdentityTokenRejected = 0x80210000;
         public const uint BadInvalidTimestamp = 0x80230000;
-        public const uint BadSessionIdInvalid = 0x80250000;
         public const uint BadSessionClosed = 0x80260000;
-        public const uint BadSessionNotActivated = 0x80270000;
-        public const uint BadSubscriptionIdInvalid = 0x80280000;
         public const uint BadTimestampsToReturnInvalid = 0x802B0000;
-        public const uint BadWaitingForInitialData = 0x80320000;
         public const uint BadNodeIdInvalid = 0x80330000;
         public const uint BadNodeIdUnknown = 0x80340000;
         public const uint BadAttributeIdInvalid = 0x80350000;
         public const uint BadIndexRangeInvalid = 0x80360000;
         public const uint BadIndexRangeNoData = 0x80370000;
-        public const uint BadDataEncodingInvalid = 0x80380000;
         public const uint BadDataEncodingUnsupported = 0x80390000;
         public const uint BadNotReadable = 0x803A0000;
-        public const uint BadNotWritable = 0x803B0000;
-        public const uint BadOutOfRange = 0x803C0000;
         public const uint BadNotSupported = 0x803D0000;
         public const uint BadNotFound = 0x803E0000;
         public const uint BadNotImplemented = 0x80400000;
-        public const uint BadMonitoringModeInvalid = 0x80410000;
         public const uint BadMonitoredItemIdInvalid = 0x80420000;
-        public const uint BadMonitoredItemFilterInvalid = 0x80430000;
         public const uint BadMonitoredItemFilterUnsupported = 0x80440000;
-        public const uint BadFilterNotAllowed = 0x80450000;
         public const uint BadContinuationPointInvalid = 0x804A0000;
-        public const uint BadNoContinuationPoints = 0x804B0000;
-        public const uint BadReferenceTypeIdInvalid = 0x804C0000;
-        public const uint BadBrowseDirectionInvalid = 0x804D0000;
         public const uint BadNodeNotInView = 0x804E0000;
         public const uint BadViewIdUnknown = 0x806B0000;
         public const uint BadHistoryOperationInvalid = 0x80710000;
         public const uint BadHistoryOperationUnsupported = 0x80720000;
-        public const uint BadTypeMismatch = 0x80740000;
         public const uint BadConfigurationError = 0x80890000;
         public const uint BadNoData = 0x809B0000;
-        public const uint BadDataLost = 0x809D0000;
         public const uint BadDataUnavailable = 0x809E0000;
         public const uint BadInvalidArgument = 0x80AB0000;
         public const uint BadInvalidState = 0x80AF0000;
         public const uint BadInvalidTimestampArgument = 0x80BD0000;
         public const uint BadViewTimestampInvalid = 0x80C90000;
-        public const uint BadViewParameterMismatch = 0x80CA0000;
         public const uint BadViewVersionInvalid = 0x80CB0000;
         public const uint BadAggregateListMismatch = 0x80D40000;
         public const uint BadAggregateNotSupported = 0x80D50000;
-        public const uint BadAggregateInvalidInputs = 0x80D60000;
         public const uint BadBoundNotFound = 0x80D70000;
-        public const uint BadBoundNotSupported = 0x80D80000;
-        public const uint BadAggregateConfigurationRejected = 0x80DA0000;
 
         private static Dictionary<uint, string> s_names;
 
@@ -149,7 +108,7 @@ namespace Opc.Ua
         }
     }
 
-    /// <summary>The outcome of an operation: a status code with optional symbolic id, text and inner exception.</summary>
+    /// <summary>The outcome of an operation: a status code with optional text and inner exception.</summary>
     public class ServiceResult
     {
         public ServiceResult(StatusCode code) : this(null, code.Code, null, null, null) { }
@@ -163,8 +122,6 @@ namespace Opc.Ua
         public ServiceResult(Exception innerException, uint code, string symbolicId, string namespaceUri, LocalizedText localizedText)
         {
             StatusCode = code;
-            SymbolicId = symbolicId;
-            NamespaceUri = namespaceUri;
             LocalizedText = localizedText;
             InnerException = innerException;
         }
@@ -172,15 +129,12 @@ namespace Opc.Ua
         public static ServiceResult Good { get; } = new ServiceResult(StatusCodes.Good);
 
         public StatusCode StatusCode { get; }
-        public string SymbolicId { get; }
-        public string NamespaceUri { get; }
         public LocalizedText LocalizedText { get; }
         public Exception InnerException { get; }
 
         /// <summary>A null result counts as good.</summary>
         public static bool IsGood(ServiceResult status) => status == null || StatusCode.IsGood(status.StatusCode);
         public static bool IsBad(ServiceResult status) => status != null && StatusCode.IsBad(status.StatusCode);
-        public static bool IsUncertain(ServiceResult status) => status != null && StatusCode.IsUncertain(status.StatusCode);
 
         public static implicit operator ServiceResult(uint code) => new ServiceResult(code);
         public static implicit operator ServiceResult(StatusCode code) => new ServiceResult(code);
