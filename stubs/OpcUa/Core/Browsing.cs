@@ -48,8 +48,6 @@ namespace Opc.Ua
         public bool IsInverse { get; }
         public ExpandedNodeId TargetId { get; }
         public NodeState Target { get; }
-
-        public override string ToString() => (IsInverse ? "<-" : "->") + ReferenceTypeId + " " + TargetId;
     }
 
     /// <summary>A settable reference.</summary>
@@ -67,8 +65,6 @@ namespace Opc.Ua
         public NodeId ReferenceTypeId { get; set; }
         public bool IsInverse { get; set; }
         public ExpandedNodeId TargetId { get; set; }
-
-        public override string ToString() => (IsInverse ? "<-" : "->") + ReferenceTypeId + " " + TargetId;
     }
 
     /// <summary>
@@ -99,7 +95,6 @@ namespace Opc.Ua
             bool internalOnly)
         {
             m_context = context;
-            View = view;
             m_referenceType = NodeId.IsNull(referenceType) ? null : referenceType;
             m_includeSubtypes = includeSubtypes;
             m_browseDirection = browseDirection;
@@ -109,7 +104,6 @@ namespace Opc.Ua
         }
 
         protected object DataLock { get; } = new object();
-        public ViewDescription View { get; }
         public QualifiedName BrowseName { get; }
         public bool InternalOnly { get; }
 
@@ -201,9 +195,6 @@ namespace Opc.Ua
             TypeDefinition = (resultMask & BrowseResultMask.TypeDefinition) != 0 ? typeDefinition : null;
             Unfiltered = false;
         }
-
-        public override string ToString() =>
-            string.Format("{0}{1} {2} '{3}' ({4})", IsForward ? "->" : "<-", ReferenceTypeId, NodeId, DisplayName, NodeClass);
     }
 
     /// <summary>The view a browse is restricted to; the default view means the whole address space.</summary>

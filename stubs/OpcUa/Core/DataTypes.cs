@@ -33,10 +33,8 @@ namespace Opc.Ua
 
     public class AggregateFilter : MonitoringFilter
     {
-        public DateTime StartTime { get; set; }
         public NodeId AggregateType { get; set; }
         public double ProcessingInterval { get; set; }
-        public AggregateConfiguration AggregateConfiguration { get; set; }
     }
 
     public class MonitoringParameters
@@ -52,8 +50,8 @@ namespace Opc.Ua
     {
         public NodeId NodeId { get; set; }
         public uint AttributeId { get; set; } = Attributes.Value;
-        public NumericRange ParsedIndexRange { get; set; }
-        public QualifiedName DataEncoding { get; set; }
+        public NumericRange ParsedIndexRange { get; }
+        public QualifiedName DataEncoding { get; }
 
         /// <summary>Set by the node manager that handled the item.</summary>
         public bool Processed { get; set; }
@@ -77,8 +75,8 @@ namespace Opc.Ua
     public class HistoryReadValueId
     {
         public NodeId NodeId { get; set; }
-        public NumericRange ParsedIndexRange { get; set; }
-        public QualifiedName DataEncoding { get; set; }
+        public NumericRange ParsedIndexRange { get; }
+        public QualifiedName DataEncoding { get; }
         public byte[] ContinuationPoint { get; set; }
         public bool Processed { get; set; }
     }

@@ -10,7 +10,7 @@ namespace Opc.Ua
     public enum NodeClass
     {
         Unspecified = 0, Object = 1, Variable = 2, ObjectType = 8,
-        VariableType = 16, ReferenceType = 32, DataType = 64, View = 128
+        ReferenceType = 32, View = 128
     }
 
     [Flags]

@@ -33,7 +33,6 @@ namespace Opc.Ua
         private readonly List<BaseInstanceState> m_children = new List<BaseInstanceState>();
         private readonly List<ReferenceNode> m_references = new List<ReferenceNode>();
         private string m_symbolicName;
-        private int m_areEventsMonitored;
 
         protected NodeState(NodeClass nodeClass)
         {
@@ -57,8 +56,6 @@ namespace Opc.Ua
         }
 
         internal string RawSymbolicName => m_symbolicName;
-
-        public bool AreEventsMonitored => m_areEventsMonitored > 0;
 
         /// <summary>
         /// Initialises a new node: Initialize(context), then the id and names, then InitializeOptionalChildren(context).
@@ -350,22 +347,8 @@ namespace Opc.Ua
         #endregion
 
         #region Events
-        /// <summary>Counts event subscriptions on the node (and its children).</summary>
-        public void SetAreEventsMonitored(ISystemContext context, bool areEventsMonitored, bool includeChildren)
-        {
-            lock (m_lock)
-            {
-                if (areEventsMonitored) m_areEventsMonitored++;
-                else if (m_areEventsMonitored > 0) m_areEventsMonitored--;
-            }
-
-            if (includeChildren)
-            {
-                List<BaseInstanceState> children = new List<BaseInstanceState>();
-                GetChildren(context, children);
-                foreach (BaseInstanceState child in children) child.SetAreEventsMonitored(context, areEventsMonitored, true);
-            }
-        }
+        /// <summary>Event subscriptions on the node (and its children) start or stop; nothing reads that, so it is not counted.</summary>
+        public void SetAreEventsMonitored(ISystemContext context, bool areEventsMonitored, bool includeChildren) { }
 
         /// <summary>Appends the current condition events of the node; the stand-in has no condition nodes, so none are added.</summary>
         public void ConditionRefresh(ISystemContext context, List<IFilterTarget> events, bool includeChildren)
@@ -504,15 +487,9 @@ namespace Opc.Ua
             Timestamp = timestamp;
         }
 
-        /// <summary>Applies an index range (arrays, strings) and a data encoding (not supported: any requested encoding fails).</summary>
+        /// <summary>Applies an index range and a data encoding: no caller sends either, so the value stays as it is.</summary>
         public static ServiceResult ApplyIndexRangeAndDataEncoding(ISystemContext context, NumericRange indexRange, QualifiedName dataEncoding, ref object value)
         {
-            if (indexRange != NumericRange.Empty)
-            {
-                ServiceResult error = indexRange.ApplyRange(ref value);
-                if (ServiceResult.IsBad(error)) return error;
-            }
-            if (!QualifiedName.IsNull(dataEncoding) && value != null) return StatusCodes.BadDataEncodingUnsupported;
             return ServiceResult.Good;
         }
 

@@ -62,9 +62,6 @@ namespace Opc.Ua
         public const uint BadNodeIdInvalid = 0x80330000;
         public const uint BadNodeIdUnknown = 0x80340000;
         public const uint BadAttributeIdInvalid = 0x80350000;
-        public const uint BadIndexRangeInvalid = 0x80360000;
-        public const uint BadIndexRangeNoData = 0x80370000;
-        public const uint BadDataEncodingUnsupported = 0x80390000;
         public const uint BadNotReadable = 0x803A0000;
         public const uint BadNotSupported = 0x803D0000;
         public const uint BadNotFound = 0x803E0000;

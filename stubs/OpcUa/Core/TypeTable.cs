@@ -13,9 +13,6 @@ namespace Opc.Ua
         private class TypeEntry
         {
             public NodeId SuperTypeId;
-            public QualifiedName BrowseName;
-            public bool IsReferenceType;
-            public List<NodeId> Encodings;
         }
 
         private readonly Dictionary<NodeId, TypeEntry> m_types = new Dictionary<NodeId, TypeEntry>();
@@ -94,28 +91,20 @@ namespace Opc.Ua
             }
         }
 
-        /// <summary>Registers a reference type with its supertype and browse name.</summary>
+        /// <summary>Registers a reference type with its supertype (nothing asks for its browse name).</summary>
         public void AddReferenceSubtype(NodeId subTypeId, NodeId superTypeId, QualifiedName browseName)
         {
             if (NodeId.IsNull(subTypeId)) return;
             AddSubtype(subTypeId, superTypeId);
-            lock (m_lock)
-            {
-                TypeEntry entry = m_types[subTypeId];
-                entry.IsReferenceType = true;
-                entry.BrowseName = browseName;
-            }
         }
 
-        /// <summary>Registers an encoding node of a data type.</summary>
+        /// <summary>Registers a data type that has an encoding node (nothing asks for the encodings, so they are not kept).</summary>
         public void AddEncoding(NodeId dataTypeId, NodeId encodingId)
         {
             if (NodeId.IsNull(dataTypeId) || NodeId.IsNull(encodingId)) return;
             lock (m_lock)
             {
                 if (!m_types.TryGetValue(dataTypeId, out TypeEntry entry)) m_types[dataTypeId] = entry = new TypeEntry();
-                if (entry.Encodings == null) entry.Encodings = new List<NodeId>();
-                if (!entry.Encodings.Contains(encodingId)) entry.Encodings.Add(encodingId);
             }
         }
 

@@ -11,17 +11,8 @@ namespace Opc.Ua
     {
         public static class TraceMasks
         {
-            public const int None = 0;
             public const int Error = 0x1;
             public const int Information = 0x2;
-            public const int StackTrace = 0x4;
-            public const int Service = 0x8;
-            public const int ServiceDetail = 0x10;
-            public const int Operation = 0x20;
-            public const int OperationDetail = 0x40;
-            public const int StartStop = 0x80;
-            public const int Security = 0x200;
-            public const int All = 0x3FF;
         }
 
         /// <summary>Writes a formatted message to System.Diagnostics.Trace.</summary>

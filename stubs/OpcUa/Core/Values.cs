@@ -13,8 +13,6 @@ namespace Opc.Ua
         public Variant(object value) { Value = value is Variant v ? v.Value : value; }
 
         public object Value { get; }
-
-        public override string ToString() => Value?.ToString() ?? "(null)";
     }
 
     /// <summary>A value with its status and source/server timestamps.</summary>
@@ -45,94 +43,39 @@ namespace Opc.Ua
         public StatusCode StatusCode { get; set; }
         public DateTime SourceTimestamp { get; set; }
         public DateTime ServerTimestamp { get; set; }
-
-        public override string ToString() =>
-            string.Format("{0} [{1}] source={2:o} server={3:o}", Value ?? "(null)", StatusCode, SourceTimestamp, ServerTimestamp);
     }
 
     public class DataValueCollection : List<DataValue>
     {
         public DataValueCollection() { }
-        public DataValueCollection(int capacity) : base(capacity) { }
-        public DataValueCollection(IEnumerable<DataValue> collection) : base(collection) { }
     }
 
-    /// <summary>
-    /// A one-dimensional index range "begin" or "begin:end". The default value is Empty (no range).
-    /// </summary>
+    /// <summary>An index range. No caller sends one, so the only value is Empty (no range).</summary>
     public struct NumericRange : IEquatable<NumericRange>
     {
-        // Stored plus one so that default(NumericRange) is Empty (Begin = End = -1).
-        private readonly int m_begin;
-        private readonly int m_end;
-
         public static readonly NumericRange Empty = default(NumericRange);
 
-        public NumericRange(int begin, int end = -1)
-        {
-            if (begin < -1 || end < -1 || (end >= 0 && end <= begin)) throw new ArgumentOutOfRangeException(nameof(end));
-            m_begin = begin + 1;
-            m_end = end + 1;
-        }
-
-        public int Begin => m_begin - 1;
-        public int End => m_end - 1;
-
-        /// <summary>Replaces an array or string value by the selected elements.</summary>
-        public ServiceResult ApplyRange(ref object value)
-        {
-            if (this == Empty || value == null) return ServiceResult.Good;
-            if (Begin < 0) return StatusCodes.BadIndexRangeInvalid;
-
-            if (value is string text)
-            {
-                if (Begin >= text.Length) return StatusCodes.BadIndexRangeNoData;
-                int last = End < 0 ? Begin : Math.Min(End, text.Length - 1);
-                value = text.Substring(Begin, last - Begin + 1);
-                return ServiceResult.Good;
-            }
-
-            if (value is Array array && array.Rank == 1)
-            {
-                if (Begin >= array.Length) return StatusCodes.BadIndexRangeNoData;
-                int last = End < 0 ? Begin : Math.Min(End, array.Length - 1);
-                Array result = Array.CreateInstance(array.GetType().GetElementType(), last - Begin + 1);
-                Array.Copy(array, Begin, result, 0, result.Length);
-                value = result;
-                return ServiceResult.Good;
-            }
-
-            return StatusCodes.BadIndexRangeInvalid;
-        }
-
-        public bool Equals(NumericRange other) => m_begin == other.m_begin && m_end == other.m_end;
-        public override bool Equals(object obj) => obj is NumericRange other && Equals(other);
-        public override int GetHashCode() => m_begin * 397 ^ m_end;
+        public bool Equals(NumericRange other) => true;
+        public override bool Equals(object obj) => obj is NumericRange;
+        public override int GetHashCode() => 0;
         public static bool operator ==(NumericRange a, NumericRange b) => a.Equals(b);
         public static bool operator !=(NumericRange a, NumericRange b) => !a.Equals(b);
-
-        public override string ToString() => this == Empty ? string.Empty : End < 0 ? Begin.ToString() : Begin + ":" + End;
     }
 
     /// <summary>Wraps an encodeable body (a filter, history data …); the stand-in keeps the object itself.</summary>
     public class ExtensionObject
     {
-        public ExtensionObject() { }
         public ExtensionObject(object body) { Body = body; }
 
         public object Body { get; set; }
 
         public static bool IsNull(ExtensionObject extension) => extension == null || extension.Body == null;
         public static object ToEncodeable(ExtensionObject extension) => extension?.Body;
-
-        public override string ToString() => Body?.ToString() ?? "(null)";
     }
 
     /// <summary>An engineering range (EURange).</summary>
     public class Range
     {
-        public Range() { }
-
         /// <summary>High limit first.</summary>
         public Range(double high, double low)
         {
@@ -149,19 +92,12 @@ namespace Opc.Ua
     /// <summary>Engineering units.</summary>
     public class EUInformation
     {
-        public EUInformation() { }
-
         public EUInformation(string displayName, string namespaceUri)
         {
             DisplayName = displayName;
-            Description = displayName;
-            NamespaceUri = namespaceUri;
         }
 
-        public string NamespaceUri { get; set; }
-        public int UnitId { get; set; }
         public LocalizedText DisplayName { get; set; }
-        public LocalizedText Description { get; set; }
 
         public override string ToString() => DisplayName?.Text ?? string.Empty;
     }
