@@ -73,8 +73,6 @@ namespace Opc.Ua
     /// </summary>
     public class NodeBrowser : INodeBrowser
     {
-        private static readonly TypeTable s_standardTypes = new TypeTable();
-
         private readonly ISystemContext m_context;
         private readonly NodeId m_referenceType;
         private readonly bool m_includeSubtypes;
@@ -115,7 +113,7 @@ namespace Opc.Ua
             if (m_referenceType == null) return true;
             if (referenceType == m_referenceType) return true;
             if (!m_includeSubtypes) return false;
-            TypeTable types = m_context?.TypeTable ?? s_standardTypes;
+            TypeTable types = m_context.TypeTable;
             return types.IsTypeOf(referenceType, m_referenceType);
         }
 

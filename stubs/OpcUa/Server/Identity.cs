@@ -8,8 +8,6 @@ namespace Opc.Ua
     /// <summary>What a client presents when it activates a session.</summary>
     public abstract class UserIdentityToken
     {
-        /// <summary>The user token policy the token was made for.</summary>
-        public string PolicyId { get; set; }
     }
 
     /// <summary>No user: an anonymous session.</summary>
@@ -91,11 +89,6 @@ namespace Opc.Ua
         {
             return m_token;
         }
-
-        public override string ToString()
-        {
-            return DisplayName;
-        }
     }
 
     /// <summary>A message with a key and locale, to be translated; Text is the message formatted with its arguments.</summary>
@@ -103,20 +96,9 @@ namespace Opc.Ua
     {
         public TranslationInfo(string key, string locale, string text, params object[] args)
         {
-            Key = key;
-            Locale = locale;
-            Args = args;
             Text = (args == null || args.Length == 0 || text == null) ? text : String.Format(text, args);
         }
 
-        public string Key { get; private set; }
-        public string Locale { get; private set; }
-        public object[] Args { get; private set; }
         public string Text { get; private set; }
-
-        public override string ToString()
-        {
-            return Text;
-        }
     }
 }

@@ -54,7 +54,6 @@ namespace Opc.Ua.Server
     /// <summary>A monitored item that reports data changes.</summary>
     public interface IDataChangeMonitoredItem : IMonitoredItem
     {
-        void QueueValue(DataValue value, ServiceResult error);
     }
 
     /// <summary>A monitored item that reports events.</summary>
@@ -156,12 +155,8 @@ namespace Opc.Ua.Server
     {
         public NodeMetadata(object handle, NodeId nodeId)
         {
-            Handle = handle;
-            NodeId = nodeId;
         }
 
-        public object Handle { get; private set; }
-        public NodeId NodeId { get; private set; }
         public NodeClass NodeClass { get; set; }
         public QualifiedName BrowseName { get; set; }
         public LocalizedText DisplayName { get; set; }
@@ -197,28 +192,12 @@ namespace Opc.Ua.Server
         public AggregateConfiguration AggregateConfiguration { get; set; }
     }
 
-    /// <summary>Keeps the event monitored items of the server.</summary>
+    /// <summary>The server's event monitored items: none here (event items go to the node manager that owns the notifier).</summary>
     public class EventManager
     {
-        private readonly List<IEventMonitoredItem> m_items = new List<IEventMonitoredItem>();
-
         public IList<IEventMonitoredItem> GetMonitoredItems()
         {
-            lock (m_items)
-            {
-                return new List<IEventMonitoredItem>(m_items);
-            }
-        }
-
-        internal void ReportEvent(IFilterTarget e)
-        {
-            foreach (IEventMonitoredItem item in GetMonitoredItems())
-            {
-                if (item.MonitoringAllEvents)
-                {
-                    item.QueueEvent(e);
-                }
-            }
+            return new List<IEventMonitoredItem>();
         }
     }
 }

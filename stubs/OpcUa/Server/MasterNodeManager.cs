@@ -23,20 +23,12 @@ namespace Opc.Ua.Server
             if (server == null) throw new ArgumentNullException(nameof(server));
             m_server = server;
 
-            if (!String.IsNullOrEmpty(dynamicNamespaceUri))
-            {
-                server.NamespaceUris.GetIndexOrAppend(dynamicNamespaceUri);
-            }
-
             m_nodeManagers.Add(new CoreNodeManager(server));
             if (additionalManagers != null)
             {
                 m_nodeManagers.AddRange(additionalManagers.Where(m => m != null));
             }
         }
-
-        /// <summary>The node managers, the core one first.</summary>
-        internal IList<INodeManager> NodeManagers { get { return m_nodeManagers.AsReadOnly(); } }
 
         /// <summary>Creates the address spaces and hands each external reference to the owner of its source node.</summary>
         internal void Startup()
@@ -485,7 +477,7 @@ namespace Opc.Ua.Server
                 m_nodes[server.NodeId] = server;
                 objects.AddReference(ReferenceTypeIds.Organizes, false, server.NodeId);
                 server.AddReference(ReferenceTypeIds.Organizes, true, objects.NodeId);
-                ServerProperties properties = ((ServerInternal)m_server).ServerProperties ?? new ServerProperties();
+                ServerProperties properties = ((ServerInternal)m_server).ServerProperties;
                 BaseInstanceState buildInfo = AddVariable(AddVariable(server, 2256, "ServerStatus", null), 2260, "BuildInfo", null);
                 AddVariable(buildInfo, 2261, "ProductName", properties.ProductName);
                 AddVariable(buildInfo, 2262, "ProductUri", properties.ProductUri);
@@ -588,8 +580,7 @@ namespace Opc.Ua.Server
                 NodeClass = node.NodeClass,
                 BrowseName = node.BrowseName,
                 DisplayName = node.DisplayName,
-                TypeDefinition = instance != null ? instance.TypeDefinitionId : null,
-                ModellingRule = instance != null ? instance.ModellingRuleId : null
+                TypeDefinition = instance != null ? instance.TypeDefinitionId : null
             };
         }
 
@@ -620,11 +611,6 @@ namespace Opc.Ua.Server
                 for (IReference reference = browser.Next(); reference != null; reference = browser.Next())
                 {
                     ReferenceDescription description = Describe(reference, continuationPoint);
-                    if (description == null)
-                    {
-                        continue;
-                    }
-
                     if (continuationPoint.MaxResultsToReturn != 0 && references.Count >= continuationPoint.MaxResultsToReturn)
                     {
                         browser.Push(reference);
@@ -655,11 +641,6 @@ namespace Opc.Ua.Server
             {
                 description.Unfiltered = true;
                 return description;
-            }
-
-            if (continuationPoint.NodeClassMask != 0 && (continuationPoint.NodeClassMask & (uint)target.NodeClass) == 0)
-            {
-                return null;
             }
 
             BaseInstanceState instance = target as BaseInstanceState;

@@ -19,7 +19,6 @@ namespace Opc.Ua.Server
 
         private readonly object m_lock = new object();
         private readonly LinkedList<DataValue> m_queue = new LinkedList<DataValue>();
-        private readonly List<IFilterTarget> m_events = new List<IFilterTarget>();
         private readonly ReadValueId m_itemToMonitor;
         private DataValue m_lastValue;
         private MonitoringMode m_monitoringMode;
@@ -46,38 +45,28 @@ namespace Opc.Ua.Server
             double sourceSamplingInterval)
         {
             if (itemToMonitor == null) throw new ArgumentNullException(nameof(itemToMonitor));
-            Server = server;
             NodeManager = nodeManager;
             ManagerHandle = mangerHandle;
-            SubscriptionId = subscriptionId;
             Id = id;
-            Session = session;
             m_itemToMonitor = itemToMonitor;
             m_monitoringMode = monitoringMode;
-            SourceSamplingInterval = sourceSamplingInterval;
             ModifyAttributes(diagnosticsMasks, timestampsToReturn, clientHandle, originalFilter, filterToUse, range, samplingInterval, queueSize, discardOldest);
         }
 
-        public IServerInternal Server { get; private set; }
         public INodeManager NodeManager { get; private set; }
         public object ManagerHandle { get; private set; }
-        public uint SubscriptionId { get; private set; }
         public uint Id { get; private set; }
-        public Session Session { get; private set; }
         public NodeId NodeId { get { return m_itemToMonitor.NodeId; } }
         public uint AttributeId { get { return m_itemToMonitor.AttributeId; } }
         public NumericRange IndexRange { get { return m_itemToMonitor.ParsedIndexRange; } }
         public QualifiedName DataEncoding { get { return m_itemToMonitor.DataEncoding; } }
-        public DiagnosticsMasks DiagnosticsMasks { get; private set; }
         public TimestampsToReturn TimestampsToReturn { get; private set; }
         public uint ClientHandle { get; private set; }
-        public MonitoringFilter OriginalFilter { get; private set; }
         public MonitoringFilter Filter { get; private set; }
         public Range Range { get; private set; }
         public double SamplingInterval { get; private set; }
         public uint QueueSize { get; private set; }
         public bool DiscardOldest { get; private set; }
-        public double SourceSamplingInterval { get; private set; }
 
         public MonitoringMode MonitoringMode
         {
@@ -125,22 +114,9 @@ namespace Opc.Ua.Server
             }
         }
 
-        /// <summary>Keeps an event (events are not published through Subscription.Publish).</summary>
+        /// <summary>Events are not published through Subscription.Publish, so none is kept.</summary>
         public void QueueEvent(IFilterTarget instance)
         {
-            lock (m_lock)
-            {
-                if (m_deleted || m_monitoringMode == MonitoringMode.Disabled || instance == null)
-                {
-                    return;
-                }
-
-                if (m_events.Count >= Math.Max(1, QueueSize))
-                {
-                    m_events.RemoveAt(DiscardOldest ? 0 : m_events.Count - 1);
-                }
-                m_events.Add(instance);
-            }
         }
 
         /// <summary>Changes the item's parameters; a smaller queue is trimmed as the discard policy says.</summary>
@@ -148,10 +124,8 @@ namespace Opc.Ua.Server
         {
             lock (m_lock)
             {
-                DiagnosticsMasks = diagnosticsMasks;
                 TimestampsToReturn = timestampsToReturn;
                 ClientHandle = clientHandle;
-                OriginalFilter = originalFilter;
                 Filter = filterToUse;
                 Range = range;
                 SamplingInterval = samplingInterval;
@@ -177,7 +151,6 @@ namespace Opc.Ua.Server
                 if (monitoringMode == MonitoringMode.Disabled)
                 {
                     m_queue.Clear();
-                    m_events.Clear();
                     m_lastValue = null;
                 }
                 return previous;
@@ -202,7 +175,6 @@ namespace Opc.Ua.Server
             {
                 m_deleted = true;
                 m_queue.Clear();
-                m_events.Clear();
             }
         }
 

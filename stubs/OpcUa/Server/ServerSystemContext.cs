@@ -13,10 +13,6 @@ namespace Opc.Ua.Server
             TypeTable = server.TypeTree;
         }
 
-        private ServerSystemContext()
-        {
-        }
-
         public INodeIdFactory NodeIdFactory { get; set; }
         public OperationContext OperationContext { get; set; }
         public object SessionId { get; set; }

@@ -27,9 +27,6 @@ namespace Opc.Ua.Server
         /// <summary>True between Start and Stop.</summary>
         internal bool IsRunning { get { return m_server != null; } }
 
-        /// <summary>The configuration the server was started with.</summary>
-        internal ApplicationConfiguration Configuration { get; private set; }
-
         /// <summary>Opens a session for the token (null: anonymous) and returns it once the ImpersonateUser handlers accept it.</summary>
         public Session ActivateSession(UserIdentityToken identityToken)
         {
@@ -74,7 +71,6 @@ namespace Opc.Ua.Server
                     throw new ServiceResultException(StatusCodes.BadInvalidState);
                 }
 
-                Configuration = configuration;
                 ServerInternal server = new ServerInternal(configuration);
 
                 OnServerStarting(configuration);
@@ -93,15 +89,7 @@ namespace Opc.Ua.Server
 
         protected virtual ServerProperties LoadServerProperties()
         {
-            return new ServerProperties()
-            {
-                ManufacturerName = "OPC UA SDK stand-in",
-                ProductName = GetType().Name,
-                ProductUri = Configuration != null ? Configuration.ApplicationUri : null,
-                SoftwareVersion = Utils.GetAssemblySoftwareVersion(),
-                BuildNumber = Utils.GetAssemblyBuildNumber(),
-                BuildDate = Utils.GetAssemblyTimestamp()
-            };
+            return new ServerProperties();
         }
 
         protected virtual void OnServerStarting(ApplicationConfiguration configuration)
@@ -120,7 +108,6 @@ namespace Opc.Ua.Server
     {
         public ServerInternal(ApplicationConfiguration configuration)
         {
-            Configuration = configuration;
             NamespaceUris = new NamespaceTable();
             NamespaceUris.GetIndexOrAppend(NamespaceTable.OpcUaNamespaceUri);
             NamespaceUris.GetIndexOrAppend(configuration.ApplicationUri);
@@ -131,7 +118,6 @@ namespace Opc.Ua.Server
             DefaultSystemContext = new ServerSystemContext(this);
         }
 
-        internal ApplicationConfiguration Configuration { get; private set; }
         public ServerProperties ServerProperties { get; set; }
         public MasterNodeManager NodeManager { get; set; }
         public ServerSystemContext DefaultSystemContext { get; private set; }
@@ -141,9 +127,9 @@ namespace Opc.Ua.Server
         public EventManager EventManager { get; private set; }
         public SessionManager SessionManager { get; private set; }
 
+        /// <summary>No node raises events here (nothing calls NodeState.OnReportEvent), so there is nothing to forward.</summary>
         public void ReportEvent(ISystemContext context, IFilterTarget e)
         {
-            EventManager.ReportEvent(e);
         }
     }
 
@@ -441,7 +427,6 @@ namespace Opc.Ua.Server
 
         public uint Id { get; private set; }
         public double PublishingInterval { get; private set; }
-        public Session Session { get { return m_session; } }
 
         /// <summary>The items of the subscription.</summary>
         public IList<MonitoredItem> MonitoredItems
