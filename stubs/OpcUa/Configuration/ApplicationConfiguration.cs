@@ -13,10 +13,7 @@ namespace Opc.Ua
 {
     public enum ApplicationType
     {
-        Server = 0,
-        Client = 1,
-        ClientAndServer = 2,
-        DiscoveryServer = 3
+        Server = 0
     }
 
     public enum UserTokenType
@@ -51,11 +48,7 @@ namespace Opc.Ua
 
         public string ApplicationName { get; internal set; }
         public string ApplicationUri { get; internal set; }
-        public ApplicationType ApplicationType { get; internal set; }
         public ServerConfiguration ServerConfiguration { get; internal set; }
-
-        /// <summary>The file the configuration was read from.</summary>
-        internal string SourceFilePath { get; set; }
 
         /// <summary>The extension of type T: the element named by T's data contract, or null.</summary>
         public T ParseExtension<T>()
@@ -109,11 +102,8 @@ namespace Opc.Ua
             }
 
             ApplicationConfiguration configuration = new ApplicationConfiguration();
-            configuration.SourceFilePath = Path.GetFullPath(filePath);
             configuration.ApplicationName = Text(root, "ApplicationName");
             configuration.ApplicationUri = Text(root, "ApplicationUri");
-            string type = Text(root, "ApplicationType");
-            configuration.ApplicationType = type == null ? ApplicationType.Server : (ApplicationType)Enum.Parse(typeof(ApplicationType), type, true);
 
             if (String.IsNullOrEmpty(configuration.ApplicationName))
             {

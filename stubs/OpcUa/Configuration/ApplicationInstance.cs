@@ -26,8 +26,6 @@ namespace Opc.Ua.Configuration
     /// </summary>
     public class ApplicationInstance
     {
-        private string m_applicationName;
-
         public ApplicationInstance()
         {
         }
@@ -38,7 +36,7 @@ namespace Opc.Ua.Configuration
         /// <summary>The name from the configuration once loaded, else the configuration section's name.</summary>
         public string ApplicationName
         {
-            get { return ApplicationConfiguration != null ? ApplicationConfiguration.ApplicationName : (m_applicationName ?? ConfigSectionName); }
+            get { return ApplicationConfiguration != null ? ApplicationConfiguration.ApplicationName : ConfigSectionName; }
         }
 
         /// <summary>The loaded configuration (null before LoadApplicationConfiguration).</summary>
@@ -156,8 +154,6 @@ namespace Opc.Ua.Configuration
             }
 
             ApplicationConfiguration = ApplicationConfiguration.Load(filePath);
-            ApplicationConfiguration.ApplicationType = ApplicationType;
-            m_applicationName = ApplicationConfiguration.ApplicationName;
         }
 
         /// <summary>There is no secure channel here, so there is no application certificate to check.</summary>

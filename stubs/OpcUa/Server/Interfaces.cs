@@ -60,7 +60,6 @@ namespace Opc.Ua.Server
     public interface IEventMonitoredItem : IMonitoredItem
     {
         bool MonitoringAllEvents { get; }
-        void QueueEvent(IFilterTarget instance);
     }
 
     /// <summary>Computes an aggregate from raw values fed in time order.</summary>
