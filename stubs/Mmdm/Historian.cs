@@ -159,7 +159,6 @@ namespace Belnelia.MmdmStandIn
   {
     internal ErrorEntry(string message) { ErrorMessage = message; }
     public string ErrorMessage { get; }
-    public override string ToString() => ErrorMessage;
   }
 
   internal sealed class DataVal : IDataValue
@@ -189,7 +188,6 @@ namespace Belnelia.MmdmStandIn
   internal sealed class HistoryQuery : IDataValueQuery
   {
     internal string Map;
-    internal string Attribute;
     internal DateTime Start;
     internal DateTime End;
     internal int Count;
@@ -205,7 +203,7 @@ namespace Belnelia.MmdmStandIn
     {
       return new HistoryQuery
       {
-        Map = map, Attribute = attribute, Start = startTime, End = endTime, Count = maxValues,
+        Map = map, Start = startTime, End = endTime, Count = maxValues,
         IncludeAfter = includeAfterEnd, IncludeBefore = includeBeforeStart,
       };
     }
@@ -222,19 +220,15 @@ namespace Belnelia.MmdmStandIn
 
     internal DynDef Dynamic { get; }
     internal HistoryQuery Query { get; }
-    internal object ExternalKey { get; set; }
-    internal IIdentifier ItemIdentifier { get; set; }
   }
 
   internal sealed class DataDefBuilder : IDataDefinitionBuilder
   {
     private DynDef m_dynamic;
     private HistoryQuery m_query;
-    private object m_key;
-    private IIdentifier m_item;
 
-    public object ExternalKey { set { m_key = value; } }
-    public IIdentifier RepositoryItemIdentifier { set { m_item = value; } }
+    public object ExternalKey { set { } }
+    public IIdentifier RepositoryItemIdentifier { set { } }
     public Type ComponentType { set { } }
     public IDataValueQuery DataValueQuery { set { m_query = value as HistoryQuery; } }
 
@@ -242,8 +236,6 @@ namespace Belnelia.MmdmStandIn
     {
       m_dynamic = null;
       m_query = null;
-      m_key = null;
-      m_item = null;
     }
 
     public void SetupBuilder(IDynamicDefinition dynamicDefinition)
@@ -258,7 +250,7 @@ namespace Belnelia.MmdmStandIn
     {
       if (!Resolve())
         throw new InvalidOperationException("The data definition names no historian tag.");
-      return new DataDef(m_dynamic, m_query) { ExternalKey = m_key, ItemIdentifier = m_item };
+      return new DataDef(m_dynamic, m_query);
     }
   }
 
@@ -267,24 +259,21 @@ namespace Belnelia.MmdmStandIn
     private static int s_lastId;
     private readonly Historian m_historian;
     private readonly List<DataDef> m_definitions = new List<DataDef>();
-    private IDataValueCollection m_cache;
     private bool m_updating = true;
 
     internal DataDefCollection(Historian historian, string name, string description)
     {
       m_historian = historian;
       Name = name;
-      Description = description;
       ID = Interlocked.Increment(ref s_lastId);
     }
 
     internal string Name { get; }
-    internal string Description { get; }
     public int ID { get; }
     public int Count { get { lock (m_definitions) return m_definitions.Count; } }
 
     public void StopUpdate() { m_updating = false; }
-    public void ClearDataCache() { m_cache = null; }
+    public void ClearDataCache() { }
     public void Clear() { lock (m_definitions) m_definitions.Clear(); }
     public IDataDefinitionBuilder CreateBuilder() => new DataDefBuilder();
     public IDataValueQueryFactory CreateDataValueQueryFactory() => new QueryFactory();
@@ -303,9 +292,7 @@ namespace Belnelia.MmdmStandIn
       List<DataDef> definitions;
       lock (m_definitions)
         definitions = m_definitions.ToList();
-      IDataValueCollection values = new DataValues(definitions.Select(d => m_historian.Read(d)).ToList());
-      m_cache = values;
-      return values;
+      return new DataValues(definitions.Select(d => m_historian.Read(d)).ToList());
     }
 
     /// <summary>A repository's request for fresh data: only while updates have not been stopped.</summary>
@@ -326,7 +313,7 @@ namespace Belnelia.MmdmStandIn
   }
 
   /// <summary>The equipment items, with the data definition collections registered for their dynamic attributes.</summary>
-  internal sealed class EquipmentRepo : Repo, IEquipmentRepository, IClassedItemRepository
+  internal sealed class EquipmentRepo : Repo, IClassedItemRepository
   {
     private readonly List<DataDefCollection> m_collections = new List<DataDefCollection>();
 
@@ -356,7 +343,7 @@ namespace Belnelia.MmdmStandIn
         foreach (AttrVal value in item.ByFullName.Values)
         {
           if (value.Error == null && value.Stored is DynDef dynamic)
-            collection.Add(new DataDef(dynamic, null) { ExternalKey = value.UniqueKey, ItemIdentifier = identifier });
+            collection.Add(new DataDef(dynamic, null));
         }
       }
       return collection;

@@ -134,7 +134,6 @@ namespace Belnelia.MmdmStandIn
     public string Name { get; }
     public Type RepositoryItemType { get; }
     public IIdentifier CreateIdentifier() => new Identifier(m_kind, ID);
-    public override string ToString() => Name;
   }
 
   internal sealed class Unit : IUnitOfMeasureDefinition
@@ -147,7 +146,6 @@ namespace Belnelia.MmdmStandIn
 
     internal int ID { get; }
     public string Name { get; }
-    public override string ToString() => Name;
   }
 
   internal sealed class Category : IReflectedPropertyCategory
@@ -160,10 +158,9 @@ namespace Belnelia.MmdmStandIn
 
     public string PropertyName { get; }
     public string CategoryName { get; }
-    public override string ToString() => PropertyName + " (" + CategoryName + ")";
   }
 
-  internal sealed class ItemCollectionAt : IRepositoryItemCollectionAt, IHierarchyCollection
+  internal sealed class ItemCollectionAt : IRepositoryItemCollectionAt
   {
     private readonly List<IRepositoryItem> m_items;
     internal ItemCollectionAt(List<IRepositoryItem> items) { m_items = items; }
@@ -175,11 +172,11 @@ namespace Belnelia.MmdmStandIn
   {
     private readonly Dictionary<int, IRepositoryItem> m_byId = new Dictionary<int, IRepositoryItem>();
 
-    protected Repo(WorkspaceModel model, RepoKind kind)
+    internal Repo(WorkspaceModel model, RepoKind kind)
     {
       Model = model;
       Kind = kind;
-      Controller = kind == RepoKind.Hierarchy ? new HierarchyController(this) : new Controller(this);
+      Controller = new Controller(this);
     }
 
     internal static Repo Create(WorkspaceModel model, RepoKind kind)
@@ -187,11 +184,7 @@ namespace Belnelia.MmdmStandIn
       switch (kind)
       {
         case RepoKind.Equipment: return new EquipmentRepo(model);
-        case RepoKind.Hierarchy: return new HierarchyRepo(model);
-        case RepoKind.Class: return new ClassRepo(model);
-        case RepoKind.User: return new UserRepo(model);
-        case RepoKind.Location: return new LocationRepo(model);
-        default: return new VersionRepo(model);
+        default: return new Repo(model, kind);
       }
     }
 
@@ -220,18 +213,6 @@ namespace Belnelia.MmdmStandIn
     }
   }
 
-  internal sealed class HierarchyRepo : Repo, IHierarchyRepository { internal HierarchyRepo(WorkspaceModel m) : base(m, RepoKind.Hierarchy) { } }
-  internal sealed class ClassRepo : Repo, IClassRepository { internal ClassRepo(WorkspaceModel m) : base(m, RepoKind.Class) { } }
-  internal sealed class UserRepo : Repo, IUserRepository { internal UserRepo(WorkspaceModel m) : base(m, RepoKind.User) { } }
-  internal sealed class LocationRepo : Repo, ILocationRepository { internal LocationRepo(WorkspaceModel m) : base(m, RepoKind.Location) { } }
-
-  /// <summary>Holds the workspace's one version.</summary>
-  internal sealed class VersionRepo : Repo, IVersionRepository
-  {
-    internal VersionRepo(WorkspaceModel m) : base(m, RepoKind.Version) { }
-    internal override int Count => 1;
-  }
-
   /// <summary>The controller of a repository: grants Read unless the workspace file denies it.</summary>
   internal class Controller : IRepositoryController, IAccessControl
   {
@@ -246,11 +227,6 @@ namespace Belnelia.MmdmStandIn
         throw new UnauthorizedAccessException($"{permission} on the {Repo.Kind} repository is denied.");
       return granted;
     }
-  }
-
-  internal sealed class HierarchyController : Controller, IHierarchyController
-  {
-    internal HierarchyController(Repo repo) : base(repo) { }
   }
 
   /// <summary>An equipment item; its public properties are what the item's Properties folder shows.</summary>
@@ -298,8 +274,6 @@ namespace Belnelia.MmdmStandIn
     IEnumerable<IClassValue> IClassedItem.ClassValues => Classes;
     IEnumerable<int> IClassedItem.AppliedClasses => Classes.Select(value => value.Def.ID);
     int ITimespanElement.VersionID => Version;
-
-    public override string ToString() => Name;
   }
 
   internal sealed class ClassDef : IClassDefinition
@@ -313,7 +287,6 @@ namespace Belnelia.MmdmStandIn
     public Type RepositoryItemType => typeof(IClassDefinition);
     public IIdentifier CreateIdentifier() => new Identifier(RepoKind.Class, ID);
     public IRepositoryItem At(DateTime date) => this;
-    public override string ToString() => Name;
   }
 
   internal sealed class AttrDef : IClassAttributeDefinition
@@ -340,7 +313,6 @@ namespace Belnelia.MmdmStandIn
     internal List<AttrVal> Values { get; } = new List<AttrVal>();
     public IClassDefinition ClassDefinition => Def;
     public IEnumerable<IClassAttributeValue> ClassAttributeValues => Values;
-    public override string ToString() => Def.Name;
   }
 
   internal sealed class AttrVal : IClassAttributeValue
@@ -381,8 +353,6 @@ namespace Belnelia.MmdmStandIn
         return value;
       }
     }
-
-    public override string ToString() => FullName;
   }
 
   internal sealed class StatusEvaluator : IStatusIndicatorEvaluator
@@ -401,7 +371,6 @@ namespace Belnelia.MmdmStandIn
 
     public string Name { get; }
     public object RawValue { get; }
-    public override string ToString() => $"{Name} ({RawValue})";
   }
 
   internal sealed class CalcDef : ICalculationDefinition
@@ -429,8 +398,6 @@ namespace Belnelia.MmdmStandIn
         default: return new DynString();
       }
     }
-
-    public override string ToString() => "Map=" + AttributeValue("Map");
   }
 
   internal sealed class DynDouble : DynDef, IDynamicDefinitionDouble
@@ -463,8 +430,6 @@ namespace Belnelia.MmdmStandIn
       path = path?.Trim('/');
       return Nodes.FirstOrDefault(node => node.Path == path);
     }
-
-    public override string ToString() => Name;
   }
 
   internal sealed class HierNode : IHierarchyNodeDefinition
@@ -478,7 +443,6 @@ namespace Belnelia.MmdmStandIn
     public IHierarchyNodeDefinition ParentNode => Parent;
     public IEnumerable<IHierarchyNodeDefinition> ChildNodes => Children;
     public IIdentifier ContentIdentifier { get; internal set; }
-    public override string ToString() => Path;
   }
 
   /// <summary>An open workspace: its repositories, units, historian and file.</summary>
@@ -487,7 +451,6 @@ namespace Belnelia.MmdmStandIn
     private static readonly Dictionary<Type, RepoKind> s_kinds = new Dictionary<Type, RepoKind>
     {
       { typeof(IEquipmentDefinition), RepoKind.Equipment }, { typeof(IEquipmentRepository), RepoKind.Equipment },
-      { typeof(IClassedItem), RepoKind.Equipment }, { typeof(IClassedItemRepository), RepoKind.Equipment },
       { typeof(IHierarchyDefinition), RepoKind.Hierarchy }, { typeof(IHierarchyRepository), RepoKind.Hierarchy },
       { typeof(IHierarchyCollection), RepoKind.Hierarchy }, { typeof(IHierarchyController), RepoKind.Hierarchy },
       { typeof(IClassDefinition), RepoKind.Class }, { typeof(IClassRepository), RepoKind.Class },
