@@ -118,7 +118,7 @@ namespace Opc.Ua.ModelCompiler
                 string uri = ns.Value.Trim();
                 if (uri.Length == 0) throw new DesignException("A Namespace entry has no URI.");
                 if (uri != UaNamespace) Context.NamespaceUris.GetIndexOrAppend(uri);
-                if (uri == m_targetNamespace) FilePrefix = (string)ns.Attribute("Name") ?? (string)ns.Attribute("Prefix");
+                if (uri == m_targetNamespace) FilePrefix = (string)ns.Attribute("Name");
             }
             m_targetIndex = Context.NamespaceUris.GetIndexOrAppend(m_targetNamespace);
             if (string.IsNullOrEmpty(FilePrefix)) throw new DesignException($"The Namespaces list has no named entry for the target namespace '{m_targetNamespace}'.");
@@ -133,7 +133,6 @@ namespace Opc.Ua.ModelCompiler
                 BaseObjectTypeState type = new BaseObjectTypeState();
                 type.Create(Context, NewNodeId(symbolicName), new QualifiedName(symbolicName, m_targetIndex), new LocalizedText(symbolicName), true);
                 type.SymbolicName = symbolicName;
-                type.IsAbstract = (bool?)element.Attribute("IsAbstract") ?? false;
                 type.Description = Description(element);
                 m_types.Add(symbolicName, type);
                 typeElements.Add(element);
@@ -205,7 +204,6 @@ namespace Opc.Ua.ModelCompiler
                 throw new DesignException($"Unsupported child element '{kind}' in {where}.");
             }
             child.ModellingRuleId = ObjectIds.ModellingRule_Mandatory;
-            child.Description = Description(element);
             return child;
         }
 
