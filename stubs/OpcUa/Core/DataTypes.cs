@@ -21,11 +21,9 @@ namespace Opc.Ua
 
     public class MonitoringFilterResult { }
 
-    /// <summary>Reports a data change by status, value or timestamp change, optionally beyond a deadband.</summary>
+    /// <summary>Reports a data change by status or value change, optionally beyond a deadband.</summary>
     public class DataChangeFilter : MonitoringFilter
     {
-        public DataChangeTrigger Trigger { get; set; } = DataChangeTrigger.StatusValue;
-
         /// <summary>A DeadbandType value.</summary>
         public uint DeadbandType { get; set; }
         public double DeadbandValue { get; set; }

@@ -30,8 +30,6 @@ namespace Opc.Ua
 
     public enum DeadbandType { None = 0, Absolute = 1, Percent = 2 }
 
-    public enum DataChangeTrigger { Status = 0, StatusValue = 1, StatusValueTimestamp = 2 }
-
     [Flags]
     public enum DiagnosticsMasks
     {

@@ -7,9 +7,9 @@ using System.Threading;
 namespace Opc.Ua.Server
 {
     /// <summary>
-    /// A data-change monitored item: QueueValue applies the data-change filter (trigger, absolute or
-    /// percent deadband against the Range) against the last value queued, and the queue size
-    /// (discarding the oldest or the newest value). Values are queued unless the item is Disabled;
+    /// A data-change monitored item: QueueValue applies the data-change filter (status or value change,
+    /// absolute or percent deadband against the Range) against the last value queued, and the queue size
+    /// (discarding the oldest value). Values are queued unless the item is Disabled;
     /// Subscription.Publish drains the queue of items in Reporting mode.
     /// </summary>
     public class MonitoredItem : IDataChangeMonitoredItem, IEventMonitoredItem
@@ -66,7 +66,6 @@ namespace Opc.Ua.Server
         public Range Range { get; private set; }
         public double SamplingInterval { get; private set; }
         public uint QueueSize { get; private set; }
-        public bool DiscardOldest { get; private set; }
 
         public MonitoringMode MonitoringMode
         {
@@ -119,7 +118,7 @@ namespace Opc.Ua.Server
         {
         }
 
-        /// <summary>Changes the item's parameters; a smaller queue is trimmed as the discard policy says.</summary>
+        /// <summary>Changes the item's parameters; a smaller queue loses its oldest values.</summary>
         public ServiceResult ModifyAttributes(DiagnosticsMasks diagnosticsMasks, TimestampsToReturn timestampsToReturn, uint clientHandle, MonitoringFilter originalFilter, MonitoringFilter filterToUse, Range range, double samplingInterval, uint queueSize, bool discardOldest)
         {
             lock (m_lock)
@@ -130,11 +129,10 @@ namespace Opc.Ua.Server
                 Range = range;
                 SamplingInterval = samplingInterval;
                 QueueSize = queueSize;
-                DiscardOldest = discardOldest;
 
                 while (m_queue.Count > Math.Max(1, QueueSize))
                 {
-                    if (DiscardOldest) m_queue.RemoveFirst(); else m_queue.RemoveLast();
+                    m_queue.RemoveFirst();
                 }
             }
 
@@ -184,7 +182,7 @@ namespace Opc.Ua.Server
             bool overflow = false;
             while (m_queue.Count >= size)
             {
-                if (DiscardOldest) m_queue.RemoveFirst(); else m_queue.RemoveLast();
+                m_queue.RemoveFirst();
                 overflow = true;
             }
 
@@ -192,7 +190,7 @@ namespace Opc.Ua.Server
 
             if (overflow && size > 1)
             {
-                DataValue marked = DiscardOldest ? m_queue.First.Value : value;
+                DataValue marked = m_queue.First.Value;
                 marked.StatusCode = new StatusCode(marked.StatusCode.Code | OverflowBits);
             }
         }
@@ -216,19 +214,8 @@ namespace Opc.Ua.Server
         private bool HasChanged(DataValue last, DataValue value)
         {
             DataChangeFilter filter = Filter as DataChangeFilter;
-            DataChangeTrigger trigger = filter != null ? filter.Trigger : DataChangeTrigger.StatusValue;
 
             if (last.StatusCode.Code != value.StatusCode.Code)
-            {
-                return true;
-            }
-
-            if (trigger == DataChangeTrigger.Status)
-            {
-                return false;
-            }
-
-            if (trigger == DataChangeTrigger.StatusValueTimestamp && last.SourceTimestamp != value.SourceTimestamp)
             {
                 return true;
             }
