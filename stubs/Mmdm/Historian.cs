@@ -4,14 +4,12 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
 using Belnelia.Enterprise;
 using Belnelia.BPC.Class;
 using Belnelia.BPC.DataDefinition;
-using Belnelia.BPC.Equipment;
 
 namespace Belnelia.MmdmStandIn
 {

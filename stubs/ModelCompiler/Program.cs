@@ -5,10 +5,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Xml.Linq;
-using Opc.Ua;
 
 namespace Opc.Ua.ModelCompiler
 {

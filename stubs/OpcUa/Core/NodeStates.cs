@@ -76,8 +76,6 @@ namespace Opc.Ua
         /// <summary>Creates the optional children the node wants.</summary>
         protected virtual void InitializeOptionalChildren(ISystemContext context) { }
 
-        public override string ToString() => string.Format("{0} {1} '{2}'", NodeClass, NodeId, BrowseName);
-
         #region Attributes
         /// <summary>Reads one attribute into the DataValue; returns the error (BadAttributeIdInvalid when the node has no such attribute).</summary>
         public ServiceResult ReadAttribute(ISystemContext context, uint attributeId, NumericRange indexRange, QualifiedName dataEncoding, DataValue value)
