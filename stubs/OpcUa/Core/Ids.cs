@@ -109,53 +109,27 @@ namespace Opc.Ua
     {
         public static readonly NodeId BaseObjectType = new NodeId(58);
         public static readonly NodeId FolderType = new NodeId(61);
-        public static readonly NodeId ServerType = new NodeId(2004);
-        public static readonly NodeId BaseEventType = new NodeId(2041);
     }
 
     public static class VariableTypeIds
     {
-        public static readonly NodeId BaseVariableType = new NodeId(62);
         public static readonly NodeId BaseDataVariableType = new NodeId(63);
         public static readonly NodeId PropertyType = new NodeId(68);
-        public static readonly NodeId DataItemType = new NodeId(2365);
         public static readonly NodeId AnalogItemType = new NodeId(2368);
     }
 
     public static class DataTypeIds
     {
         public static readonly NodeId Boolean = new NodeId(1);
-        public static readonly NodeId SByte = new NodeId(2);
-        public static readonly NodeId Byte = new NodeId(3);
         public static readonly NodeId Int16 = new NodeId(4);
-        public static readonly NodeId UInt16 = new NodeId(5);
         public static readonly NodeId Int32 = new NodeId(6);
-        public static readonly NodeId UInt32 = new NodeId(7);
         public static readonly NodeId Int64 = new NodeId(8);
-        public static readonly NodeId UInt64 = new NodeId(9);
-        public static readonly NodeId Float = new NodeId(10);
         public static readonly NodeId Double = new NodeId(11);
         public static readonly NodeId String = new NodeId(12);
         public static readonly NodeId DateTime = new NodeId(13);
-        public static readonly NodeId Guid = new NodeId(14);
-        public static readonly NodeId ByteString = new NodeId(15);
-        public static readonly NodeId XmlElement = new NodeId(16);
-        public static readonly NodeId NodeId = new NodeId(17);
-        public static readonly NodeId ExpandedNodeId = new NodeId(18);
-        public static readonly NodeId StatusCode = new NodeId(19);
-        public static readonly NodeId QualifiedName = new NodeId(20);
-        public static readonly NodeId LocalizedText = new NodeId(21);
-        public static readonly NodeId Structure = new NodeId(22);
-        public static readonly NodeId DataValue = new NodeId(23);
         public static readonly NodeId BaseDataType = new NodeId(24);
-        public static readonly NodeId DiagnosticInfo = new NodeId(25);
         public static readonly NodeId Number = new NodeId(26);
         public static readonly NodeId Integer = new NodeId(27);
-        public static readonly NodeId UInteger = new NodeId(28);
-        public static readonly NodeId Enumeration = new NodeId(29);
-        public static readonly NodeId Duration = new NodeId(290);
-        public static readonly NodeId UtcTime = new NodeId(294);
-        public static readonly NodeId LocaleId = new NodeId(295);
         public static readonly NodeId Range = new NodeId(884);
         public static readonly NodeId EUInformation = new NodeId(887);
     }
@@ -170,14 +144,11 @@ namespace Opc.Ua
         public static readonly NodeId HasEventSource = new NodeId(36);
         public static readonly NodeId HasModellingRule = new NodeId(37);
         public static readonly NodeId HasEncoding = new NodeId(38);
-        public static readonly NodeId HasDescription = new NodeId(39);
         public static readonly NodeId HasTypeDefinition = new NodeId(40);
-        public static readonly NodeId GeneratesEvent = new NodeId(41);
         public static readonly NodeId Aggregates = new NodeId(44);
         public static readonly NodeId HasSubtype = new NodeId(45);
         public static readonly NodeId HasProperty = new NodeId(46);
         public static readonly NodeId HasComponent = new NodeId(47);
         public static readonly NodeId HasNotifier = new NodeId(48);
-        public static readonly NodeId HasOrderedComponent = new NodeId(49);
     }
 }

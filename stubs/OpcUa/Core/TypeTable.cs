@@ -20,26 +20,11 @@ namespace Opc.Ua
 
         public TypeTable()
         {
-            // data types
-            Add(DataTypeIds.BaseDataType, null);
-            foreach (NodeId id in new[] { DataTypeIds.Boolean, DataTypeIds.Number, DataTypeIds.String, DataTypeIds.DateTime,
-                DataTypeIds.Guid, DataTypeIds.ByteString, DataTypeIds.XmlElement, DataTypeIds.NodeId, DataTypeIds.ExpandedNodeId,
-                DataTypeIds.StatusCode, DataTypeIds.QualifiedName, DataTypeIds.LocalizedText, DataTypeIds.Structure,
-                DataTypeIds.DataValue, DataTypeIds.DiagnosticInfo, DataTypeIds.Enumeration })
-                Add(id, DataTypeIds.BaseDataType);
+            // data types: the numbers among the variables' data types (the program asks which are a Number)
             Add(DataTypeIds.Integer, DataTypeIds.Number);
-            Add(DataTypeIds.UInteger, DataTypeIds.Number);
-            Add(DataTypeIds.Float, DataTypeIds.Number);
             Add(DataTypeIds.Double, DataTypeIds.Number);
-            foreach (NodeId id in new[] { DataTypeIds.SByte, DataTypeIds.Int16, DataTypeIds.Int32, DataTypeIds.Int64 })
+            foreach (NodeId id in new[] { DataTypeIds.Int16, DataTypeIds.Int32, DataTypeIds.Int64 })
                 Add(id, DataTypeIds.Integer);
-            foreach (NodeId id in new[] { DataTypeIds.Byte, DataTypeIds.UInt16, DataTypeIds.UInt32, DataTypeIds.UInt64 })
-                Add(id, DataTypeIds.UInteger);
-            Add(DataTypeIds.Duration, DataTypeIds.Double);
-            Add(DataTypeIds.UtcTime, DataTypeIds.DateTime);
-            Add(DataTypeIds.LocaleId, DataTypeIds.String);
-            Add(DataTypeIds.Range, DataTypeIds.Structure);
-            Add(DataTypeIds.EUInformation, DataTypeIds.Structure);
 
             // reference types
             AddReferenceSubtype(ReferenceTypeIds.References, null, new QualifiedName("References"));
@@ -53,23 +38,12 @@ namespace Opc.Ua
             AddReferenceSubtype(ReferenceTypeIds.HasSubtype, ReferenceTypeIds.HasChild, new QualifiedName("HasSubtype"));
             AddReferenceSubtype(ReferenceTypeIds.HasComponent, ReferenceTypeIds.Aggregates, new QualifiedName("HasComponent"));
             AddReferenceSubtype(ReferenceTypeIds.HasProperty, ReferenceTypeIds.Aggregates, new QualifiedName("HasProperty"));
-            AddReferenceSubtype(ReferenceTypeIds.HasOrderedComponent, ReferenceTypeIds.HasComponent, new QualifiedName("HasOrderedComponent"));
             AddReferenceSubtype(ReferenceTypeIds.HasModellingRule, ReferenceTypeIds.NonHierarchicalReferences, new QualifiedName("HasModellingRule"));
             AddReferenceSubtype(ReferenceTypeIds.HasEncoding, ReferenceTypeIds.NonHierarchicalReferences, new QualifiedName("HasEncoding"));
-            AddReferenceSubtype(ReferenceTypeIds.HasDescription, ReferenceTypeIds.NonHierarchicalReferences, new QualifiedName("HasDescription"));
             AddReferenceSubtype(ReferenceTypeIds.HasTypeDefinition, ReferenceTypeIds.NonHierarchicalReferences, new QualifiedName("HasTypeDefinition"));
-            AddReferenceSubtype(ReferenceTypeIds.GeneratesEvent, ReferenceTypeIds.NonHierarchicalReferences, new QualifiedName("GeneratesEvent"));
 
-            // object and variable types
+            // object types: the base of the loaded ObjectTypes
             Add(ObjectTypeIds.BaseObjectType, null);
-            Add(ObjectTypeIds.FolderType, ObjectTypeIds.BaseObjectType);
-            Add(ObjectTypeIds.ServerType, ObjectTypeIds.BaseObjectType);
-            Add(ObjectTypeIds.BaseEventType, ObjectTypeIds.BaseObjectType);
-            Add(VariableTypeIds.BaseVariableType, null);
-            Add(VariableTypeIds.BaseDataVariableType, VariableTypeIds.BaseVariableType);
-            Add(VariableTypeIds.PropertyType, VariableTypeIds.BaseVariableType);
-            Add(VariableTypeIds.DataItemType, VariableTypeIds.BaseDataVariableType);
-            Add(VariableTypeIds.AnalogItemType, VariableTypeIds.DataItemType);
         }
 
         private void Add(NodeId typeId, NodeId superTypeId) => AddSubtype(typeId, superTypeId);

@@ -106,15 +106,9 @@ namespace Opc.Ua
     {
         private static readonly Dictionary<Type, NodeId> s_dataTypes = new Dictionary<Type, NodeId>
         {
-            { typeof(bool), DataTypeIds.Boolean }, { typeof(sbyte), DataTypeIds.SByte }, { typeof(byte), DataTypeIds.Byte },
-            { typeof(short), DataTypeIds.Int16 }, { typeof(ushort), DataTypeIds.UInt16 }, { typeof(int), DataTypeIds.Int32 },
-            { typeof(uint), DataTypeIds.UInt32 }, { typeof(long), DataTypeIds.Int64 }, { typeof(ulong), DataTypeIds.UInt64 },
-            { typeof(float), DataTypeIds.Float }, { typeof(double), DataTypeIds.Double }, { typeof(string), DataTypeIds.String },
-            { typeof(DateTime), DataTypeIds.DateTime }, { typeof(Guid), DataTypeIds.Guid }, { typeof(byte[]), DataTypeIds.ByteString },
-            { typeof(NodeId), DataTypeIds.NodeId }, { typeof(ExpandedNodeId), DataTypeIds.ExpandedNodeId },
-            { typeof(StatusCode), DataTypeIds.StatusCode }, { typeof(QualifiedName), DataTypeIds.QualifiedName },
-            { typeof(LocalizedText), DataTypeIds.LocalizedText }, { typeof(DataValue), DataTypeIds.DataValue },
-            { typeof(Range), DataTypeIds.Range }, { typeof(EUInformation), DataTypeIds.EUInformation },
+            { typeof(bool), DataTypeIds.Boolean }, { typeof(short), DataTypeIds.Int16 }, { typeof(int), DataTypeIds.Int32 },
+            { typeof(long), DataTypeIds.Int64 }, { typeof(double), DataTypeIds.Double }, { typeof(string), DataTypeIds.String },
+            { typeof(DateTime), DataTypeIds.DateTime }, { typeof(Range), DataTypeIds.Range }, { typeof(EUInformation), DataTypeIds.EUInformation },
         };
 
         /// <summary>The built-in data type id of a CLR type (arrays give their element's), BaseDataType when unknown.</summary>
@@ -136,16 +130,13 @@ namespace Opc.Ua
             Type type = null;
             for (NodeId id = dataType; !NodeId.IsNull(id) && type == null; id = typeTree?.FindSuperType(id))
             {
-                if (id == DataTypeIds.Enumeration) type = typeof(int);
-                else if (id == DataTypeIds.Range || id == DataTypeIds.EUInformation) break;
-                else foreach (KeyValuePair<Type, NodeId> entry in s_dataTypes)
+                foreach (KeyValuePair<Type, NodeId> entry in s_dataTypes)
                     if (entry.Value == id) { type = entry.Key; break; }
                 if (typeTree == null) break;
             }
             if (type == null) return null;
             if (valueRank == ValueRanks.OneDimension) return Array.CreateInstance(type, 0);
             if (valueRank != ValueRanks.Scalar) return null;
-            if (type == typeof(NodeId)) return NodeId.Null;
             return type.IsValueType ? Activator.CreateInstance(type) : null;
         }
     }
