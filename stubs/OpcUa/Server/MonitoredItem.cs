@@ -9,7 +9,7 @@ namespace Opc.Ua.Server
     /// <summary>
     /// A data-change monitored item: QueueValue applies the data-change filter (status or value change,
     /// absolute or percent deadband against the Range) against the last value queued, and the queue size
-    /// (discarding the oldest value). Values are queued unless the item is Disabled;
+    /// (discarding the oldest or the newest value). Values are queued unless the item is Disabled;
     /// Subscription.Publish drains the queue of items in Reporting mode.
     /// </summary>
     public class MonitoredItem : IDataChangeMonitoredItem, IEventMonitoredItem
@@ -66,6 +66,7 @@ namespace Opc.Ua.Server
         public Range Range { get; private set; }
         public double SamplingInterval { get; private set; }
         public uint QueueSize { get; private set; }
+        public bool DiscardOldest { get; private set; }
 
         public MonitoringMode MonitoringMode
         {
@@ -118,7 +119,7 @@ namespace Opc.Ua.Server
         {
         }
 
-        /// <summary>Changes the item's parameters; a smaller queue loses its oldest values.</summary>
+        /// <summary>Changes the item's parameters; a smaller queue is trimmed as the discard policy says.</summary>
         public ServiceResult ModifyAttributes(DiagnosticsMasks diagnosticsMasks, TimestampsToReturn timestampsToReturn, uint clientHandle, MonitoringFilter originalFilter, MonitoringFilter filterToUse, Range range, double samplingInterval, uint queueSize, bool discardOldest)
         {
             lock (m_lock)
@@ -129,10 +130,11 @@ namespace Opc.Ua.Server
                 Range = range;
                 SamplingInterval = samplingInterval;
                 QueueSize = queueSize;
+                DiscardOldest = discardOldest;
 
                 while (m_queue.Count > Math.Max(1, QueueSize))
                 {
-                    m_queue.RemoveFirst();
+                    if (DiscardOldest) m_queue.RemoveFirst(); else m_queue.RemoveLast();
                 }
             }
 
@@ -182,7 +184,7 @@ namespace Opc.Ua.Server
             bool overflow = false;
             while (m_queue.Count >= size)
             {
-                m_queue.RemoveFirst();
+                if (DiscardOldest) m_queue.RemoveFirst(); else m_queue.RemoveLast();
                 overflow = true;
             }
 
@@ -190,7 +192,7 @@ namespace Opc.Ua.Server
 
             if (overflow && size > 1)
             {
-                DataValue marked = m_queue.First.Value;
+                DataValue marked = DiscardOldest ? m_queue.First.Value : value;
                 marked.StatusCode = new StatusCode(marked.StatusCode.Code | OverflowBits);
             }
         }
