@@ -32,9 +32,10 @@ namespace Belnelia.BPC.OpcUa.Server.Tests
     }
 
     [Theory]
-    [InlineData("/username:svc", "/password:secret", "svc")]
-    [InlineData("/UserName:svc", "/password:", "svc")]
-    public void InstallTakesTheAccountFromTheCommandLine(string userArgument, string passwordArgument, string account)
+    [InlineData("/username:svc", "/password:secret", "'svc' (password given)")]
+    // "/password:" has no value, so it is kept whole as a key of its own and sets no password.
+    [InlineData("/UserName:svc", "/password:", "'svc' (no password)")]
+    public void InstallTakesTheAccountFromTheCommandLine(string userArgument, string passwordArgument, string expected)
     {
       string exe = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "AtOdmOpcUaServer.exe");
       ProcessStartInfo start = new ProcessStartInfo(exe, $"/install {userArgument} {passwordArgument}")
@@ -46,7 +47,7 @@ namespace Belnelia.BPC.OpcUa.Server.Tests
       {
         string output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
-        Assert.Contains($"'{account}'", output);
+        Assert.Contains(expected, output);
       }
     }
   }
