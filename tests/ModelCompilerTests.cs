@@ -12,7 +12,8 @@ namespace Belnelia.BPC.OpcUa.Server.Tests
   [Collection("Server")]
   public class ModelCompilerTests
   {
-    private const string PredefinedNodesFile = "Aspen.PredefinedNodes.uanodes";
+    private static string PredefinedNodesFile => (string)typeof(MmdmNodeManager).Assembly.GetType("Belnelia.BPC.OpcUa.Server.UnderlyingSystem")
+      .GetProperty("PredefinedNodesFilePath").GetValue(null);
     private readonly ServerFixture m_fixture;
 
     public ModelCompilerTests(ServerFixture fixture)
@@ -33,7 +34,7 @@ namespace Belnelia.BPC.OpcUa.Server.Tests
     {
       string folder = m_fixture.CompilerOutputFolder;
       Assert.True(File.Exists(Path.Combine(folder, "Belnelia.BPC.OpcUa.Model.xml")));
-      Assert.True(File.Exists(Path.Combine(folder, PredefinedNodesFile)));
+      Assert.True(File.Exists(PredefinedNodesFile));
       Assert.True(File.Exists(Path.Combine(folder, "ModelVersion.dat")));
 
       NodeId pumpType = TypeDefinitionOf("{Equipment:1}@", "Pump");
@@ -48,7 +49,7 @@ namespace Belnelia.BPC.OpcUa.Server.Tests
       string design = Path.Combine(m_fixture.WorkspaceFolder, "ProbeDesign.xml");
       File.WriteAllText(design, File.ReadAllText(Path.Combine(folder, "Belnelia.BPC.OpcUa.Model.xml"))
         .Replace("</opc:ModelDesign>", "<opc:ObjectType SymbolicName=\"ProbeType\" BaseType=\"OpcUa:BaseObjectType\"/></opc:ModelDesign>"));
-      byte[] original = File.ReadAllBytes(Path.Combine(folder, PredefinedNodesFile));
+      byte[] original = File.ReadAllBytes(PredefinedNodesFile);
       try
       {
         ProcessStartInfo start = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Opc.Ua.ModelCompiler.exe"), $"-d2 \"{design}\" -cg \"x.csv\" -o \"{folder}\" -console")
@@ -73,7 +74,7 @@ namespace Belnelia.BPC.OpcUa.Server.Tests
       }
       finally
       {
-        File.WriteAllBytes(Path.Combine(folder, PredefinedNodesFile), original);
+        File.WriteAllBytes(PredefinedNodesFile, original);
       }
     }
   }
