@@ -84,12 +84,14 @@ namespace Belnelia.BPC.OpcUa.Server
 
 										try
 										{
-											// Any failure reading the value is swallowed, so the
-											// array branch then sees null and sets nothing.
+											// A failure reading the value sets the status, as a
+											// failed read of any other value does, and the array
+											// branch then sees null and sets nothing.
 											value = m_classAttrib.Value;
 										}
 										catch
 										{
+											state.StatusCode = StatusCodes.BadCommunicationError;
 										}
 
 										Array arr = value as Array;

@@ -240,10 +240,12 @@ namespace Belnelia.BPC.OpcUa.Server
                      identEnd = (isArrayAll || isArrayByIdx) ? clsSpecifier.LastIndexOf("[") : -1;
                      if (isArrayByIdx)
                      {
-                        // The digits between the last "[" and the final "]" are parsed. On failure
-                        // TryParse sets arrayIndex to 0, so a bad index such as "[x]" addresses
-                        // element 0.
-                        int.TryParse(clsSpecifier.Substring(identEnd + 1, clsSpecifier.Length - (identEnd + 2)), out arrayIndex);
+                        // The digits between the last "[" and the final "]" are parsed. A bad
+                        // index such as "[x]" addresses no element, so no handle is returned.
+                        if (!int.TryParse(clsSpecifier.Substring(identEnd + 1, clsSpecifier.Length - (identEnd + 2)), out arrayIndex))
+                        {
+                           return null;
+                        }
                      }
                      Belnelia.BPC.Class.IClassAttributeValue classAttrib = null;
                      // A failing lookup is treated the same as an attribute that is not found, so

@@ -198,7 +198,7 @@ namespace Belnelia.BPC.OpcUa.Server
                                 else
                                 {
                                     // Take the last sample and assign it to the OPC UA node if it holds a value
-                                    ISample sample = dataValue.Samples[dataValue.Samples.Length - 1];
+                                    ISample sample = dataValue.Samples.Length > 0 ? dataValue.Samples[dataValue.Samples.Length - 1] : null;
                                     // The whole sample is returned rather than its value, so its
                                     // timestamp and quality reach the node.
                                     if (sample != null && sample.Value != null)
@@ -207,14 +207,14 @@ namespace Belnelia.BPC.OpcUa.Server
                                     }
                                 }
 
-                                // This is reached after logged errors as well as when the last
-                                // sample holds no value.
+                                // This is reached after logged errors as well as when there is no
+                                // last sample or it holds no value.
                                 if (attributeValue == null)
                                 {
                                     // Backwards compatibility for MMDM CDO live value reads
                                     // Initial write available from LiveValue doesn't include an initial sample with string definitions
                                     // This would result in a bad status when we subscribe to it from the OPC UA client
-                                    if (attributeValue == null && caValue.ClassAttributeDefinition.ValueType.IsAssignableFrom(typeof(IDynamicDefinitionString)))
+                                    if (attributeValue == null && typeof(IDynamicDefinitionString).IsAssignableFrom(caValue.ClassAttributeDefinition.ValueType))
                                     {
                                         // The empty string is returned even when errors were
                                         // collected above; statusMessage still carries them.

@@ -123,6 +123,7 @@ namespace Belnelia.BPC.OpcUa.Server
         {
             if (disposing)
             {
+                m_predefinedNodesFileWatcher.Dispose();
                 DeleteAddressSpace();
             }
         }
@@ -271,7 +272,7 @@ namespace Belnelia.BPC.OpcUa.Server
         {
             if (index == Namespaces.HierarchiesIndex)
                 return typeof(HierarchiesNodeHandle);
-            throw new ServiceResultException(new ServiceResult(StatusCodes.BadInvalidArgument, string.Format("Invalid namespace index", index), Namespaces.HierarchiesNamespace + "/"));
+            throw new ServiceResultException(new ServiceResult(StatusCodes.BadInvalidArgument, string.Format("Invalid namespace index {0}", index), Namespaces.HierarchiesNamespace + "/"));
         }
 
 
@@ -454,11 +455,23 @@ namespace Belnelia.BPC.OpcUa.Server
 
         /// <summary>
         /// A reload adds or replaces nodes by NodeId. Nodes that left the file stay in the
-        /// dictionary, and external references found during the reload are discarded.
+        /// dictionary, and external references found during the reload are discarded. It runs on
+        /// the watcher's thread under the lock the readers take; a file that cannot be read yet
+        /// (still being written) is read again on its next change.
         /// </summary>
         void predefinedNodesFileWatcher_Changed(object sender, FileSystemEventArgs e)
         {
-            LoadPredefinedNodes(SystemContext, new Dictionary<NodeId, IList<IReference>>());
+            lock (m_lock)
+            {
+                try
+                {
+                    LoadPredefinedNodes(SystemContext, new Dictionary<NodeId, IList<IReference>>());
+                }
+                catch (Exception exc)
+                {
+                    LogHelper.ErrorException(diagnosticLog, false, "The predefined nodes could not be reloaded.", exc);
+                }
+            }
         }
 
         private NodeIdDictionary<NodeState> PredefinedNodes
@@ -779,7 +792,7 @@ namespace Belnelia.BPC.OpcUa.Server
                     }
                     if ((handle == null) || (handle.NodeState == null))
                     {
-                        return;
+                        continue;
                     }
                     foreach (IReference current2 in current.Value)
                     {
@@ -2309,7 +2322,7 @@ namespace Belnelia.BPC.OpcUa.Server
             ServerSystemContext systemContext = SystemContext.Copy(context);
 
             IDictionary<NodeId, INodeHandle> cache = new Dictionary<NodeId, INodeHandle>();
-            IDictionary<INodeHandle, int> nodesToProcess = new Dictionary<INodeHandle, int>();
+            IDictionary<int, INodeHandle> nodesToProcess = new Dictionary<int, INodeHandle>();
             lock (Lock)
             {
                 for (int ii = 0; ii < nodesToRead.Count; ii++)
@@ -2350,7 +2363,7 @@ namespace Belnelia.BPC.OpcUa.Server
                     if (handle.NodeState == null)
                     {
                         errors[ii] = StatusCodes.BadNodeIdUnknown;
-                        nodesToProcess.Add(handle, ii);
+                        nodesToProcess.Add(ii, handle);
                         continue;
                     }
 
@@ -2364,7 +2377,7 @@ namespace Belnelia.BPC.OpcUa.Server
                     // A variable needs the HistoryRead bit in its user access level.
                     if (variable != null && (variable.UserAccessLevel & AccessLevels.HistoryReadMask) != 0)
                     {
-                        nodesToProcess.Add(handle, ii);
+                        nodesToProcess.Add(ii, handle);
                         continue;
                     }
 
@@ -2374,7 +2387,7 @@ namespace Belnelia.BPC.OpcUa.Server
                     // An object needs the HistoryRead bit in its event notifier.
                     if (obj != null && (obj.EventNotifier & EventNotifiers.HistoryRead) != 0)
                     {
-                        nodesToProcess.Add(handle, ii);
+                        nodesToProcess.Add(ii, handle);
                         continue;
                     }
                 }
@@ -2391,7 +2404,7 @@ namespace Belnelia.BPC.OpcUa.Server
             LogHelper.Exiting(diagnosticLog, log4net.Core.Level.Debug, false, id);
         }
 
-        private void HistoryRead(ServerSystemContext context, HistoryReadDetails details, TimestampsToReturn timestampsToReturn, bool releaseContinuationPoints, IList<HistoryReadValueId> nodesToRead, IList<HistoryReadResult> results, IList<ServiceResult> errors, IDictionary<INodeHandle, int> nodesToProcess, IDictionary<NodeId, INodeHandle> cache)
+        private void HistoryRead(ServerSystemContext context, HistoryReadDetails details, TimestampsToReturn timestampsToReturn, bool releaseContinuationPoints, IList<HistoryReadValueId> nodesToRead, IList<HistoryReadResult> results, IList<ServiceResult> errors, IDictionary<int, INodeHandle> nodesToProcess, IDictionary<NodeId, INodeHandle> cache)
         {
             // check if the continuation point should be released.
             if (releaseContinuationPoints)
@@ -2522,11 +2535,11 @@ namespace Belnelia.BPC.OpcUa.Server
             }
         }
 
-        private void HistoryReadAtTime(ServerSystemContext context, ReadAtTimeDetails details, TimestampsToReturn timestampsToReturn, IList<HistoryReadValueId> nodesToRead, IList<HistoryReadResult> results, IList<ServiceResult> errors, IDictionary<INodeHandle, int> nodesToProcess, IDictionary<NodeId, INodeHandle> cache)
+        private void HistoryReadAtTime(ServerSystemContext context, ReadAtTimeDetails details, TimestampsToReturn timestampsToReturn, IList<HistoryReadValueId> nodesToRead, IList<HistoryReadResult> results, IList<ServiceResult> errors, IDictionary<int, INodeHandle> nodesToProcess, IDictionary<NodeId, INodeHandle> cache)
         {
-            foreach (INodeHandle handle in nodesToProcess.Keys)
+            foreach (int index in nodesToProcess.Keys)
             {
-                int index = nodesToProcess[handle];
+                INodeHandle handle = nodesToProcess[index];
 
                 HistoryReadResult result = results[index];
                 HistoryReadValueId nodeToRead = nodesToRead[index];
@@ -2624,11 +2637,11 @@ namespace Belnelia.BPC.OpcUa.Server
             }
         }
 
-        private void HistoryReadProcessed(ServerSystemContext context, ReadProcessedDetails details, TimestampsToReturn timestampsToReturn, IList<HistoryReadValueId> nodesToRead, IList<HistoryReadResult> results, IList<ServiceResult> errors, IDictionary<INodeHandle, int> nodesToProcess, IDictionary<NodeId, INodeHandle> cache)
+        private void HistoryReadProcessed(ServerSystemContext context, ReadProcessedDetails details, TimestampsToReturn timestampsToReturn, IList<HistoryReadValueId> nodesToRead, IList<HistoryReadResult> results, IList<ServiceResult> errors, IDictionary<int, INodeHandle> nodesToProcess, IDictionary<NodeId, INodeHandle> cache)
         {
-            foreach (INodeHandle handle in nodesToProcess.Keys)
+            foreach (int index in nodesToProcess.Keys)
             {
-                int index = nodesToProcess[handle];
+                INodeHandle handle = nodesToProcess[index];
                 HistoryReadResult result = results[index];
                 HistoryReadValueId nodeToRead = nodesToRead[index];
 
@@ -2651,7 +2664,7 @@ namespace Belnelia.BPC.OpcUa.Server
                         }
 
                         // no more data avaliable so create a new request to start from the where the previous one stopped.
-                        if (lastRequest.Values.Count == 0 && lastRequest.StartTime < details.EndTime)
+                        if (lastRequest.Values.Count == 0 && (lastRequest.TimeForwardLookUp ? lastRequest.StartTime < details.EndTime : lastRequest.StartTime > details.EndTime))
                         {
                             details.StartTime = lastRequest.StartTime;
                             lastRequest = CreateHistoryReadRequest(context, details, handle, nodeToRead, details.AggregateType[index]);
@@ -2815,7 +2828,7 @@ namespace Belnelia.BPC.OpcUa.Server
                 else if (DateTime.MinValue != details.StartTime)
                 {
                     // source timestamp != starttime (another way to avoid time collision)
-                    if (lastVal.SourceTimestamp < details.EndTime)
+                    if (lastVal.SourceTimestamp > details.EndTime)
                     {
                         request.StartTime = lastVal.SourceTimestamp.AddMilliseconds(-1);
                     }
@@ -2869,13 +2882,13 @@ namespace Belnelia.BPC.OpcUa.Server
         /// <summary>
         /// Reads a raw data change history from the node
         /// </summary>
-        private void HistoryReadRaw(ServerSystemContext context, ReadRawModifiedDetails details, TimestampsToReturn timestampsToReturn, IList<HistoryReadValueId> nodesToRead, IList<HistoryReadResult> results, IList<ServiceResult> errors, IDictionary<INodeHandle, int> nodesToProcess, IDictionary<NodeId, INodeHandle> cache)
+        private void HistoryReadRaw(ServerSystemContext context, ReadRawModifiedDetails details, TimestampsToReturn timestampsToReturn, IList<HistoryReadValueId> nodesToRead, IList<HistoryReadResult> results, IList<ServiceResult> errors, IDictionary<int, INodeHandle> nodesToProcess, IDictionary<NodeId, INodeHandle> cache)
         {
             // iterate through the nodes to read.
-            foreach (INodeHandle handle in nodesToProcess.Keys)
+            foreach (int index in nodesToProcess.Keys)
             {
                 // get the parsed read value id.
-                int index = nodesToProcess[handle];
+                INodeHandle handle = nodesToProcess[index];
                 HistoryReadValueId nodeToRead = nodesToRead[index];
                 HistoryReadResult result = results[index];
 
@@ -3605,10 +3618,10 @@ namespace Belnelia.BPC.OpcUa.Server
         /// Each point is reported Good if the session still holds it, otherwise
         /// BadContinuationPointInvalid.
         /// </summary>
-        private void HistoryReleaseContinuationPoints(ServerSystemContext context, IList<HistoryReadValueId> nodesToRead, IList<ServiceResult> errors, IDictionary<INodeHandle, int> nodesToProcess, IDictionary<NodeId, INodeHandle> cache)
+        private void HistoryReleaseContinuationPoints(ServerSystemContext context, IList<HistoryReadValueId> nodesToRead, IList<ServiceResult> errors, IDictionary<int, INodeHandle> nodesToProcess, IDictionary<NodeId, INodeHandle> cache)
         {
             // iterate through the nodes to read.
-            foreach (int index in nodesToProcess.Values)
+            foreach (int index in nodesToProcess.Keys)
             {
                 HistoryReadRequest lastRequest = LoadContinuationPoint(context, nodesToRead[index].ContinuationPoint);
 

@@ -209,9 +209,11 @@ namespace Belnelia.BPC.OpcUa.Server
 					}
 					else
 					{
-						// PeerTrust accepts a user certificate that is found in the Trusted People
-						// certificate store.
-						m_certificateValidator = X509CertificateValidator.PeerTrust;
+						// The validator accepts a user certificate that is found in the configured
+						// trust list.
+						CertificateValidator certificateValidator = new CertificateValidator();
+						certificateValidator.Update(null, trustedUserCerts, null);
+						m_certificateValidator = certificateValidator;
 					}
 				}
 			}

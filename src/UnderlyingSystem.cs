@@ -45,7 +45,7 @@ namespace Belnelia.BPC.OpcUa.Server
         static private DateTime m_nextVersionCheckTime;
 
         static private bool m_areStaticVariablesSet = false;
-        private bool m_hasUserRepository = false;
+        static private bool m_hasUserRepository = false;
 
         static private bool m_hasDatabaseWorkspace = false;
         static private Belnelia.BPC.Windows.Controls.Connection m_conn = null;
@@ -196,9 +196,9 @@ namespace Belnelia.BPC.OpcUa.Server
             if (item != null && ControlServices != null)
             {
                 SwitchUser switchUser = null;
-                // With impersonation on, a session with no user identity is refused outright. An
-                // identity that is not a user name token leaves switchUser null, so the check runs
-                // under the current account.
+                // With impersonation on, a session with no user identity is refused outright, and
+                // so is one that cannot be impersonated (not a user name token, or a failed
+                // logon), so the check never runs under the current account in its place.
                 if (impersonate)
                 {
                     if (SystemContext.UserIdentity != null)
@@ -207,6 +207,11 @@ namespace Belnelia.BPC.OpcUa.Server
                         if (uniToken != null)
                         {
                             switchUser = new SwitchUser(uniToken.UserName, uniToken.DecryptedPassword);
+                        }
+                        if (switchUser == null || !switchUser.Impersonated)
+                        {
+                            switchUser?.Unimpersonate();
+                            return false;
                         }
                     }
                     else
@@ -246,7 +251,9 @@ namespace Belnelia.BPC.OpcUa.Server
             // and many server threads call in, so all of it runs under the shared lock.
             lock (m_lock)
             {
-                string workspaceName = "Default_File";
+                // Once switched to the published workspace, a reopen after a version change opens
+                // it again.
+                string workspaceName = m_hasDatabaseWorkspace ? "Published" : "Default_File";
 
                 DateTime now = DateTime.Now;
 
@@ -337,11 +344,13 @@ namespace Belnelia.BPC.OpcUa.Server
         {
             DataValueCollection dataValues = new DataValueCollection();
             // Only attributes whose value is an IDynamicDefinition have process history. Anything
-            // else, or no open workspace, gives an empty collection.
-            if (m_controlServices != null && state != null && state.NodeHandle != null &&
+            // else, or no open workspace, gives an empty collection. The connection is taken once,
+            // as another thread may close the workspace meanwhile.
+            ControlServices controlServices = m_controlServices;
+            if (controlServices != null && state != null && state.NodeHandle != null &&
                 state.NodeHandle.ClassAttribute != null && state.NodeHandle.ClassAttribute.Value is IDynamicDefinition)
             {
-                IRepositoryController controller = m_controlServices.GetController(state.NodeHandle.Item.RepositoryItemType);
+                IRepositoryController controller = controlServices.GetController(state.NodeHandle.Item.RepositoryItemType);
                 if (controller != null)
                 {
                     // Read access defaults to granted when the controller has no access control.
@@ -356,7 +365,7 @@ namespace Belnelia.BPC.OpcUa.Server
                     {
                         IClassAttributeValue classAttrVal = state.NodeHandle.ClassAttribute;
 
-                        IDataDefinitionAdmin dataDefAdmin = m_controlServices.Workspace.Find(typeof(IDataDefinitionAdmin)) as IDataDefinitionAdmin;
+                        IDataDefinitionAdmin dataDefAdmin = controlServices.Workspace.Find(typeof(IDataDefinitionAdmin)) as IDataDefinitionAdmin;
                         if (dataDefAdmin != null)
                         {
                             // A fresh data definition collection is created for each call, so a
@@ -414,8 +423,8 @@ namespace Belnelia.BPC.OpcUa.Server
                                             {
                                                 // Quality maps to a UA status. Bad gives Bad,
                                                 // sub-normal gives UncertainSubNormal, out of
-                                                // service gives BadSecurityChecksFailed, and any
-                                                // other quality counts as Good.
+                                                // service gives BadOutOfService, and any other
+                                                // quality counts as Good.
                                                 StatusCode sc = StatusCodes.Good;
                                                 if (sample.Quality == QualityType.Bad)
                                                 {
@@ -427,7 +436,7 @@ namespace Belnelia.BPC.OpcUa.Server
                                                 }
                                                 else if (sample.Quality == QualityType.BadOutOfService)
                                                 {
-                                                    sc = StatusCodes.BadSecurityChecksFailed;
+                                                    sc = StatusCodes.BadOutOfService;
                                                 }
                                                 // Each sample keeps both its source timestamp (Time)
                                                 // and its server timestamp (SampleTime).
@@ -585,10 +594,20 @@ namespace Belnelia.BPC.OpcUa.Server
                             {
                                 LogHelper.Info(diagnosticLog, false, "Waiting up to five minutes for mMDM class model to be generated.");
                             }
-                            // The wait stops after five minutes (300000 ms). Reading standard
-                            // error afterwards still blocks until the process closes that stream.
-                            process.WaitForExit(300000);
+                            // The wait stops after five minutes (300000 ms). A compiler still
+                            // running then is stopped, so reading standard error afterwards ends,
+                            // and the build counts as failed.
+                            bool exited = process.WaitForExit(300000);
+                            if (!exited)
+                            {
+                                process.Kill();
+                            }
                             string output = process.StandardError.ReadToEnd();
+                            process.Dispose();
+                            if (!exited)
+                            {
+                                output = "The model compiler did not finish within five minutes." + Environment.NewLine + output;
+                            }
                             string errmsg = "";
                             if (!string.IsNullOrEmpty(output))
                             {
@@ -683,8 +702,8 @@ namespace Belnelia.BPC.OpcUa.Server
                                                     // Add the classes, if used and visible.
                                                     if (!classDict.ContainsKey(classID) && !nonVisibileClasses.Contains(classDef.CreateIdentifier()))
                                                     {
-                                                        AddReferencedClasses(classDef, classDict);
                                                         classDict.Add(classID, classDef);
+                                                        AddReferencedClasses(classDef, classDict);
                                                     }
                                                 }
                                             }
@@ -1125,11 +1144,12 @@ namespace Belnelia.BPC.OpcUa.Server
                 if (typeof(IClassDefinition).IsAssignableFrom(classAttribDef.ValueType))
                 {
                     // Self-references are skipped and already collected classes are not revisited.
-                    // Between them these end the recursion for direct self-reference and repeats.
+                    // A class is collected before its own references, so classes that refer to
+                    // each other end the recursion too.
                     if (classAttribDef.ReferencedClassID != classDef.ID && !classDict.ContainsKey(classAttribDef.ReferencedClassID))
                     {
-                        AddReferencedClasses(classAttribDef.ReferencedClass, classDict);
                         classDict.Add(classAttribDef.ReferencedClassID, classAttribDef.ReferencedClass);
+                        AddReferencedClasses(classAttribDef.ReferencedClass, classDict);
                     }
                 }
             }
@@ -1137,8 +1157,8 @@ namespace Belnelia.BPC.OpcUa.Server
             {
                 if (refClassDef.ID != classDef.ID && !classDict.ContainsKey(refClassDef.ID))
                 {
-                    AddReferencedClasses(refClassDef, classDict);
                     classDict.Add(refClassDef.ID, refClassDef);
+                    AddReferencedClasses(refClassDef, classDict);
                 }
             }
         }

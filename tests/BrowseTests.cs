@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Opc.Ua;
 using Xunit;
 
@@ -167,8 +166,7 @@ namespace Belnelia.BPC.OpcUa.Server.Tests
 
     /// <summary>
     /// Edits the workspace copy with a new version, so the server reopens it (and rebuilds the model) on its
-    /// next look, then restores it the same way. The program looks at the version at most once a minute:
-    /// the test moves that next look to now instead of waiting.
+    /// next look, then restores it the same way.
     /// </summary>
     private void EditWorkspace(Func<string, string> edit, Action test)
     {
@@ -178,23 +176,16 @@ namespace Belnelia.BPC.OpcUa.Server.Tests
         string edited = edit(original.Replace("<Version major=\"1\" minor=\"0\"", "<Version major=\"1\" minor=\"9\""));
         Assert.NotEqual(original, edited);
         File.WriteAllText(m_fixture.WorkspacePath, edited);
-        CheckVersionNow();
+        m_fixture.CheckWorkspaceNow();
         test();
       }
       finally
       {
         File.WriteAllText(m_fixture.WorkspacePath, original);
-        CheckVersionNow();
+        m_fixture.CheckWorkspaceNow();
         IList<ReferenceDescription> references;
         Browse(m_fixture.Id("Hierarchies"), out references);
       }
-    }
-
-    private static void CheckVersionNow()
-    {
-      typeof(MmdmNodeManager).Assembly.GetType("Belnelia.BPC.OpcUa.Server.UnderlyingSystem")
-        .GetField("m_nextVersionCheckTime", BindingFlags.NonPublic | BindingFlags.Static)
-        .SetValue(null, DateTime.MinValue);
     }
   }
 }

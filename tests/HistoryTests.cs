@@ -128,7 +128,8 @@ namespace Belnelia.BPC.OpcUa.Server.Tests
       IList<HistoryReadResult> results = m_fixture.Session.HistoryRead(details, TimestampsToReturn.Both, false, new[]
       {
         new HistoryReadValueId { NodeId = Flow },
-        new HistoryReadValueId { NodeId = m_fixture.Id("{Equipment:2}@Pump.Flow") }  // FI-102: no samples
+        new HistoryReadValueId { NodeId = m_fixture.Id("{Equipment:2}@Pump.Flow") },  // FI-102: no samples
+        new HistoryReadValueId { NodeId = Flow }
       });
 
       IList<DataValue> values = Values(results[0]);
@@ -139,6 +140,30 @@ namespace Belnelia.BPC.OpcUa.Server.Tests
       Assert.Equal(124.0, Convert.ToDouble(values[2].Value), 6);
       Assert.Equal(StatusCodes.BadNoData, results[1].StatusCode.Code);
       Assert.All(Values(results[1]), v => Assert.Equal(StatusCodes.BadNoData, v.StatusCode.Code));
+      // The same node named twice is read for each.
+      Assert.Equal(values.Select(v => v.Value), Values(results[2]).Select(v => v.Value));
+    }
+
+    [Fact]
+    public void BackwardProcessedReadPastThePerCallMaximumContinuesLikeAForwardOne()
+    {
+      // 00:50 back to 00:00 in half seconds: 6000 intervals, more than the 5000 of one call.
+      ReadProcessedDetails details = new ReadProcessedDetails { StartTime = T(50), EndTime = T(0), ProcessingInterval = 500 };
+      details.AggregateType.Add(ObjectIds.AggregateFunction_Interpolative);
+      List<DataValue> values = new List<DataValue>();
+      HistoryReadResult result = Read(details);
+      Assert.Equal(StatusCodes.GoodMoreData, result.StatusCode.Code);
+      for (int page = 0; result.ContinuationPoint != null && page < 10; page++)
+      {
+        values.AddRange(Values(result));
+        result = Read(details, null, result.ContinuationPoint);
+      }
+      Assert.Equal(StatusCodes.GoodNoData, result.StatusCode.Code);
+      values.AddRange(Values(result));
+
+      Assert.True(values.Count > 6000);
+      Assert.Equal(T(50), values.First().SourceTimestamp);
+      Assert.True(values.Last().SourceTimestamp < T(0).AddMilliseconds(500));
     }
 
     [Theory]
@@ -192,12 +217,12 @@ namespace Belnelia.BPC.OpcUa.Server.Tests
     }
 
     [Fact]
-    public void OutOfServiceSampleReadsAsBadSecurityChecksFailed()
+    public void OutOfServiceSampleReadsAsBadOutOfService()
     {
       WithFi102Samples("<Sample time=\"2024-01-01T00:10:00Z\" quality=\"BadOutOfService\">5</Sample>", () =>
       {
         HistoryReadResult result = Read(new ReadRawModifiedDetails { StartTime = T(0), EndTime = T(60) }, m_fixture.Id("{Equipment:2}@Pump.Flow"));
-        Assert.Equal(StatusCodes.BadSecurityChecksFailed, Values(result).Single().StatusCode.Code);
+        Assert.Equal(StatusCodes.BadOutOfService, Values(result).Single().StatusCode.Code);
       });
     }
 

@@ -77,7 +77,10 @@ namespace Belnelia.BPC.OpcUa.Server.Tests
       Assert.Equal(StatusCodes.BadIdentityTokenRejected, e.StatusCode);
     }
 
-    /// <summary>Mono's X509CertificateValidator.PeerTrust accepts a certificate found in the default store (CurrentUser "My").</summary>
+    /// <summary>
+    /// A certificate is trusted when it is in the configured trust list, Mono's default store (CurrentUser "MY");
+    /// it cannot be impersonated, so the access checks that log the session's user on refuse it.
+    /// </summary>
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
@@ -98,6 +101,8 @@ namespace Belnelia.BPC.OpcUa.Server.Tests
         {
           Session session = m_fixture.Server.ActivateSession(token);
           Assert.Equal(certificate.Subject, session.Identity.DisplayName);
+          DataValue value = session.Read(new[] { new ReadValueId { NodeId = m_fixture.Id("{Equipment:1}@Pump.Model"), AttributeId = Attributes.Value } })[0];
+          Assert.Equal(StatusCodes.BadUserAccessDenied, value.StatusCode.Code);
           session.Close();
         }
         else

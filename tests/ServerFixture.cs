@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Opc.Ua;
 using Opc.Ua.Server;
 using Xunit;
@@ -64,6 +65,17 @@ namespace Belnelia.BPC.OpcUa.Server.Tests
     public DataValue Read(NodeId nodeId, uint attributeId = Attributes.Value)
     {
       return Session.Read(new[] { new ReadValueId { NodeId = nodeId, AttributeId = attributeId } })[0];
+    }
+
+    /// <summary>
+    /// The program looks at the workspace's connection mode and version at most once a minute: this moves
+    /// its next look to now instead of waiting.
+    /// </summary>
+    public void CheckWorkspaceNow()
+    {
+      Type system = typeof(MmdmNodeManager).Assembly.GetType("Belnelia.BPC.OpcUa.Server.UnderlyingSystem");
+      foreach (string field in new[] { "m_nextWorkspaceCheckTime", "m_nextVersionCheckTime" })
+        system.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
     }
 
     public void Dispose()

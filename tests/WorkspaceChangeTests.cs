@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -55,6 +56,36 @@ namespace Belnelia.BPC.OpcUa.Server.Tests
       finally
       {
         File.WriteAllText(m_fixture.WorkspacePath, original);
+      }
+    }
+
+    [Fact]
+    public void PublishedWorkspaceIsReopenedAfterItsVersionChanges()
+    {
+      string original = File.ReadAllText(m_fixture.WorkspacePath);
+      string published = Path.Combine(m_fixture.WorkspaceFolder, "Published.xml");
+      NodeId description = m_fixture.Id("{Equipment:2}@!Description");
+      try
+      {
+        // The default connection mode switches the server to Published.xml.
+        File.WriteAllText(published, original.Replace("Spare feed pump", "Published spare"));
+        File.WriteAllText(Path.Combine(m_fixture.WorkspaceFolder, "Aliases.xml"), "<Aliases><Defaults connectionMode=\"Published\"/></Aliases>");
+        m_fixture.CheckWorkspaceNow();
+        Assert.Equal("Published spare", m_fixture.Read(description).Value);
+
+        File.WriteAllText(published, original.Replace("Spare feed pump", "Published spare 4.0").Replace("<Version major=\"1\"", "<Version major=\"4\""));
+        m_fixture.CheckWorkspaceNow();
+        Assert.Equal("Published spare 4.0", m_fixture.Read(description).Value);
+      }
+      finally
+      {
+        // The server stays with Published.xml: from here on it names the shared workspace copy (a hard
+        // link, as Mono's FileInfo does not follow a symbolic one).
+        File.Delete(published);
+        using (Process link = Process.Start(new ProcessStartInfo("ln", $"\"{m_fixture.WorkspacePath}\" \"{published}\"") { UseShellExecute = false }))
+          link.WaitForExit();
+        m_fixture.CheckWorkspaceNow();
+        m_fixture.Read(description);
       }
     }
 

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.IdentityModel.Selectors;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 
@@ -376,11 +377,40 @@ namespace Opc.Ua
         }
     }
 
-    /// <summary>Where trusted certificates are kept (the program only checks that it is configured).</summary>
+    /// <summary>A certificate store: a directory of certificate files or an X509 store, as in CertificateIdentifier.</summary>
     [DataContract(Namespace = ApplicationConfiguration.Namespace)]
-    public class CertificateTrustList
+    public class CertificateStoreIdentifier
     {
         [DataMember(Order = 1)] public string StoreType { get; set; }
         [DataMember(Order = 2)] public string StorePath { get; set; }
+    }
+
+    /// <summary>Where trusted certificates are kept.</summary>
+    [DataContract(Namespace = ApplicationConfiguration.Namespace)]
+    public class CertificateTrustList : CertificateStoreIdentifier
+    {
+    }
+
+    /// <summary>Accepts a certificate that is within its validity period and found in the trusted store.</summary>
+    public class CertificateValidator : X509CertificateValidator
+    {
+        private CertificateTrustList m_trustedStore;
+
+        /// <summary>Takes the trusted store; this stand-in has no issuer chains and keeps no rejected certificates.</summary>
+        public void Update(CertificateTrustList issuerStore, CertificateTrustList trustedStore, CertificateStoreIdentifier rejectedCertificateStore)
+        {
+            m_trustedStore = trustedStore;
+        }
+
+        public override void Validate(X509Certificate2 certificate)
+        {
+            if (certificate == null) throw new ArgumentNullException(nameof(certificate));
+            DateTime now = DateTime.Now;
+            if (now < certificate.NotBefore || now > certificate.NotAfter)
+                throw new ServiceResultException(StatusCodes.BadCertificateTimeInvalid, "The certificate is not valid at this time.");
+            CertificateIdentifier trusted = new CertificateIdentifier { StoreType = m_trustedStore?.StoreType, StorePath = m_trustedStore?.StorePath, Thumbprint = certificate.Thumbprint };
+            if (trusted.Find(false) == null)
+                throw new ServiceResultException(StatusCodes.BadCertificateUntrusted, "The certificate is not in the trusted store.");
+        }
     }
 }

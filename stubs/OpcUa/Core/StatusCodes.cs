@@ -52,7 +52,8 @@ namespace Opc.Ua
         public const uint BadDecodingError = 0x80070000;
         public const uint BadShutdown = 0x800C0000;
         public const uint BadCertificateInvalid = 0x80120000;
-        public const uint BadSecurityChecksFailed = 0x80130000;
+        public const uint BadCertificateTimeInvalid = 0x80140000;
+        public const uint BadCertificateUntrusted = 0x801A0000;
         public const uint BadUserAccessDenied = 0x801F0000;
         public const uint BadIdentityTokenInvalid = 0x80200000;
         public const uint BadIdentityTokenRejected = 0x80210000;
@@ -74,6 +75,7 @@ namespace Opc.Ua
         public const uint BadHistoryOperationInvalid = 0x80710000;
         public const uint BadHistoryOperationUnsupported = 0x80720000;
         public const uint BadConfigurationError = 0x80890000;
+        public const uint BadOutOfService = 0x808D0000;
         public const uint BadNoData = 0x809B0000;
         public const uint BadDataUnavailable = 0x809E0000;
         public const uint BadInvalidArgument = 0x80AB0000;
