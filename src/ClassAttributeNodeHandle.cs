@@ -175,7 +175,7 @@ namespace Belnelia.BPC.OpcUa.Server
 										{
 											if (messageText.StartsWith("No "))
 											{
-												state.StatusCode = new StatusCode(0x809E0000);
+												state.StatusCode = StatusCodes.BadDataUnavailable;
 											}
 											else if (messageText.StartsWith("Failed "))
 											{
@@ -183,11 +183,11 @@ namespace Belnelia.BPC.OpcUa.Server
 											}
 											else if (messageText.StartsWith("Class "))
 											{
-												state.StatusCode = new StatusCode(0x80AF0000);
+												state.StatusCode = StatusCodes.BadInvalidState;
 											}
 											else
 											{
-												state.StatusCode = new StatusCode(0x80890000);
+												state.StatusCode = StatusCodes.BadConfigurationError;
 											}
 										}
 									}

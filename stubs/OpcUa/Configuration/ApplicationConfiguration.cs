@@ -99,7 +99,7 @@ namespace Opc.Ua
             XmlElement root = document.DocumentElement;
             if (root == null || root.LocalName != "ApplicationConfiguration")
             {
-                throw new ServiceResultException(ConfigurationErrorCode);
+                throw new ServiceResultException(StatusCodes.BadConfigurationError);
             }
 
             ApplicationConfiguration configuration = new ApplicationConfiguration();
@@ -127,9 +127,6 @@ namespace Opc.Ua
 
             return configuration;
         }
-
-        /// <summary>BadConfigurationError.</summary>
-        internal const uint ConfigurationErrorCode = 0x80890000;
 
         internal static XmlElement Child(XmlElement parent, string localName)
         {

@@ -140,7 +140,7 @@ namespace Opc.Ua.Configuration
 
             if (String.IsNullOrEmpty(filePath))
             {
-                throw new ServiceResultException(ApplicationConfiguration.ConfigurationErrorCode);
+                throw new ServiceResultException(StatusCodes.BadConfigurationError);
             }
 
             if (!Path.IsPathRooted(filePath))
@@ -150,7 +150,7 @@ namespace Opc.Ua.Configuration
 
             if (!File.Exists(filePath))
             {
-                throw ServiceResultException.Create(ApplicationConfiguration.ConfigurationErrorCode, "The configuration file {0} does not exist.", filePath);
+                throw ServiceResultException.Create(StatusCodes.BadConfigurationError, "The configuration file {0} does not exist.", filePath);
             }
 
             ApplicationConfiguration = ApplicationConfiguration.Load(filePath);
