@@ -164,7 +164,7 @@ namespace Belnelia.BPC.OpcUa.Server
                     // The type node is looked up by class name plus "Type", for example
                     // "Contaminant" becomes "ContaminantType", in the first namespace. If none is
                     // found, the base type is used.
-                    NodeState node = this.NodeManager.FindPredefinedNode(this.m_classValue.ClassDefinition.Name + "Type", (uint)Namespaces.NamespaceIndex[0]);
+                    NodeState node = this.NodeManager.FindPredefinedNode(this.m_classValue.ClassDefinition.Name + "Type", Namespaces.MmdmIndex);
                     if (node != null)
                     {
                         return node.NodeId;

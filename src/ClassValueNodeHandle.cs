@@ -67,7 +67,7 @@ namespace Belnelia.BPC.OpcUa.Server
                 // namespace, falling back to the base type definition when none exists.
                 if (m_classValue != null)
                 {
-                    NodeState node = NodeManager.FindPredefinedNode(m_classValue.ClassDefinition.Name+"Type", Namespaces.NamespaceIndex[0]);
+                    NodeState node = NodeManager.FindPredefinedNode(m_classValue.ClassDefinition.Name+"Type", Namespaces.MmdmIndex);
                     if (node != null)
                     {
                         return node.NodeId;

@@ -91,7 +91,7 @@ namespace Belnelia.BPC.OpcUa.Server
                 // RepositoryItemType; either falls back to FolderType when not found.
                 if (Item != null && typeof(IEquipmentDefinition).IsAssignableFrom(Item.RepositoryItemType))
                 {
-                    NodeState node = NodeManager.FindPredefinedNode("EquipmentType", Namespaces.NamespaceIndex[0]);
+                    NodeState node = NodeManager.FindPredefinedNode("EquipmentType", Namespaces.MmdmIndex);
                     if (node != null)
                     {
                         return node.NodeId;
@@ -99,7 +99,7 @@ namespace Belnelia.BPC.OpcUa.Server
                 }
                 else
                 {
-                    NodeState node = NodeManager.FindPredefinedNode("RepositoryItemType", Namespaces.NamespaceIndex[0]);
+                    NodeState node = NodeManager.FindPredefinedNode("RepositoryItemType", Namespaces.MmdmIndex);
                     if (node != null)
                     {
                         return node.NodeId;
