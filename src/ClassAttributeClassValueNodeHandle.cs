@@ -154,7 +154,7 @@ namespace Belnelia.BPC.OpcUa.Server
             }
         }
 
-        public override NodeId TypeDefintionId
+        public override NodeId TypeDefinitionId
         {
             get 
             {
@@ -171,7 +171,7 @@ namespace Belnelia.BPC.OpcUa.Server
                     }
                 }
 
-                return base.TypeDefintionId;
+                return base.TypeDefinitionId;
             }
         }
     }

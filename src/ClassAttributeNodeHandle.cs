@@ -257,7 +257,7 @@ namespace Belnelia.BPC.OpcUa.Server
 			}
 		}
 
-		public override NodeId TypeDefintionId
+		public override NodeId TypeDefinitionId
 		{
 			get { return VariableTypeIds.PropertyType; }
 		}

@@ -59,7 +59,7 @@ namespace Belnelia.BPC.OpcUa.Server
             get { return base.ItemIdentifier + "@" + m_classValue.ClassDefinition.Name; }
         }
 
-        public override NodeId TypeDefintionId
+        public override NodeId TypeDefinitionId
         {
             get
             {
@@ -74,7 +74,7 @@ namespace Belnelia.BPC.OpcUa.Server
                     }
                 }
 
-                return base.TypeDefintionId;
+                return base.TypeDefinitionId;
             }
         }
     }

@@ -4,8 +4,7 @@ using Opc.Ua;
 namespace Belnelia.BPC.OpcUa.Server
 {
   /// <summary>
-  /// Node surface used by the node manager; TypeDefintionId is spelled this way, and implementers
-  /// must match it.
+  /// Node surface used by the node manager.
   /// </summary>
   public interface INodeHandle
   {
@@ -17,7 +16,7 @@ namespace Belnelia.BPC.OpcUa.Server
     LocalizedText DisplayName { get; }
     string SymbolicName { get; }
     string Description { get; }
-    NodeId TypeDefintionId { get; }
+    NodeId TypeDefinitionId { get; }
     NodeState NodeState { get; }
     NodeId ParentNodeId { get; }
     MmdmMonitoredNode MonitoredNode { get; set; }

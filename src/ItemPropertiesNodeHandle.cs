@@ -83,7 +83,7 @@ namespace Belnelia.BPC.OpcUa.Server
             return children;
         }
 
-        public override NodeId TypeDefintionId
+        public override NodeId TypeDefinitionId
         {
             get
             {

@@ -220,7 +220,7 @@ namespace Belnelia.BPC.OpcUa.Server
 
     public LocalizedText DisplayName => new LocalizedText(SymbolicName);
 
-    public virtual NodeId TypeDefintionId => ObjectTypeIds.FolderType;
+    public virtual NodeId TypeDefinitionId => ObjectTypeIds.FolderType;
 
     #endregion
 

@@ -2663,7 +2663,7 @@ namespace Belnelia.BPC.OpcUa.Server
                             continue;
                         }
 
-                        // no more data avaliable so create a new request to start from the where the previous one stopped.
+                        // no more data available so create a new request to start from the where the previous one stopped.
                         if (lastRequest.Values.Count == 0 && (lastRequest.TimeForwardLookUp ? lastRequest.StartTime < details.EndTime : lastRequest.StartTime > details.EndTime))
                         {
                             details.StartTime = lastRequest.StartTime;
@@ -2714,7 +2714,7 @@ namespace Belnelia.BPC.OpcUa.Server
                     }
 
                     // save the continuation point
-                    if (lastRequest.MoreDataAvaliable())
+                    if (lastRequest.MoreDataAvailable())
                     {
                         result.ContinuationPoint = SaveContinuationPoint(context, lastRequest);
                         errors[index] = StatusCodes.GoodMoreData;
@@ -2950,7 +2950,7 @@ namespace Belnelia.BPC.OpcUa.Server
                     lastRequest.Values.Clear();
 
                     // save the continuation point
-                    if (lastRequest.MoreDataAvaliable())
+                    if (lastRequest.MoreDataAvailable())
                     {
                         result.ContinuationPoint = SaveContinuationPoint(context, lastRequest);
                         errors[index] = StatusCodes.GoodMoreData;
@@ -4057,7 +4057,7 @@ namespace Belnelia.BPC.OpcUa.Server
             /// OriginalStartTime means no reader moved it, so the read ends. Otherwise paging goes
             /// on while StartTime has not passed the original end in the read direction.
             /// </summary>
-            internal bool MoreDataAvaliable()
+            internal bool MoreDataAvailable()
             {
                 // an open time bound is paged by the remaining number of values.
                 if (DateTime.MinValue == Configuration.OriginalStartTime || DateTime.MinValue == Configuration.OriginalEndTime)

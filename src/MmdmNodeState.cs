@@ -45,7 +45,7 @@ namespace Belnelia.BPC.OpcUa.Server
 
 		protected override NodeId GetDefaultTypeDefinitionId(NamespaceTable namespaceUris)
         {
-			return m_nodeHandle.TypeDefintionId; 
+			return m_nodeHandle.TypeDefinitionId; 
         }
 
 

@@ -59,7 +59,7 @@ namespace Belnelia.BPC.OpcUa.Server
         internal const string MapCurrentQuality = "MAP_CurrentQuality";
         internal const string MapCurrentTimeStamp = "MAP_CurrentTimeStamp";
         internal const string MapDescription = "MAP_Description";
-        internal const string MapEningeeringUnits = "MAP_Units";
+        internal const string MapEngineeringUnits = "MAP_Units";
         internal const string MapEUGraphMin = "MAP_Base";
         internal const string MapEUGraphMax = "MAP_Range";
         internal const string MapHistoryValue = "MAP_HistoryValue";
@@ -689,7 +689,7 @@ namespace Belnelia.BPC.OpcUa.Server
                                     {
                                         itemDict.Add(classedItem.CreateIdentifier().ToString(), classedItem);
                                         // Get the non-visible classes.
-                                        List<IIdentifier> nonVisibileClasses = GetNonVisibleClassIdentifiers(classedItem);
+                                        List<IIdentifier> nonVisibleClasses = GetNonVisibleClassIdentifiers(classedItem);
                                         // Get the visible classes.
                                         foreach (int classID in classedItem.AppliedClasses)
                                         {
@@ -700,7 +700,7 @@ namespace Belnelia.BPC.OpcUa.Server
                                                 if (classDef != null)
                                                 {
                                                     // Add the classes, if used and visible.
-                                                    if (!classDict.ContainsKey(classID) && !nonVisibileClasses.Contains(classDef.CreateIdentifier()))
+                                                    if (!classDict.ContainsKey(classID) && !nonVisibleClasses.Contains(classDef.CreateIdentifier()))
                                                     {
                                                         classDict.Add(classID, classDef);
                                                         AddReferencedClasses(classDef, classDict);
@@ -1199,27 +1199,27 @@ namespace Belnelia.BPC.OpcUa.Server
 
         public static List<IClassDefinition> GetVisibleClasses(IClassedItem classedItem, IRepository classRepo)
         {
-            List<IClassDefinition> visibileClasses = new List<IClassDefinition>();
+            List<IClassDefinition> visibleClasses = new List<IClassDefinition>();
             // Get the non-visible classes.
-            List<IIdentifier> nonVisibileClasses = GetNonVisibleClassIdentifiers(classedItem);
+            List<IIdentifier> nonVisibleClasses = GetNonVisibleClassIdentifiers(classedItem);
             foreach (int classID in classedItem.AppliedClasses)
             {
                 IClassDefinition classDef = (IClassDefinition)((IRepositoryQueryProcessor)classRepo).Find(typeof(IClassDefinition), classID);
                 if (classDef != null)
                 {
                     // Add the classes, if used and visible.
-                    if (!nonVisibileClasses.Contains(classDef.CreateIdentifier()))
+                    if (!nonVisibleClasses.Contains(classDef.CreateIdentifier()))
                     {
-                        visibileClasses.Add(classDef);
+                        visibleClasses.Add(classDef);
                     }
                 }
             }
-            return visibileClasses;
+            return visibleClasses;
         }
 
         public static List<IIdentifier> GetNonVisibleClassIdentifiers(IClassedItem classedItem)
         {
-            List<IIdentifier> nonVisibileClasses = new List<IIdentifier>();
+            List<IIdentifier> nonVisibleClasses = new List<IIdentifier>();
             try
             {
                 foreach (IClassValue classValue in classedItem.ClassValues)
@@ -1235,7 +1235,7 @@ namespace Belnelia.BPC.OpcUa.Server
                             classAttrVal.ClassAttributeDefinition.Name == "NonVisibleClasses")
                         {
                             IIdentifier[] visibilityIdentity = classAttrVal.Value as IIdentifier[];
-                            nonVisibileClasses.AddRange(visibilityIdentity);
+                            nonVisibleClasses.AddRange(visibilityIdentity);
                         }
                     }
                 }
@@ -1243,12 +1243,12 @@ namespace Belnelia.BPC.OpcUa.Server
             catch (Exception)
             {
             }
-            return nonVisibileClasses;
+            return nonVisibleClasses;
         }
 
         private List<string> GetNonVisibleClassNames(List<IIdentifier> identifiers)
         {
-            List<string> nonVisibileClasses = new List<string>();
+            List<string> nonVisibleClasses = new List<string>();
             lock (m_lock)
             {
                 if (m_controlServices != null)
@@ -1262,9 +1262,9 @@ namespace Belnelia.BPC.OpcUa.Server
                             // Names are listed once each. Identifiers that do not resolve are
                             // skipped, and a failure part way through returns the names found up
                             // to that point.
-                            if (item != null && !nonVisibileClasses.Contains(item.Name))
+                            if (item != null && !nonVisibleClasses.Contains(item.Name))
                             {
-                                nonVisibileClasses.Add(item.Name);
+                                nonVisibleClasses.Add(item.Name);
                             }
                         }
                     }
@@ -1273,7 +1273,7 @@ namespace Belnelia.BPC.OpcUa.Server
                     }
                 }
             }
-            return nonVisibileClasses;
+            return nonVisibleClasses;
         }
 
 #endregion
