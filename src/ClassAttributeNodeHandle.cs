@@ -124,16 +124,16 @@ namespace Belnelia.BPC.OpcUa.Server
 												{
 													if (arr.GetValue(ii) != null)
 													{
-														object item1;
-														reader.SetValues(Item, m_classAttrib, ii, out item1, ref messageText); 
+														object elementValue;
+														reader.SetValues(Item, m_classAttrib, ii, out elementValue, ref messageText); 
 
-														if (item1 is ISample)
+														if (elementValue is ISample)
 														{
-															values[ii] = LiveValueReader.ExtractSampleValue(item1);
+															values[ii] = LiveValueReader.ExtractSampleValue(elementValue);
 														}
 														else
 														{
-															values[ii] = item1;
+															values[ii] = elementValue;
 														}
 													}
 												}

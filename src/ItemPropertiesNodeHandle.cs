@@ -49,20 +49,20 @@ namespace Belnelia.BPC.OpcUa.Server
                         {
                             include = false;
                             // A new underlying system is built for each User property found.
-                            UnderlyingSystem c = new UnderlyingSystem(SystemContext);
-                            IRepositoryController userCon = c.ControlServices.GetController(typeof(Belnelia.BPC.User.IUserRepository));
-                            if (userCon != null)
+                            UnderlyingSystem underlyingSystem = new UnderlyingSystem(SystemContext);
+                            IRepositoryController userController = underlyingSystem.ControlServices.GetController(typeof(Belnelia.BPC.User.IUserRepository));
+                            if (userController != null)
                             {
                                 bool enabled = true;
-                                IAccessControl userAc = userCon as IAccessControl;
-                                if (userAc != null)
+                                IAccessControl userAccessControl = userController as IAccessControl;
+                                if (userAccessControl != null)
                                 {
-                                    enabled = userAc.AccessCheck(userCon, StandardPermissionEnum.Read, false);
+                                    enabled = userAccessControl.AccessCheck(userController, StandardPermissionEnum.Read, false);
                                 }
                                 
                                 if (enabled)
                                 {
-                                    include = c.ControlServices.GetRepository(typeof(Belnelia.BPC.User.IUserRepository)) != null;
+                                    include = underlyingSystem.ControlServices.GetRepository(typeof(Belnelia.BPC.User.IUserRepository)) != null;
                                 }
                             }
                         }

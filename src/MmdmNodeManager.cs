@@ -342,7 +342,7 @@ namespace Belnelia.BPC.OpcUa.Server
         /// </summary>
         public LiveValueReader GetValueReader(Belnelia.BPC.Class.IClassedItem classedItem)
         {
-            LiveValueReader html = null;
+            LiveValueReader reader = null;
             if (classedItem == null)
                 throw new ArgumentNullException("classedItem");
             if (!m_liveValueDict.ContainsKey(classedItem.ID))
@@ -357,24 +357,24 @@ namespace Belnelia.BPC.OpcUa.Server
 
                         if (m_liveValueRepoDict.ContainsKey(repo))
                         {
-                            html = m_liveValueRepoDict[repo];
+                            reader = m_liveValueRepoDict[repo];
 
                         }
                         else
                         {
-                            html = new LiveValueReader(repo, usys.ControlServices);
-                            m_liveValueRepoDict[repo] = html;
+                            reader = new LiveValueReader(repo, usys.ControlServices);
+                            m_liveValueRepoDict[repo] = reader;
                         }
                     }
                 }
-                html.AddItem(classedItem);
-                m_liveValueDict[classedItem.ID] = html;
+                reader.AddItem(classedItem);
+                m_liveValueDict[classedItem.ID] = reader;
             }
             else
             {
-                html = m_liveValueDict[classedItem.ID];
+                reader = m_liveValueDict[classedItem.ID];
             }
-            return html;
+            return reader;
 
         }
 
@@ -431,10 +431,10 @@ namespace Belnelia.BPC.OpcUa.Server
 
             UnderlyingSystem usys = new UnderlyingSystem(null);
             usys.ControlServices.ToString();
-            string FileName = UnderlyingSystem.PredefinedNodesFilePath;
-            if (File.Exists(FileName))
+            string fileName = UnderlyingSystem.PredefinedNodesFilePath;
+            if (File.Exists(fileName))
             {
-                using (FileStream fs = new FileStream(FileName, FileMode.Open, FileAccess.Read))
+                using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read))
                 {
                     predefinedNodes.LoadFromBinary(context, fs, true);
                 }
@@ -442,8 +442,8 @@ namespace Belnelia.BPC.OpcUa.Server
                 if (string.IsNullOrEmpty(m_predefinedNodesFileWatcher.Path))
                 {
                     m_predefinedNodesFileWatcher.EnableRaisingEvents = false;
-                    m_predefinedNodesFileWatcher.Path = Path.GetDirectoryName(FileName);
-                    m_predefinedNodesFileWatcher.Filter = Path.GetFileName(FileName);
+                    m_predefinedNodesFileWatcher.Path = Path.GetDirectoryName(fileName);
+                    m_predefinedNodesFileWatcher.Filter = Path.GetFileName(fileName);
                     m_predefinedNodesFileWatcher.EnableRaisingEvents = true;
                     m_predefinedNodesFileWatcher.Changed += predefinedNodesFileWatcher_Changed;
                     m_predefinedNodesFileWatcher.Created += predefinedNodesFileWatcher_Changed;
@@ -794,9 +794,9 @@ namespace Belnelia.BPC.OpcUa.Server
                     {
                         continue;
                     }
-                    foreach (IReference current2 in current.Value)
+                    foreach (IReference reference in current.Value)
                     {
-                        handle.NodeState.AddReference(current2.ReferenceTypeId, current2.IsInverse, current2.TargetId);
+                        handle.NodeState.AddReference(reference.ReferenceTypeId, reference.IsInverse, reference.TargetId);
                     }
                 }
             }
@@ -1085,7 +1085,7 @@ namespace Belnelia.BPC.OpcUa.Server
         {
             lock (m_lock)
             {
-                int id = LogHelper.Entering(diagnosticLog, log4net.Core.Level.Debug, false, null);
+                int startTickCount = LogHelper.Entering(diagnosticLog, log4net.Core.Level.Debug, false, null);
 
                 this.LoadPredefinedNodes(SystemContext, externalReferences);
 
@@ -1098,9 +1098,9 @@ namespace Belnelia.BPC.OpcUa.Server
                     externalReferences[ObjectIds.ObjectsFolder] = references = new List<IReference>();
                 }
 
-                MmdmNodeHandle mp = Factory.CreateHierarchiesNodeHandle(SystemContext, this);
-                references.Add(new NodeStateReference(ReferenceTypeIds.Organizes, false, mp.NodeId));
-                LogHelper.Exiting(diagnosticLog, log4net.Core.Level.Debug, false, id);
+                MmdmNodeHandle hierarchiesHandle = Factory.CreateHierarchiesNodeHandle(SystemContext, this);
+                references.Add(new NodeStateReference(ReferenceTypeIds.Organizes, false, hierarchiesHandle.NodeId));
+                LogHelper.Exiting(diagnosticLog, log4net.Core.Level.Debug, false, startTickCount);
             }
 
         }
@@ -2317,7 +2317,7 @@ namespace Belnelia.BPC.OpcUa.Server
 
         public void HistoryRead(OperationContext context, HistoryReadDetails details, TimestampsToReturn timestampsToReturn, bool releaseContinuationPoints, IList<HistoryReadValueId> nodesToRead, IList<HistoryReadResult> results, IList<ServiceResult> errors)
         {
-            int id = LogHelper.Entering(diagnosticLog, log4net.Core.Level.Debug, false, null);
+            int startTickCount = LogHelper.Entering(diagnosticLog, log4net.Core.Level.Debug, false, null);
             // make a copy of the system context.
             ServerSystemContext systemContext = SystemContext.Copy(context);
 
@@ -2401,7 +2401,7 @@ namespace Belnelia.BPC.OpcUa.Server
             // The lock is released before the history readers run, so slow history reads do not
             // block other services.
             HistoryRead(systemContext, details, timestampsToReturn, releaseContinuationPoints, nodesToRead, results, errors, nodesToProcess, cache);
-            LogHelper.Exiting(diagnosticLog, log4net.Core.Level.Debug, false, id);
+            LogHelper.Exiting(diagnosticLog, log4net.Core.Level.Debug, false, startTickCount);
         }
 
         private void HistoryRead(ServerSystemContext context, HistoryReadDetails details, TimestampsToReturn timestampsToReturn, bool releaseContinuationPoints, IList<HistoryReadValueId> nodesToRead, IList<HistoryReadResult> results, IList<ServiceResult> errors, IDictionary<int, INodeHandle> nodesToProcess, IDictionary<NodeId, INodeHandle> cache)
@@ -2432,16 +2432,16 @@ namespace Belnelia.BPC.OpcUa.Server
                 // These flags are true when a bound is open (MinValue or MaxValue). Both open is
                 // rejected. Exactly one open needs a positive NumValuesPerNode, so the
                 // size-limited readers always get a count above zero.
-                bool endTimeValid = (rawDetails.EndTime.Equals(DateTime.MinValue) || rawDetails.EndTime.Equals(DateTime.MaxValue));
-                bool startTimeValid = (rawDetails.StartTime.Equals(DateTime.MinValue) || rawDetails.StartTime.Equals(DateTime.MaxValue));
+                bool endTimeOpen = (rawDetails.EndTime.Equals(DateTime.MinValue) || rawDetails.EndTime.Equals(DateTime.MaxValue));
+                bool startTimeOpen = (rawDetails.StartTime.Equals(DateTime.MinValue) || rawDetails.StartTime.Equals(DateTime.MaxValue));
 
                 // check for range.
-                if (startTimeValid && endTimeValid)
+                if (startTimeOpen && endTimeOpen)
                 {
                     throw new ServiceResultException(StatusCodes.BadInvalidTimestampArgument);
                 }
 
-                if (startTimeValid || endTimeValid)
+                if (startTimeOpen || endTimeOpen)
                 {
                     if (rawDetails.NumValuesPerNode == 0)
                     {
@@ -2470,12 +2470,12 @@ namespace Belnelia.BPC.OpcUa.Server
                 }
 
                 // check the time range.
-                bool endTimeValid = (processedDetails.EndTime.Equals(DateTime.MinValue) || processedDetails.EndTime.Equals(DateTime.MaxValue));
-                bool startTimeValid = (processedDetails.StartTime.Equals(DateTime.MinValue) || processedDetails.StartTime.Equals(DateTime.MaxValue));
+                bool endTimeOpen = (processedDetails.EndTime.Equals(DateTime.MinValue) || processedDetails.EndTime.Equals(DateTime.MaxValue));
+                bool startTimeOpen = (processedDetails.StartTime.Equals(DateTime.MinValue) || processedDetails.StartTime.Equals(DateTime.MaxValue));
 
                 // Processed reads need both bounds set. An open bound is rejected here rather than
                 // paged.
-                if (startTimeValid || endTimeValid)
+                if (startTimeOpen || endTimeOpen)
                 {
                     throw new ServiceResultException(StatusCodes.BadInvalidTimestampArgument);
                 }
@@ -2584,14 +2584,14 @@ namespace Belnelia.BPC.OpcUa.Server
                         // sides asked for.
                         HistoryConfig hc = new HistoryConfig(reqTime, reqTime, (int)ReadValuesTypeEnum.LowerExact, ort);
 
-                        IEnumerable<DataValue> values_historyVal = stateHistory.ReadHistory(context, hc);
+                        IEnumerable<DataValue> historyValues = stateHistory.ReadHistory(context, hc);
 
                         // Only a Good value stamped exactly at the requested time is taken as is.
                         // Zero or several matches fall through to interpolation.
-                        var values_historyVal_filtered = values_historyVal.Where(x => x.SourceTimestamp.Equals(reqTime) && x.StatusCode.Code.Equals(StatusCodes.Good));
-                        if (values_historyVal_filtered.Count() == 1)
+                        var exactValues = historyValues.Where(x => x.SourceTimestamp.Equals(reqTime) && x.StatusCode.Code.Equals(StatusCodes.Good));
+                        if (exactValues.Count() == 1)
                         {
-                            values.DataValues.Add(values_historyVal_filtered.FirstOrDefault());
+                            values.DataValues.Add(exactValues.FirstOrDefault());
                             errors[index] = StatusCodes.Good;
                         }
                         else {
@@ -2606,7 +2606,7 @@ namespace Belnelia.BPC.OpcUa.Server
 
                             LinkedList<DataValue> processedValues = new LinkedList<DataValue>();
 
-                            foreach (DataValue rawValue in values_historyVal)
+                            foreach (DataValue rawValue in historyValues)
                             {
                                 // give the aggregate calculator the next raw value.
                                 calculator.QueueRawValue(rawValue);
@@ -3000,13 +3000,13 @@ namespace Belnelia.BPC.OpcUa.Server
         {
             // A MinValue bound sends the read to the size-limited readers, which page by a count
             // of values still owed. Closed ranges page by moving StartTime.
-            bool returnTimeBoundMidnight = details.StartTime == DateTime.MinValue || details.EndTime == DateTime.MinValue;
+            bool timeBoundOpen = details.StartTime == DateTime.MinValue || details.EndTime == DateTime.MinValue;
             // Worked cases: start 08:00 with end MinValue reads forward. Start MinValue with end
             // 10:00 reads backward. Start 10:00 with end 08:00 reads backward. An unset end is
             // never treated as earlier than the start.
             bool timeForwardLookup = !(details.StartTime == DateTime.MinValue || (details.EndTime != DateTime.MinValue && details.EndTime < details.StartTime));
 
-            if (returnTimeBoundMidnight)
+            if (timeBoundOpen)
             {
                 return (timeForwardLookup) ? CreateHistoryReadRequestSizeLimitedForward(context, details, handle, nodeToRead, lastRequest) : CreateHistoryReadRequestSizeLimitedBackward(context, details, handle, nodeToRead, lastRequest);
             }
@@ -3042,13 +3042,13 @@ namespace Belnelia.BPC.OpcUa.Server
                 throw new System.Exception(string.Format("Node {0} does not support history calls.", handle.DisplayName));
             }
 
-            IEnumerable<DataValue> processedValues = item.ReadHistory(context, hc);
+            IEnumerable<DataValue> rawValues = item.ReadHistory(context, hc);
 
             // initialize the values to be returned.
             LinkedList<DataValue> values = new LinkedList<DataValue>();
             DataValue beginVal = null;    // holds the latest previous boundary value
             DataValue endVal = null; // holds the first exceeding boundary value
-            foreach (DataValue next in processedValues)
+            foreach (DataValue next in rawValues)
             {
                 DateTime sourceTimeStamp = next.SourceTimestamp;
 
@@ -3121,7 +3121,7 @@ namespace Belnelia.BPC.OpcUa.Server
             }
 
             // save information for the continuation point.
-            HistoryReadRequest request = new HistoryReadRequest(hc, values, null, processedValues.Count(), 0);
+            HistoryReadRequest request = new HistoryReadRequest(hc, values, null, rawValues.Count(), 0);
 
             // enough data available to fit in maximum results
             if (!returnBounds && endVal != null && endVal.SourceTimestamp >= details.EndTime)
@@ -3184,13 +3184,13 @@ namespace Belnelia.BPC.OpcUa.Server
                 throw new System.Exception(string.Format("Node {0} does not support history calls.", handle.DisplayName));
             }
 
-            IEnumerable<DataValue> processedValues = item.ReadHistory(context, hc);
+            IEnumerable<DataValue> rawValues = item.ReadHistory(context, hc);
 
             // initialize the values to be returned.
             LinkedList<DataValue> values = new LinkedList<DataValue>();
             DataValue beginVal = null;    // holds the latest previous boundary value
             DataValue endVal = null; // holds the first exceeding boundary value
-            foreach (DataValue next in processedValues)
+            foreach (DataValue next in rawValues)
             {
                 DateTime sourceTimeStamp = next.SourceTimestamp;
 
@@ -3260,7 +3260,7 @@ namespace Belnelia.BPC.OpcUa.Server
             }
 
             // save information for the continuation point.
-            HistoryReadRequest request = new HistoryReadRequest(hc, values, null, processedValues.Count(), 0);
+            HistoryReadRequest request = new HistoryReadRequest(hc, values, null, rawValues.Count(), 0);
 
             // enough data available to fit in maximum results
             if (!returnBounds && endVal != null && endVal.SourceTimestamp <= details.EndTime)
@@ -3332,13 +3332,13 @@ namespace Belnelia.BPC.OpcUa.Server
                 throw new System.Exception(string.Format("Node {0} does not support history calls.", handle.DisplayName));
             }
 
-            IEnumerable<DataValue> processedValues = item.ReadHistory(context, hc);
+            IEnumerable<DataValue> rawValues = item.ReadHistory(context, hc);
 
             // initialize the values to be returned.
             LinkedList<DataValue> values = new LinkedList<DataValue>();
             DataValue beginVal = null;    // holds the latest previous boundary value
 
-            foreach (DataValue next in processedValues)
+            foreach (DataValue next in rawValues)
             {
                 DateTime sourceTimeStamp = next.SourceTimestamp;
 
@@ -3404,7 +3404,7 @@ namespace Belnelia.BPC.OpcUa.Server
                 remainingNumValuesPerNode = (int)details.NumValuesPerNode - values.Count;
             }
 
-            HistoryReadRequest request = new HistoryReadRequest(hc, values, null, processedValues.Count(), remainingNumValuesPerNode);
+            HistoryReadRequest request = new HistoryReadRequest(hc, values, null, rawValues.Count(), remainingNumValuesPerNode);
 
             // enough data available to fit in maximum results
             if (remainingNumValuesPerNode == 0)
@@ -3472,13 +3472,13 @@ namespace Belnelia.BPC.OpcUa.Server
                 throw new System.Exception(string.Format("Node {0} does not support history calls.", handle.DisplayName));
             }
 
-            IEnumerable<DataValue> processedValues = item.ReadHistory(context, hc);
+            IEnumerable<DataValue> rawValues = item.ReadHistory(context, hc);
 
             // initialize the values to be returned.
             LinkedList<DataValue> values = new LinkedList<DataValue>();
             DataValue beginVal = null;    // holds the latest previous boundary value
 
-            foreach (DataValue next in processedValues)
+            foreach (DataValue next in rawValues)
             {
                 DateTime sourceTimeStamp = next.SourceTimestamp;
 
@@ -3537,7 +3537,7 @@ namespace Belnelia.BPC.OpcUa.Server
             {
                 remainingNumValuesPerNode = (int)details.NumValuesPerNode - values.Count;
             }
-            HistoryReadRequest request = new HistoryReadRequest(hc, values, null, processedValues.Count(), remainingNumValuesPerNode);
+            HistoryReadRequest request = new HistoryReadRequest(hc, values, null, rawValues.Count(), remainingNumValuesPerNode);
 
             // enough data available to fit in maximum results
             if (remainingNumValuesPerNode == 0)
@@ -3658,7 +3658,7 @@ namespace Belnelia.BPC.OpcUa.Server
 
             // nodes to process.
             IDictionary<NodeId, INodeHandle> cache = new Dictionary<NodeId, INodeHandle>();
-            IDictionary<NodeId, NodeState> cache2 = new NodeIdDictionary<NodeState>();
+            IDictionary<NodeId, NodeState> nodeCache = new NodeIdDictionary<NodeState>();
 
             List<NodeHandle> nodesToValidate = new List<NodeHandle>();
 
@@ -3736,7 +3736,7 @@ namespace Belnelia.BPC.OpcUa.Server
 
             if (nodesToValidate.Count == 0)
             {
-                Read(systemContext, nodesToRead, values, errors, nodesToValidate, cache2);
+                Read(systemContext, nodesToRead, values, errors, nodesToValidate, nodeCache);
             }
         }
 

@@ -62,7 +62,7 @@ namespace Belnelia.BPC.OpcUa.Server
 		{
 			// No IsDebugEnabled test is needed here, because Entering checks the level itself and
 			// returns 0 when it is off.
-			int origin = LogHelper.Entering(diagnosticLog, Level.Debug, false);
+			int startTickCount = LogHelper.Entering(diagnosticLog, Level.Debug, false);
 
 			List<INodeManager> nodeManagers = new List<INodeManager>();
 
@@ -77,7 +77,7 @@ namespace Belnelia.BPC.OpcUa.Server
 				nodeManagers.ToArray());
 
 			// Logs the exit at Debug and hands the master node manager back unchanged.
-			return LogHelper.Exiting(diagnosticLog, Level.Debug, false, origin, result);
+			return LogHelper.Exiting(diagnosticLog, Level.Debug, false, startTickCount, result);
 
 		}
 
@@ -106,10 +106,10 @@ namespace Belnelia.BPC.OpcUa.Server
 		protected override void OnServerStarting(ApplicationConfiguration configuration)
 		{
 			// Stays 0 when Debug is off, and the matching Exiting then prints no elapsed time.
-			int startTick = 0;
+			int startTickCount = 0;
 			if (diagnosticLog.IsDebugEnabled) 
 			{
-				startTick = LogHelper.Entering(diagnosticLog, Level.Debug, false);
+				startTickCount = LogHelper.Entering(diagnosticLog, Level.Debug, false);
 			}
 			// Runs before base.OnServerStarting, so COM security is set before any work the base
 			// startup does.
@@ -124,7 +124,7 @@ namespace Belnelia.BPC.OpcUa.Server
 			CreateUserIdentityValidators(configuration);
 
 			if (diagnosticLog.IsDebugEnabled) {
-				LogHelper.Exiting(diagnosticLog, Level.Debug, false, startTick);
+				LogHelper.Exiting(diagnosticLog, Level.Debug, false, startTickCount);
 			}
 		}
 
@@ -133,10 +133,10 @@ namespace Belnelia.BPC.OpcUa.Server
 		/// </summary>
 		protected override void OnServerStarted(IServerInternal server)
 		{
-			int origin = 0;
+			int startTickCount = 0;
 			if (diagnosticLog.IsDebugEnabled) 
 			{
-				origin = LogHelper.Entering(diagnosticLog, Level.Debug, false);
+				startTickCount = LogHelper.Entering(diagnosticLog, Level.Debug, false);
 			}
 			// The handler is attached only after the base has started, when server.SessionManager
 			// is in use. From then on every identity change passes through
@@ -147,7 +147,7 @@ namespace Belnelia.BPC.OpcUa.Server
 			server.SessionManager.ImpersonateUser += new ImpersonateEventHandler(SessionManager_ImpersonateUser);
 			if (diagnosticLog.IsDebugEnabled) 
 			{
-				LogHelper.Exiting(diagnosticLog, Level.Debug, false, origin);
+				LogHelper.Exiting(diagnosticLog, Level.Debug, false, startTickCount);
 			}
 		}
 
@@ -158,10 +158,10 @@ namespace Belnelia.BPC.OpcUa.Server
 		// Effects:
 		//	Creates validators for the user identity (and loads the issuers)
 		{
-			int origin = 0;
+			int startTickCount = 0;
 			if (diagnosticLog.IsDebugEnabled) 
 			{
-				origin = LogHelper.Entering(diagnosticLog, Level.Debug, false);
+				startTickCount = LogHelper.Entering(diagnosticLog, Level.Debug, false);
 			}
 
 			for (int ii = 0; ii < configuration.ServerConfiguration.UserTokenPolicies.Count; ii++)
@@ -219,7 +219,7 @@ namespace Belnelia.BPC.OpcUa.Server
 			}
 			if (diagnosticLog.IsDebugEnabled) 
 			{
-				LogHelper.Exiting(diagnosticLog, Level.Debug, false, origin);
+				LogHelper.Exiting(diagnosticLog, Level.Debug, false, startTickCount);
 			}
 		}
 
@@ -235,10 +235,10 @@ namespace Belnelia.BPC.OpcUa.Server
 		/// </remarks>
 		private void SessionManager_ImpersonateUser(Opc.Ua.Server.Session session, ImpersonateEventArgs args)
 		{
-			int origin = 0;
+			int startTickCount = 0;
 			if (diagnosticLog.IsDebugEnabled) 
 			{
-				origin = LogHelper.Entering(diagnosticLog, Level.Debug, false);
+				startTickCount = LogHelper.Entering(diagnosticLog, Level.Debug, false);
 			}
 
 			// check for a WSS token.
@@ -312,7 +312,7 @@ namespace Belnelia.BPC.OpcUa.Server
 			// as the event supplied it.
 			if (diagnosticLog.IsDebugEnabled) 
 			{
-				LogHelper.Exiting(diagnosticLog, Level.Debug, false, origin);
+				LogHelper.Exiting(diagnosticLog, Level.Debug, false, startTickCount);
 			}
 		}
 
@@ -321,10 +321,10 @@ namespace Belnelia.BPC.OpcUa.Server
 		/// </summary>
 		private SecurityTokenResolver CreateSecurityTokenResolver(CertificateIdentifier issuerCertificate)
 		{
-			int origin = 0;
+			int startTickCount = 0;
 			if (diagnosticLog.IsDebugEnabled) 
 			{
-				origin = LogHelper.Entering(diagnosticLog, Level.Debug, false);
+				startTickCount = LogHelper.Entering(diagnosticLog, Level.Debug, false);
 			}
 
 			if (issuerCertificate == null)
@@ -350,7 +350,7 @@ namespace Belnelia.BPC.OpcUa.Server
 
 			if (diagnosticLog.IsDebugEnabled) 
 			{
-				LogHelper.Exiting(diagnosticLog, Level.Debug, false, origin);
+				LogHelper.Exiting(diagnosticLog, Level.Debug, false, startTickCount);
 			}
 			return results;
 		}
@@ -366,10 +366,10 @@ namespace Belnelia.BPC.OpcUa.Server
 		/// <exception cref="ServiceResultException">If the identity token is not accepted.</exception>
 		private void VerifyPassword(Opc.Ua.Server.Session session, string userName, string password)
 		{
-			int origin = 0;
+			int startTickCount = 0;
 			if (diagnosticLog.IsDebugEnabled) 
 			{
-				origin = LogHelper.Entering(diagnosticLog, Level.Debug, false);
+				startTickCount = LogHelper.Entering(diagnosticLog, Level.Debug, false);
 			}
 			
 			//  If we are debugging...
@@ -491,7 +491,7 @@ namespace Belnelia.BPC.OpcUa.Server
 			}
 			if (diagnosticLog.IsDebugEnabled) 
 			{
-				LogHelper.Exiting(diagnosticLog, Level.Debug, false, origin);
+				LogHelper.Exiting(diagnosticLog, Level.Debug, false, startTickCount);
 			}
 		}
 
@@ -504,10 +504,10 @@ namespace Belnelia.BPC.OpcUa.Server
 		/// <exception cref="ServiceResultException">If the certificate is invalid.</exception>
 		private void VerifyCertificate(X509Certificate2 certificate)
 		{
-			int origin = 0;
+			int startTickCount = 0;
 			if (diagnosticLog.IsDebugEnabled) 
 			{
-				origin = LogHelper.Entering(diagnosticLog, Level.Debug, false);
+				startTickCount = LogHelper.Entering(diagnosticLog, Level.Debug, false);
 			}
 			try
 			{
@@ -535,7 +535,7 @@ namespace Belnelia.BPC.OpcUa.Server
 			}
 			if (diagnosticLog.IsDebugEnabled) 
 			{
-				LogHelper.Exiting(diagnosticLog, Level.Debug, false, origin);
+				LogHelper.Exiting(diagnosticLog, Level.Debug, false, startTickCount);
 			}
 		}
 
@@ -546,10 +546,10 @@ namespace Belnelia.BPC.OpcUa.Server
 		/// <param name="tokenData">The token data.</param>
 		private SecurityToken ParseAndVerifySamlToken(byte[] tokenData)
 		{
-			int origin = 0;
+			int startTickCount = 0;
 			if (diagnosticLog.IsDebugEnabled) 
 			{
-				origin = LogHelper.Entering(diagnosticLog, Level.Debug, false);
+				startTickCount = LogHelper.Entering(diagnosticLog, Level.Debug, false);
 			}
 			XmlDocument document = new XmlDocument();
 			// With no resolver, parsing the token never fetches external DTDs or entities.
@@ -609,7 +609,7 @@ namespace Belnelia.BPC.OpcUa.Server
 				}
 				// The exit is logged in finally, so it appears on both success and failure.
 				if (diagnosticLog.IsDebugEnabled) {
-					LogHelper.Exiting(diagnosticLog, Level.Debug, false, origin);
+					LogHelper.Exiting(diagnosticLog, Level.Debug, false, startTickCount);
 				}
 			}
 		}

@@ -22,7 +22,7 @@ namespace Belnelia.BPC.OpcUa.Server
       // The log config file is watched, so logging changes apply while the server runs.
       log4net.Config.XmlConfigurator.ConfigureAndWatch(new FileInfo(Assembly.GetEntryAssembly().Location + ".config"));
 
-      int logGuid = LogHelper.Entering(diagnosticLog, Level.Debug, false, null);
+      int startTickCount = LogHelper.Entering(diagnosticLog, Level.Debug, false, null);
 
       // create the UA server
       ApplicationInstance application = new MmdmApplicationInstance();
@@ -73,7 +73,7 @@ namespace Belnelia.BPC.OpcUa.Server
           ExceptionDlg.Show(application.ApplicationName, e);
       }
 
-      LogHelper.Exiting(diagnosticLog, Level.Debug, false, logGuid);
+      LogHelper.Exiting(diagnosticLog, Level.Debug, false, startTickCount);
     }
   }
 }

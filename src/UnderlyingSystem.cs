@@ -382,17 +382,17 @@ namespace Belnelia.BPC.OpcUa.Server
                             dataDefBld.RepositoryItemIdentifier = state.NodeHandle.Item.CreateIdentifier();
                             dataDefBld.ComponentType = controller.GetType();
 
-                            string Map = dynDef.AttributeValue("Map");
+                            string map = dynDef.AttributeValue("Map");
                             // A missing "Map" becomes an empty string, and a missing "Attribute"
                             // becomes "VAL".
-                            if (string.IsNullOrEmpty(Map))
+                            if (string.IsNullOrEmpty(map))
                             {
-                                Map = "";
+                                map = "";
                             }
-                            string Attribute = dynDef.AttributeValue("Attribute");
-                            if (string.IsNullOrEmpty(Attribute))
+                            string attribute = dynDef.AttributeValue("Attribute");
+                            if (string.IsNullOrEmpty(attribute))
                             {
-                                Attribute = "VAL";
+                                attribute = "VAL";
                             }
 
                             // Query request for data for startTime to endTime.
@@ -402,7 +402,7 @@ namespace Belnelia.BPC.OpcUa.Server
                             // maximum. With the default 10000, a request of 0 or 20000 asks for
                             // 10000 values, and a request of 500 asks for 500.
                             int numValuesPerNode = config.NumValuesPerNode > maxInternalHistoryDataValues || config.NumValuesPerNode == 0 ? maxInternalHistoryDataValues : config.NumValuesPerNode;
-                            IDataValueQuery query = dataValueQueryFact.CreateProcessDataHistoryQuery(Map, Attribute, config.StartTime, config.EndTime, 0, numValuesPerNode,
+                            IDataValueQuery query = dataValueQueryFact.CreateProcessDataHistoryQuery(map, attribute, config.StartTime, config.EndTime, 0, numValuesPerNode,
                                                                                                      0, 3,
                                                                                                      0, 0,
                                                                                                      0, 0, false, false, includeAfter, true);
@@ -484,7 +484,7 @@ namespace Belnelia.BPC.OpcUa.Server
         /// <param name="workspaceName"></param>
         private void OpenWorkspace(string workspaceName)
         {
-            int LOG_WRAP__ = LogHelper.Entering(diagnosticLog, Level.Debug, false, workspaceName);
+            int startTickCount = LogHelper.Entering(diagnosticLog, Level.Debug, false, workspaceName);
             // The version fields are overwritten from the open workspace, so the next version
             // check compares against what was just opened.
             if (m_controlServices == null)
@@ -511,7 +511,7 @@ namespace Belnelia.BPC.OpcUa.Server
                     }
                 }
             }
-            LogHelper.Exiting(diagnosticLog, Level.Debug, false, LOG_WRAP__);
+            LogHelper.Exiting(diagnosticLog, Level.Debug, false, startTickCount);
         }
 
         /// <summary>
@@ -519,7 +519,7 @@ namespace Belnelia.BPC.OpcUa.Server
         /// </summary>
         private void RefreshModel()
         {
-            int LOG_WRAP__ = LogHelper.Entering(diagnosticLog, Level.Debug, false);
+            int startTickCount = LogHelper.Entering(diagnosticLog, Level.Debug, false);
             // This is the same lock the caller CheckWorkspace already holds. C# lock is re-entrant
             // on one thread, so taking it again does not deadlock.
             lock (m_lock)
@@ -649,7 +649,7 @@ namespace Belnelia.BPC.OpcUa.Server
                     }
                 }
             }
-            LogHelper.Exiting(diagnosticLog, Level.Debug, false, LOG_WRAP__);
+            LogHelper.Exiting(diagnosticLog, Level.Debug, false, startTickCount);
         }
 
         /// <summary>
@@ -662,7 +662,7 @@ namespace Belnelia.BPC.OpcUa.Server
                                             Dictionary<string, IRepositoryItem> itemDict,
                                             Dictionary<int, IClassDefinition> classDict)
         {
-            int LOG_WRAP__ = LogHelper.Entering(diagnosticLog, Level.Debug, false);
+            int startTickCount = LogHelper.Entering(diagnosticLog, Level.Debug, false);
             // Without a class repository, no items or classes are collected and the model holds
             // only the header and the fixed item types.
             IRepository classRepo = mdmServices.GetRepository(typeof(IClassDefinition));
@@ -715,7 +715,7 @@ namespace Belnelia.BPC.OpcUa.Server
                     }
                 }
             }
-            LogHelper.Exiting(diagnosticLog, Level.Debug, false, LOG_WRAP__);
+            LogHelper.Exiting(diagnosticLog, Level.Debug, false, startTickCount);
         }
 
 #region XML writing functions
