@@ -46,12 +46,12 @@ namespace Belnelia.BPC.OpcUa.Server
             UomRangeNodeHandle propertyNodeHandle = Factory.CreateUomRangeNodeHandle(context, NodeManager, this.NodeHandle.Item as Belnelia.BPC.Class.IClassedItem, this.NodeHandle.ClassAttribute, UomBase, UomRange);
             // UomBase and UomRange are read here, so they must be set before the optional children
             // are initialized.
-            this.EURange = (PropertyState<Range>)Factory.CreateUomRangePropertyState(propertyNodeHandle, NodeManager);
+            this.EURange = Factory.CreateUomRangePropertyState(propertyNodeHandle, NodeManager);
 
             // Multi dimensional decimal manager specific units of measure or Engineering Unit type
             UomNodeHandle uomPropertyNodeHandle = Factory.CreateUomNodeHandle(context, NodeManager, this.NodeHandle.Item as Belnelia.BPC.Class.IClassedItem, this.NodeHandle.ClassAttribute, this.UomText);
             // UomText must likewise be set before this runs.
-            this.EngineeringUnits = (PropertyState<EUInformation>)Factory.CreateUomPropertyState(uomPropertyNodeHandle, NodeManager);
+            this.EngineeringUnits = Factory.CreateUomPropertyState(uomPropertyNodeHandle, NodeManager);
 
         }
 

@@ -82,8 +82,7 @@ namespace Belnelia.BPC.OpcUa.Server
             //  log files.  But we do have flexability in logging topic
             //  messages in the header of log file.
             //
-            if (exception != null && DefaultExceptionHandlingPolicy != 
-                (ExceptionHandlingPolicy.IncludeTopMessage | ExceptionHandlingPolicy.IncludeTopStackTrace))
+            if (exception != null && DefaultExceptionHandlingPolicy != Log4NetExceptionHandlingPolicy)
             {
                 // Reached only when the policy is not exactly IncludeTopMessage |
                 // IncludeTopStackTrace. For that pair log4net receives the exception object and

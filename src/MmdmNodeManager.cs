@@ -86,11 +86,10 @@ namespace Belnelia.BPC.OpcUa.Server
             this.SystemContext = this.m_server.DefaultSystemContext.Copy();
             // Makes this manager the NodeIdFactory for nodes created in its context.
             this.SystemContext.NodeIdFactory = this;
-            string[] namespaces = Namespaces.NamespaceUris;
-            SetNamespaces(namespaces);
+            SetNamespaces(Namespaces.NamespaceUris);
             // Without a configuration extension, the defaults of a new MmdmOpcUaConfiguration
             // apply.
-            m_configuration = (MmdmOpcUaConfiguration)(configuration.ParseExtension<MmdmOpcUaConfiguration>());
+            m_configuration = configuration.ParseExtension<MmdmOpcUaConfiguration>();
             if (m_configuration == null)
             {
                 m_configuration = new MmdmOpcUaConfiguration();
@@ -252,7 +251,7 @@ namespace Belnelia.BPC.OpcUa.Server
             ushort result = 0;
             if (!m_namespacesMap.TryGetValue(branch, out result))
             {
-                result = ((SystemContext)(SystemContext)).NamespaceUris.GetIndexOrAppend(branch);
+                result = SystemContext.NamespaceUris.GetIndexOrAppend(branch);
                 m_namespacesMap[branch] = result;
             }
             return result;
@@ -2523,7 +2522,7 @@ namespace Belnelia.BPC.OpcUa.Server
             if (details is ReadAtTimeDetails)
             {
                 // make a copy to ensure the validation data is preserved for continuation points.
-                ReadAtTimeDetails clone = (ReadAtTimeDetails)((ReadAtTimeDetails)details).Clone();
+                ReadAtTimeDetails clone = (ReadAtTimeDetails)details.Clone();
                 HistoryReadAtTime(context, clone, timestampsToReturn, nodesToRead, results, errors, nodesToProcess, cache);
                 return;
             }
@@ -2564,8 +2563,7 @@ namespace Belnelia.BPC.OpcUa.Server
                             continue;
                         }
 
-                        IHistoryItemState stateHistory;
-                        stateHistory = handle.NodeState as IHistoryItemState;
+                        IHistoryItemState stateHistory = handle.NodeState as IHistoryItemState;
 
                         if (stateHistory == null)
                         {

@@ -533,7 +533,7 @@ namespace Belnelia.BPC.OpcUa.Server
                     {
                         // Get hierarchy collection and sort by name.
                         SortedDictionary<string, IHierarchyDefinition> hierDict = new SortedDictionary<string, IHierarchyDefinition>();
-                        foreach (IHierarchyDefinition hier in (System.Collections.IEnumerable)m_controlServices.GetCollectionAt(typeof(IHierarchyCollection), m_controlServices.ActiveDate))
+                        foreach (IHierarchyDefinition hier in m_controlServices.GetCollectionAt(typeof(IHierarchyCollection), m_controlServices.ActiveDate))
                         {
                             hierDict.Add(hier.Name, hier);
                         }
@@ -1224,7 +1224,7 @@ namespace Belnelia.BPC.OpcUa.Server
             {
                 foreach (IClassValue classValue in classedItem.ClassValues)
                 {
-                    foreach (IClassAttributeValue classAttrVal in ((IClassValue)classValue).ClassAttributeValues)
+                    foreach (IClassAttributeValue classAttrVal in classValue.ClassAttributeValues)
                     {
                         IClassAttributeDefinition classAttrDef = classAttrVal.ClassAttributeDefinition;
                         // Only an array attribute named "NonVisibleClasses" whose value is an
