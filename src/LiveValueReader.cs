@@ -334,13 +334,13 @@ namespace Belnelia.BPC.OpcUa.Server
                                 // Compose the typed attribute value. The time stamps of all attribute value are only accurate up to the second since
                                 // they are 'Date' fields, meaning time isn't recorded. Because we only want one read value per second, take the last
                                 // modified time of the attribute values as its timestamp.
-                                IAuditedTimespanElement asNamedItem = item as IAuditedTimespanElement;
+                                IAuditedTimespanElement auditedItem = item as IAuditedTimespanElement;
                                 ISample attributeValueSample = null;
-                                if (asNamedItem != null)
+                                if (auditedItem != null)
                                 {
                                     // The item's last change time is used so that repeated reads
                                     // of an unchanged value keep one timestamp.
-                                    attributeValueSample = new Sample(asNamedItem.TimeLastChanged, QualityType.Good, value, DateTime.Now, uomName, 0, 0);
+                                    attributeValueSample = new Sample(auditedItem.TimeLastChanged, QualityType.Good, value, DateTime.Now, uomName, 0, 0);
                                 }
                                 else
                                 {

@@ -1645,8 +1645,8 @@ namespace Belnelia.BPC.OpcUa.Server
             }
             else if (attributeId == Attributes.Value && handle is ClassAttributeNodeHandle)
             {
-                ClassAttributeNodeHandle castHandle = (ClassAttributeNodeHandle)handle;
-                AnalogItemState targetNode = castHandle.NodeState as AnalogItemState;
+                ClassAttributeNodeHandle attributeHandle = (ClassAttributeNodeHandle)handle;
+                AnalogItemState targetNode = attributeHandle.NodeState as AnalogItemState;
                 if (targetNode != null)
                 {
                     Belnelia.BPC.DataDefinition.ISample sample = targetNode.Value as Belnelia.BPC.DataDefinition.ISample;
@@ -1664,10 +1664,10 @@ namespace Belnelia.BPC.OpcUa.Server
                     }
                     result.StatusCode = targetNode.StatusCode;
                 }
-                else if (castHandle.NodeState is PropertyState)
+                else if (attributeHandle.NodeState is PropertyState)
                 {
-                    result.Value = ((PropertyState)castHandle.NodeState).Value;
-                    result.StatusCode = ((PropertyState)castHandle.NodeState).StatusCode;
+                    result.Value = ((PropertyState)attributeHandle.NodeState).Value;
+                    result.StatusCode = ((PropertyState)attributeHandle.NodeState).StatusCode;
                 }
             }
             else
